@@ -140,7 +140,7 @@ internal sealed class SetupEnvironment
             InstallDir = Path.Combine(local, "Programs", "GARRINO Plugin"),
             DataDir = Path.Combine(local, "GARRINO Plugin"),
             ClaudeDir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), ".claude"),
-            VsCodeSettingsFile = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Code", "User", "settings.json"),
+            VsCodeSettingsFile = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify), "Code", "User", "settings.json"),
             ProcessRunner = new RenleVel.Core.Building.ProcessRunner(),
             Registry = new SystemSentinelRegistry(),
             Tools = new RenleVel.Core.Building.SystemToolEnvironment(),
