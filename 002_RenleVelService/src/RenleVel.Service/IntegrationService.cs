@@ -457,7 +457,7 @@ public sealed class IntegrationService : IDisposable
     }
 
     /// <summary>Finds an open run straight from a runs folder on disk.</summary>
-    public static OpenRunInfo? FindOpenRun(string? runsRoot, string projectFolder)
+    public static OpenRunInfo? FindOpenRun(string runsRoot, string projectFolder)
     {
         return new RunStore(runsRoot).FindOpenRun(projectFolder, null);
     }

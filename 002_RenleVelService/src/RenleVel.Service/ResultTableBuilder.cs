@@ -21,7 +21,7 @@ internal static class ResultTableBuilder
 
     /// <summary>Builds the table from the run's outcome, build, safety step, changed files, report location and undo
     /// state, or returns null for a run that has no outcome.</summary>
-    public static string? Build(RunState state, string? message, BuildInfo? build, string? safetyDescription,
+    public static string? Build(RunState state, string? message, BuildInfo? build, string safetyDescription,
         IReadOnlyList<ChangedFileInfo> files, string? reportPath, bool rolledBack, bool canRollback,
         OutputScrubber scrub)
     {
@@ -135,7 +135,7 @@ internal static class ResultTableBuilder
         return text;
     }
 
-    private static string SafetyText(string? description, OutputScrubber scrub)
+    private static string SafetyText(string description, OutputScrubber scrub)
     {
         var text = scrub.S(description).Trim().TrimEnd('.');
         if (text.Length == 0)

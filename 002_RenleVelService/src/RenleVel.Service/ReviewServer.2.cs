@@ -215,7 +215,7 @@ internal sealed partial class ReviewServer : IDisposable {
     internal static bool IsOriginAllowed(string? origin, int port) =>
         origin is null || string.Equals(origin, $"http://127.0.0.1:{port}", StringComparison.Ordinal);
 
-    internal static bool TokenMatches(string? given, string? expected) {
+    internal static bool TokenMatches(string? given, string expected) {
         if (string.IsNullOrEmpty(given) || string.IsNullOrEmpty(expected)) {
             return false;
         }

@@ -118,7 +118,7 @@ public sealed record RunRecord
     public required string RunId { get; init; }
     public string Request { get; init; } = "";
     public string Folder { get; init; } = "";
-    public string? Safety { get; init; }
+    public string Safety { get; init; }
     public RunState State { get; init; }
     public string Step { get; init; } = "working";
     public string WorkflowState { get; init; } = "";

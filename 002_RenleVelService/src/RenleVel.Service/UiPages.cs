@@ -19,7 +19,7 @@ internal sealed record StatusPageModel(
     string RunId,
     string Folder,
     StepKind? Pending,
-    string? PendingPlanId,
+    string PendingPlanId,
     bool SafetyDone,
     bool FilesWritten,
-    OutcomeInfo? Outcome);
+    OutcomeInfo Outcome);

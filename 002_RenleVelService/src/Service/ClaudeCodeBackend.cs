@@ -74,5 +74,5 @@ internal sealed class ClaudeCodeRegistry : IAiProviderRegistry
 internal sealed class NoCredentials : Core.Settings.ICredentialStore
 {
     public string? GetSecret(string backendId) => null;
-    public void SetSecret(string backendId, string? secret) { }
+    public void SetSecret(string backendId, string secret) { }
 }

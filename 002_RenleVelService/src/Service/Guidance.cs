@@ -102,7 +102,7 @@ internal static class Guidance
             "If the vendor closed the page, call reopen_review.";
     }
 
-    public static BuildFailureChoice? ParseBuildChoice(string? id) => (id?.Trim().ToLowerInvariant()) switch
+    public static BuildFailureChoice? ParseBuildChoice(string id) => (id?.Trim().ToLowerInvariant()) switch
     {
         "fix" or "propose_fix" => BuildFailureChoice.ProposeFix,
         "build_again" or "again" => BuildFailureChoice.BuildAgain,
@@ -111,7 +111,7 @@ internal static class Guidance
         _ => (BuildFailureChoice?)null,
     };
 
-    public static bool? ParseYesNo(string? id) => (id?.Trim().ToLowerInvariant()) switch
+    public static bool? ParseYesNo(string id) => (id?.Trim().ToLowerInvariant()) switch
     {
         "yes" or "delete" or "true" => true,
         "no" or "keep" or "false" => false,

@@ -4,11 +4,11 @@ namespace RenleVel.Service;
 public sealed record ReportResult(
     string RunId,
     RunState State,
-    string? ReportPath,
-    string? Summary,
-    BuildInfo? Build,
+    string ReportPath,
+    string Summary,
+    BuildInfo Build,
     IReadOnlyList<ChangedFileInfo> ChangedFiles,
-    string? SafetyDescription,
+    string SafetyDescription,
     bool RolledBack,
     string? Problem)
 {

@@ -25,7 +25,7 @@ internal sealed class OutputScrubber
         lock (_gate) _redactor.Register(secret);
     }
 
-    public string S(string? text)
+    public string S(string text)
     {
         if (string.IsNullOrEmpty(text)) return "";
         lock (_gate)

@@ -16,12 +16,12 @@ public sealed record QuestionInfo(
 	string Topic,
 	string Text,
 	IReadOnlyList<OptionInfo> Options,
-	string? DefaultOptionId,
-	string? DefaultSource,
+	string DefaultOptionId,
+	string DefaultSource,
 	bool AllowFreeText,
-	string? FreeTextLabel,
-	string? TextHint,
-	string? Problem)
+	string FreeTextLabel,
+	string TextHint,
+	string Problem)
 {
 	public string Header { get; init; } = "";
 	public string Form { get; init; } = "text";
@@ -31,7 +31,7 @@ public sealed record ChatMessage(string Role, string Text);
 
 public sealed record PlanRequestInfo(
 	int Round,
-	string? SystemPrompt,
+	string SystemPrompt,
 	bool SystemPromptUnchanged,
 	int EarlierMessagesOmitted,
 	IReadOnlyList<ChatMessage> Messages,

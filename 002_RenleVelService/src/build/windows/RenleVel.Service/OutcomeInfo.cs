@@ -10,18 +10,18 @@ namespace RenleVel.Service;
 public sealed record OutcomeInfo(
     string State,
     string Message,
-    string? Summary,
-    string? ReportPath,
-    string? SessionLogPath,
-    BuildInfo? Build,
+    string Summary,
+    string ReportPath,
+    string SessionLogPath,
+    BuildInfo Build,
     IReadOnlyList<ChangedFileInfo> ChangedFiles,
-    string? SafetyDescription,
+    string SafetyDescription,
     bool RolledBack,
     bool CanRollback,
-    string? OpenRunId)
+    string OpenRunId)
 {
     /// <summary>The settled result of the run for the change history
     /// (<see cref="RunResultTable.OfState"/>); null on a report-only stop, which settles on
     /// entry instead. Serialized as the contract's <c>ResultTable</c>.</summary>
-    public string? ResultTable { get; init; }
+    public string ResultTable { get; init; }
 }

@@ -4,7 +4,7 @@ namespace RenleVel.Mcp.Setup;
 internal interface ISentinelRegistry
 {
     /// <summary>The recorded installation.</summary>
-    SentinelInstall? Read();
+    SentinelInstall Read();
 }
 
 /// <summary>The outcome of one setup check.</summary>

@@ -265,7 +265,7 @@ internal static class DemoStates
 
     private static BackendErrorInfo SampleError() => new("synapse", "Synapse", AiErrorKind.RateLimit,
         "HTTP 429 · rate_limit_error: Monthly budget for this key is used up. Request ID: req_01HX9Q2M7K", true,
-        [new BackendAlternative("opencode-go", "OpenCode Go", "glm-5.3-flash", true, "")]);
+        [new BackendAlternative("opencode-go", "OpenCode Go", "glm-5.3-flash", true, null)]);
 
     private static PlanView SamplePlan(string folder)
     {
