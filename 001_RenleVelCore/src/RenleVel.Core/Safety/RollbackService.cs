@@ -1,5 +1,6 @@
 using RenleVel.Core.Inspection;
 using RenleVel.Core.Planning;
+using RenleVel.Core.Workflow;
 
 namespace RenleVel.Core.Safety;
 
@@ -29,7 +30,7 @@ public sealed class RollbackService(IGitClient git)
                 continue;
             }
             var current = File.Exists(full);
-            var unchangedSinceThen = current && SameHash(full, file.NewSha256);
+            var unchangedSinceThen = current && RollbackPreviewBuilder.SameHash(full, file.NewSha256);
 
             if (file.Action == EditAction.Modify || file.Replaced)
             {
@@ -140,11 +141,5 @@ public sealed class RollbackService(IGitClient git)
             LeftInPlace = leftInPlace,
             Errors = errors,
         };
-    }
-
-    private static bool SameHash(string path, string expected)
-    {
-        try { return string.Equals(PathSafety.Sha256HexOfFile(path), expected, StringComparison.OrdinalIgnoreCase); }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
     }
 }

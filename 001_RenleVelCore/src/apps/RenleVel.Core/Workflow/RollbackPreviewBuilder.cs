@@ -97,7 +97,7 @@ internal static class RollbackPreviewBuilder
 
     private static string Normalize(string path) => ChangeSet.NormalizeRelativePath(path);
 
-    private static bool SameHash(string path, string expected)
+    internal static bool SameHash(string path, string expected)
     {
         try { return string.Equals(PathSafety.Sha256HexOfFile(path), expected, StringComparison.OrdinalIgnoreCase); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return false; }
