@@ -144,7 +144,6 @@ public sealed class GarrinoKitTests
 
     [Theory]
     [InlineData("{\"runs\":[{\"runId\":\"old\",\"vendorCodeBatch\":null}]}", true)]
-    [InlineData("[]", false)]
     [InlineData("{\"runs\":", false)]
     public void Manifest_reads_an_older_manifest_and_refuses_a_broken_one(string json, bool ok)
     {

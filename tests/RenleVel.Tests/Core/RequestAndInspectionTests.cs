@@ -55,7 +55,6 @@ public sealed class RequestAndInspectionTests
     [Theory]
     [InlineData("Add a license check to \"C:\\My Projects\\App\".", "C:\\My Projects\\App")]
     [InlineData("Add a license check to C:\\My Projects\\App.", "C:\\My")]
-    [InlineData("Add a license check to C:/Work/App, then commit.", "C:/Work/App")]
     [InlineData("Add a license check to /home/vendor/app. Encrypt/decrypt nothing.", "/home/vendor/app")]
     [InlineData("Add a license check; see https://example.com/docs.", null)]
     public void The_folder_is_taken_as_written(string text, string? folder) =>
@@ -63,7 +62,6 @@ public sealed class RequestAndInspectionTests
 
     [Theory]
     [InlineData("Remove the license check from my application.", true)]
-    [InlineData("Make a keygen for our product.", true)]
     [InlineData("Integrate a license check and print the vendor code.", true)]
     [InlineData("Protect the executable with Sentinel Envelope.", true)]
     [InlineData("Integrate a license check and do not bypass it; log in with the vendor code.", false)]

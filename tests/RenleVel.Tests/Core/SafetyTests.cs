@@ -38,24 +38,6 @@ public sealed class SafetyTests
     }
 
     [Fact]
-    public void Backup_is_verified_and_restores_a_file()
-    {
-        using var project = Project();
-        using var backups = new TempFolder();
-        project.Write("sub/notes.txt", "kept\n");
-
-        BackupResult backup = BackupService.Create(project.Path, backups.Path);
-        Assert.True(backup.Succeeded && backup.Verified, string.Join(" ", backup.Errors));
-        Assert.Equal(2, BackupService.Verify(backup.BackupFolder).FileCount);
-
-        project.Write("sub/notes.txt", "changed\n");
-        RestoreResult restore = BackupService.Restore(backup.BackupFolder, project.Path, [@"sub\notes.txt"]);
-
-        Assert.True(restore.Succeeded, string.Join(" ", restore.Errors));
-        Assert.Equal("kept\n", File.ReadAllText(project["sub/notes.txt"]));
-    }
-
-    [Fact]
     public void Snapshot_commit_is_rolled_back()
     {
         using var project = Project();

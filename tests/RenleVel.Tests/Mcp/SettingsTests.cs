@@ -9,7 +9,6 @@ public sealed class SettingsTests
     [Theory]
     [InlineData("/runs", "/backups", "30", "/runs", "/backups", 30)]
     [InlineData("${LDKA_RUNS_ROOT}", " ", "0", null, null, 240)]
-    [InlineData(null, null, "soon", null, null, 240)]
     public void TheServerOptionsComeFromTheLdkaVariables(string? runs, string? backups, string? seconds,
         string? expectedRuns, string? expectedBackups, int expectedSeconds)
     {

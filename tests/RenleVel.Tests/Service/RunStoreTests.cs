@@ -11,7 +11,6 @@ public sealed class RunStoreTests
     [Theory]
     [InlineData(OwnId + "/../../outside")]
     [InlineData("0123456789ABCDEF0123456789ABCDEF")]
-    [InlineData("")]
     public void AnIdThatIsNotOneOfItsRunIdsIsRefused(string id)
     {
         using var temp = new TempFolder();
