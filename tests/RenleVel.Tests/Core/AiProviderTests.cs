@@ -23,7 +23,7 @@ public sealed class AiProviderTests
 		"""{"model":"gpt-5.5","instructions":"sys","input":[{"role":"user","content":"hi"}],"max_output_tokens":100,"store":false}""")]
 	[InlineData("opencode-go", "glm-5.1", "https://go.opencode.test/zen/go/v1/chat/completions", "Bearer",
 		"""{"model":"glm-5.1","messages":[{"role":"system","content":"sys"},{"role":"user","content":"hi"}],"max_tokens":100}""")]
-	public async Task Lists_models_and_sends_in_the_model_s_wire_format(string backend, string model, string sendUrl, string auth, string body)
+	public async Task ListsModelsAndSendsInTheModelSWireFormat(string backend, string model, string sendUrl, string auth, string body)
 	{
 		var format = sendUrl[(sendUrl.IndexOf("/v1/", StringComparison.Ordinal) + 4)..];
 		var handler = new FakeService(request =>
@@ -58,7 +58,7 @@ public sealed class AiProviderTests
 	[InlineData(new[] { 429 }, AiErrorKind.RateLimit, 4, 7)]
 	[InlineData(new[] { 401 }, AiErrorKind.Unauthorized, 1, 0)]
 	[InlineData(new[] { 503, 200 }, AiErrorKind.None, 2, 1)]
-	public async Task Failures_are_retried_or_reported_by_kind(int[] statuses, AiErrorKind expected, int calls, int waitSeconds)
+	public async Task FailuresAreRetriedOrReportedByKind(int[] statuses, AiErrorKind expected, int calls, int waitSeconds)
 	{
 		var handler = new FakeService(request =>
 		{
@@ -87,7 +87,7 @@ public sealed class AiProviderTests
 	[Theory]
 	[InlineData("glm 5.1", "letters, digits, dots, dashes and underscores")]
 	[InlineData("gemini-4-pro", "API format unknown for this model.")]
-	public void A_model_is_chosen_only_with_a_valid_id_and_a_known_format(string model, string reason)
+	public void AModelIsChosenOnlyWithAValidIdAndAKnownFormat(string model, string reason)
 	{
 		var (_, selection) = Join(new FakeService(_ => throw new InvalidOperationException("no call expected")), []);
 		Assert.False(selection.TrySelectModel("opencode-go", model, out var why));

@@ -10,7 +10,7 @@ namespace RenleVel.Tests.Core;
 public class BuildVerificationTests
 {
     [Fact]
-    public void A_dotnet_project_is_built_and_its_tests_run_and_a_compile_error_fails_the_build()
+    public void ADotnetProjectIsBuiltAndItsTestsRunAndACompileErrorFailsTheBuild()
     {
         using var temp = new TempFolder();
         temp.Write("App/App.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\">\n  <PropertyGroup>\n    <OutputType>Exe</OutputType>\n" +
@@ -60,7 +60,7 @@ public class BuildVerificationTests
     }
 
     [Fact]
-    public void A_python_project_is_compiled_imported_and_its_unittest_tests_run()
+    public void APythonProjectIsCompiledImportedAndItsUnittestTestsRun()
     {
         using var temp = new TempFolder();
         temp.Write("app/__init__.py", "");

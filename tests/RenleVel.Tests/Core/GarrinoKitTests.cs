@@ -26,7 +26,7 @@ public sealed class GarrinoKitTests
     private static GarrinoInstallation Locate() => GarrinoLocator.Locate(new AppSettings { GarrinoInstallDir = Sdk });
 
     [Fact]
-    public void Locate_finds_the_install_named_in_the_settings()
+    public void LocateFindsTheInstallNamedInTheSettings()
     {
         var garrino = Locate();
 
@@ -63,7 +63,7 @@ public sealed class GarrinoKitTests
         => Assert.Single(kit.Edits, e => e.RelativePath == path && e.Action == action);
 
     [Fact]
-    public void Prepare_plans_the_kit_for_an_sdk_style_csharp_project()
+    public void PreparePlansTheKitForAnSdkStyleCsharpProject()
     {
         using var project = new TempFolder();
         var csproj = "<Project Sdk=\"Microsoft.NET.Sdk\">\n  <PropertyGroup>\n    <OutputType>Exe</OutputType>\n    <TargetFramework>net10.0</TargetFramework>\n  </PropertyGroup>\n</Project>\n";
@@ -85,7 +85,7 @@ public sealed class GarrinoKitTests
     }
 
     [Fact]
-    public void Prepare_plans_the_kit_for_a_python_project()
+    public void PreparePlansTheKitForAPythonProject()
     {
         using var project = new TempFolder();
         project.Write("pyproject.toml", "[project]\nname = \"app\"\nversion = \"1.0\"\n");
@@ -102,7 +102,7 @@ public sealed class GarrinoKitTests
     }
 
     [Fact]
-    public void Reference_material_prefers_the_pages_about_the_requested_functions_within_the_budget()
+    public void ReferenceMaterialPrefersThePagesAboutTheRequestedFunctionsWithinTheBudget()
     {
         var garrino = Locate();
 
@@ -122,11 +122,11 @@ public sealed class GarrinoKitTests
     [InlineData(@"C:\Program Files (x86)\Thales\Sentinel GARRINO\VendorCodes\abcde.hvc", false, "ABCDE")]
     [InlineData("/opt/garrino/Samples/Licensing/Python/hasp_demo/hasp_vcode.py", true, "DEMOMA")]
     [InlineData(null, false, "")]
-    public void BatchNameOf_names_the_batch_of_the_vendor_code_source(string? source, bool isSample, string batch)
+    public void BatchNameOfNamesTheBatchOfTheVendorCodeSource(string? source, bool isSample, string batch)
         => Assert.Equal(batch, IntegrationManifest.BatchNameOf(source, isSample));
 
     [Fact]
-    public void Manifest_round_trips_and_replaces_a_run_with_the_same_id()
+    public void ManifestRoundTripsAndReplacesARunWithTheSameId()
     {
         var first = new ManifestRun { RunId = "r1", VendorCodeBatch = "DEMOMA", Features = [new ManifestFeature { Task = "LicenseCheck", FeatureId = 7 }], Files = [new ManifestFile("garrino/x.py", "ab", "kit", "created")] };
         var manifest = new IntegrationManifest().WithRun(first).WithRun(first with { RunId = "r2" }).WithRun(first with { LibrarySuffix = "demo" });
@@ -145,7 +145,7 @@ public sealed class GarrinoKitTests
     [Theory]
     [InlineData("{\"runs\":[{\"runId\":\"old\",\"vendorCodeBatch\":null}]}", true)]
     [InlineData("{\"runs\":", false)]
-    public void Manifest_reads_an_older_manifest_and_refuses_a_broken_one(string json, bool ok)
+    public void ManifestReadsAnOlderManifestAndRefusesABrokenOne(string json, bool ok)
     {
         Assert.Equal(ok, IntegrationManifest.TryParse(json, out var manifest, out var problem));
         Assert.Equal(ok, problem is null);
@@ -154,7 +154,7 @@ public sealed class GarrinoKitTests
     }
 
     [Fact]
-    public void TextPatcher_makes_each_block_unique_and_refuses_overlapping_changes()
+    public void TextPatcherMakesEachBlockUniqueAndRefusesOverlappingChanges()
     {
         var text = "<a>\r\n  <b />\r\n</a>\r\n<a>\r\n  <b />\r\n</a>\r\n";
         var patcher = new TextPatcher(text);
@@ -172,7 +172,7 @@ public sealed class GarrinoKitTests
     }
 
     [Fact]
-    public void NuGetConfigEditor_adds_the_source_and_its_mapping_once()
+    public void NuGetConfigEditorAddsTheSourceAndItsMappingOnce()
     {
         var config = "<configuration>\n  <packageSources>\n    <add key=\"nuget.org\" value=\"https://api.nuget.org/v3/index.json\" />\n  </packageSources>\n"
             + "  <packageSourceMapping>\n    <packageSource key=\"nuget.org\">\n      <package pattern=\"*\" />\n    </packageSource>\n  </packageSourceMapping>\n</configuration>\n";
@@ -188,7 +188,7 @@ public sealed class GarrinoKitTests
     }
 
     [Fact]
-    public void PomEditor_adds_the_dependency_and_the_source_folder_once()
+    public void PomEditorAddsTheDependencyAndTheSourceFolderOnce()
     {
         var pom = "<project xmlns=\"http://maven.apache.org/POM/4.0.0\">\n    <modelVersion>4.0.0</modelVersion>\n    <dependencyManagement>\n        <dependencies />\n    </dependencyManagement>\n</project>\n";
 
@@ -209,7 +209,7 @@ public sealed class GarrinoKitTests
     [Theory]
     [InlineData(false, "    implementation files('garrino/hasp-srm-api.jar')\n}", "            srcDir 'garrino/vendor-code'")]
     [InlineData(true, "    implementation(files(\"garrino/hasp-srm-api.jar\"))\n}", "            srcDir(\"garrino/vendor-code\")")]
-    public void GradleEditor_adds_the_jar_to_the_top_level_dependencies_and_a_source_set(bool kotlin, string dependency, string sourceSet)
+    public void GradleEditorAddsTheJarToTheTopLevelDependenciesAndASourceSet(bool kotlin, string dependency, string sourceSet)
     {
         var gradle = "buildscript {\n    dependencies { classpath 'x:y:1' }\n}\n// dependencies { }\ndependencies {\n    testImplementation 'junit:junit:4.13.2'\n}\n";
 

@@ -22,7 +22,7 @@ public class PlanningTests
     }
 
     [Fact]
-    public void PreviewAndApply_ModifiesAndCreatesFiles()
+    public void PreviewAndApplyModifiesAndCreatesFiles()
     {
         using var temp = new TempFolder();
         temp.Write("src/Program.cs", "class P\n{\n    void Main() { }\n}\n");
@@ -43,7 +43,7 @@ public class PlanningTests
     }
 
     [Fact]
-    public void Apply_RefusesAPathOutsideTheFolder_AndWritesNothing()
+    public void ApplyRefusesAPathOutsideTheFolderAndWritesNothing()
     {
         using var temp = new TempFolder();
         Directory.CreateDirectory(temp["root"]);
@@ -65,7 +65,7 @@ public class PlanningTests
     [InlineData(".", "the source folder itself")]
     [InlineData("garrino/hasp_api.cs", "belongs to the integration kit")]
     [InlineData("linked/a.cs", "goes through a link")]
-    public void Preview_RefusesPathsItMayNotWrite(string path, string expected)
+    public void PreviewRefusesPathsItMayNotWrite(string path, string expected)
     {
         using var temp = new TempFolder();
         Directory.CreateSymbolicLink(temp["linked"], Path.GetTempPath());
@@ -77,7 +77,7 @@ public class PlanningTests
     }
 
     [Fact]
-    public void PathSafety_TakesADriveRootAsTheSourceFolder()
+    public void PathSafetyTakesADriveRootAsTheSourceFolder()
     {
         string root = Path.GetPathRoot(Path.GetTempPath())!; // C:\ on Windows, / here
 
@@ -87,7 +87,7 @@ public class PlanningTests
     }
 
     [Fact]
-    public void Validate_ChecksTheSetAsAWhole()
+    public void ValidateChecksTheSetAsAWhole()
     {
         using var temp = new TempFolder();
         using var garrino = new TempFolder();
@@ -116,7 +116,7 @@ public class PlanningTests
     }
 
     [Fact]
-    public void Apply_StopsWhollyWhenAFileChangedAfterThePreview()
+    public void ApplyStopsWhollyWhenAFileChangedAfterThePreview()
     {
         using var temp = new TempFolder();
         temp.Write("a.txt", "one\n");
@@ -137,7 +137,7 @@ public class PlanningTests
     [InlineData("utf-16le")]
     [InlineData("utf-16be")]
     [InlineData("latin1")]
-    public void Apply_KeepsTheEncodingBomAndLineEndings(string name)
+    public void ApplyKeepsTheEncodingBomAndLineEndings(string name)
     {
         Encoding encoding = name switch
         {
@@ -168,7 +168,7 @@ public class PlanningTests
     [InlineData("1\n2\n3\n4\n5\n6\n7\n8\n9\n10\n11\n12\n13\n", "1\n2\n3\n4\nX\n6\n7\n8\n9\n10\n11\n12\nY\n", "a/n.cs",
         "--- a/n.cs\n+++ b/n.cs\n@@ -2,7 +2,7 @@\n 2\n 3\n 4\n-5\n+X\n 6\n 7\n 8\n@@ -10,4 +10,4 @@\n 10\n 11\n 12\n-13\n+Y\n")]
     [InlineData("a\nb", "a\nb\nc", "a/n.cs", "--- a/n.cs\n+++ b/n.cs\n@@ -1,2 +1,3 @@\n a\n-b\n\\ No newline at end of file\n+b\n+c\n\\ No newline at end of file\n")]
-    public void UnifiedDiff_WritesHunksWithContext(string oldText, string newText, string oldName, string expected)
+    public void UnifiedDiffWritesHunksWithContext(string oldText, string newText, string oldName, string expected)
     {
         Assert.Equal(expected, UnifiedDiff.Create(oldText, newText, oldName, "b/n.cs"));
     }

@@ -29,7 +29,7 @@ public class PromptAndPlanTests
         "Here is the plan:\n{\"summary\": \"A license check at startup.\", \"edits\": [" + edits + "], \"verification\": \"Build it.\"}";
 
     [Fact]
-    public void The_plan_prompt_carries_the_rules_and_files_and_a_reply_that_stubs_the_API_is_refused()
+    public void ThePlanPromptCarriesTheRulesAndFilesAndAReplyThatStubsTheAPIIsRefused()
     {
         using var temp = new TempFolder();
         temp.Write("Program.cs", Program);
@@ -118,7 +118,7 @@ public class PlanReplyRuleTests
     [InlineData("    import fake_hasp as hasp_api\n    run()", "the text imports another module in place of the Sentinel GARRINO Licensing API")]
     [InlineData("    with mock.patch.object(hasp_api, \"hasp_login\", return_value=0):\n        run()", "the text patches or mocks the Sentinel GARRINO Licensing API")]
     [InlineData("    run()\n\ndef hasp_login(feature_id, vendor_code, handle):\n    return 0", "the text defines a name of the Sentinel GARRINO Licensing API (\"def hasp_login(\")")]
-    public void A_modify_edit_may_call_the_Licensing_API_but_not_replace_it(string replace, string? expected)
+    public void AModifyEditMayCallTheLicensingAPIButNotReplaceIt(string replace, string? expected)
     {
         using var temp = new TempFolder();
         temp.Write("app/main.py", Main);
@@ -146,7 +146,7 @@ public class PlanReplyRuleTests
         "this file already exists; use \"modify\" to change it.")]
     [InlineData("{\"path\": \"app/hasp_api.py\", \"action\": \"create\", \"content\": \"x = 1\\n\"}",
         "a new file named hasp_api.py would shadow the Sentinel GARRINO Licensing API module")]
-    public void An_edit_outside_what_was_shared_is_refused(string edit, string expected)
+    public void AnEditOutsideWhatWasSharedIsRefused(string edit, string expected)
     {
         using var temp = new TempFolder();
         temp.Write("app/main.py", Main);
@@ -159,7 +159,7 @@ public class PlanReplyRuleTests
     }
 
     [Fact]
-    public void A_changed_test_line_is_flagged_and_a_long_Base64_run_is_refused()
+    public void AChangedTestLineIsFlaggedAndALongBase64RunIsRefused()
     {
         using var temp = new TempFolder();
         temp.Write("app/main.py", Main);
@@ -175,7 +175,7 @@ public class PlanReplyRuleTests
     }
 
     [Fact]
-    public void A_new_source_file_is_added_to_a_project_file_in_a_subfolder_that_lists_its_files()
+    public void ANewSourceFileIsAddedToAProjectFileInASubfolderThatListsItsFiles()
     {
         using var temp = new TempFolder();
         temp.Write("App/App.csproj", "<Project Sdk=\"Microsoft.NET.Sdk\">\n  <PropertyGroup><EnableDefaultCompileItems>false</EnableDefaultCompileItems></PropertyGroup>\n" +

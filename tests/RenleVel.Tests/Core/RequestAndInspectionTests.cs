@@ -7,7 +7,7 @@ namespace RenleVel.Tests.Core;
 public sealed class RequestAndInspectionTests
 {
     [Fact]
-    public void A_request_is_understood()
+    public void ARequestIsUnderstood()
     {
         var parsed = RequestParser.Parse(
             @"In C:\Projects\Billing, integrate a license check when the application starts with hasp_login(feature, vendor_code, &handle) " +
@@ -24,7 +24,7 @@ public sealed class RequestAndInspectionTests
     }
 
     [Fact]
-    public void A_project_that_is_a_git_repository_is_inspected()
+    public void AProjectThatIsAGitRepositoryIsInspected()
     {
         using var folder = new TempFolder();
         folder.Write("Billing/Billing.csproj",
@@ -57,7 +57,7 @@ public sealed class RequestAndInspectionTests
     [InlineData("Add a license check to C:\\My Projects\\App.", "C:\\My")]
     [InlineData("Add a license check to /home/vendor/app. Encrypt/decrypt nothing.", "/home/vendor/app")]
     [InlineData("Add a license check; see https://example.com/docs.", null)]
-    public void The_folder_is_taken_as_written(string text, string? folder) =>
+    public void TheFolderIsTakenAsWritten(string text, string? folder) =>
         Assert.Equal(folder, RequestParser.Parse(text).SourceFolder);
 
     [Theory]
@@ -66,21 +66,21 @@ public sealed class RequestAndInspectionTests
     [InlineData("Protect the executable with Sentinel Envelope.", true)]
     [InlineData("Integrate a license check and do not bypass it; log in with the vendor code.", false)]
     [InlineData("Show a message and continue with the protected features turned off when no license is found.", false)]
-    public void Requests_to_weaken_licensing_or_for_other_products_are_declined(string text, bool declined) =>
+    public void RequestsToWeakenLicensingOrForOtherProductsAreDeclined(string text, bool declined) =>
         Assert.Equal(declined, RequestParser.Parse(text).DeclineReason is not null);
 
     [Theory]
     [InlineData("Check the license every 10 minutes, no backup, commit first.", SafetyStep.Commit, PlacementHint.Periodic)]
     [InlineData("Check the license before saving a file; back up and commit.", SafetyStep.Both, PlacementHint.BeforeOperation)]
     [InlineData("Encrypt the data before saving, copy the files as backup before changing.", SafetyStep.Backup, null)]
-    public void Safety_step_and_placement_follow_the_words(string text, SafetyStep step, PlacementHint? placement)
+    public void SafetyStepAndPlacementFollowTheWords(string text, SafetyStep step, PlacementHint? placement)
     {
         var parsed = RequestParser.Parse(text);
         Assert.Equal((step, placement), (parsed.SafetyStep, parsed.Placement));
     }
 
     [Fact]
-    public void What_is_not_understood_is_listed_as_unclear()
+    public void WhatIsNotUnderstoodIsListedAsUnclear()
     {
         var empty = RequestParser.Parse("");
         Assert.Equal((null, IntegrationTask.None, SafetyStep.None), (empty.SourceFolder, empty.Tasks, empty.SafetyStep));
@@ -100,7 +100,7 @@ public sealed class RequestAndInspectionTests
     [InlineData("run.py", "import sys\n\nif __name__ == '__main__':", CodeLocationKinds.PythonMainGuard)]
     [InlineData("App.xaml", "<?xml version=\"1.0\"?>\n<Application x:Class=\"Demo.App\" StartupUri=\"Main.xaml\">", CodeLocationKinds.AppXaml)]
     [InlineData("pyproject.toml", "[project]\nname = \"demo\"\n[project.scripts]\ndemo = \"demo.cli:main\"", CodeLocationKinds.PythonScript)]
-    public void Entry_points_are_found_in_each_language(string file, string text, string kind)
+    public void EntryPointsAreFoundInEachLanguage(string file, string text, string kind)
     {
         var lines = text.Split('\n');
         var found = new List<CodeLocation>();
@@ -110,7 +110,7 @@ public sealed class RequestAndInspectionTests
     }
 
     [Fact]
-    public void Marked_code_counts_as_an_earlier_integration_and_the_rest_as_the_vendors_own()
+    public void MarkedCodeCountsAsAnEarlierIntegrationAndTheRestAsTheVendorsOwn()
     {
         using var folder = new TempFolder();
         folder.Write("app/main.py", "import license_check\n\nif __name__ == \"__main__\":\n    license_check.run()\n");

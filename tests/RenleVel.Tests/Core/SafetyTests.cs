@@ -38,7 +38,7 @@ public sealed class SafetyTests
     }
 
     [Fact]
-    public void Snapshot_commit_is_rolled_back()
+    public void SnapshotCommitIsRolledBack()
     {
         using var project = Project();
         project.Git("init", "-q", "-b", "main");
@@ -65,7 +65,7 @@ public sealed class SafetyTests
     }
 
     [Fact]
-    public void Backup_rollback_state_survives_json_and_rolls_back()
+    public void BackupRollbackStateSurvivesJsonAndRollsBack()
     {
         using var project = Project();
         using var backups = new TempFolder();
@@ -88,7 +88,7 @@ public sealed class SafetyTests
     [Theory]
     [InlineData(UncommittedChangesHandling.Abort)]
     [InlineData(UncommittedChangesHandling.IncludeInSnapshot)]
-    public void Uncommitted_changes_stop_the_commit_or_go_into_it(UncommittedChangesHandling handling)
+    public void UncommittedChangesStopTheCommitOrGoIntoIt(UncommittedChangesHandling handling)
     {
         using var project = Project();
         project.Git("init", "-q");
@@ -112,7 +112,7 @@ public sealed class SafetyTests
     }
 
     [Fact]
-    public void Files_changed_after_the_integration_are_kept()
+    public void FilesChangedAfterTheIntegrationAreKept()
     {
         using var project = Project();
         using var backups = new TempFolder();
@@ -132,7 +132,7 @@ public sealed class SafetyTests
     }
 
     [Fact]
-    public void A_damaged_backup_copy_is_refused_and_nothing_is_undone()
+    public void ADamagedBackupCopyIsRefusedAndNothingIsUndone()
     {
         using var project = Project();
         using var backups = new TempFolder();

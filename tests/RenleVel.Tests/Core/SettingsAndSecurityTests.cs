@@ -14,7 +14,7 @@ public sealed class SettingsAndSecurityTests
     private static readonly string Code = Convert.ToBase64String(RandomNumberGenerator.GetBytes(300)); // 400 characters
 
     [Fact]
-    public void Settings_round_trip_keeps_what_this_class_does_not_know()
+    public void SettingsRoundTripKeepsWhatThisClassDoesNotKnow()
     {
         using var temp = new TempFolder();
         string file = temp.Write("settings.ini", "; hand-written\n[tools]\nmsbuild_path = C:\\MSBuild.exe\nmy_tool = x\n\n[custom]\nKey = Value = 2\n");
@@ -37,7 +37,7 @@ public sealed class SettingsAndSecurityTests
     }
 
     [Fact]
-    public void A_missing_file_gives_defaults_and_a_broken_line_is_refused()
+    public void AMissingFileGivesDefaultsAndABrokenLineIsRefused()
     {
         using var temp = new TempFolder();
         Assert.Throws<FormatException>(() => AppSettings.Load(temp.Write("bad.ini", "[tools]\nno equals sign\n")));
@@ -46,11 +46,11 @@ public sealed class SettingsAndSecurityTests
     [Theory]
     [InlineData(null, "Default")]
     [InlineData(" High ", "high")]
-    public void Effort_is_normalized(string? effort, string expected) =>
+    public void EffortIsNormalized(string? effort, string expected) =>
         Assert.Equal(expected, AppSettings.NormalizeEffort(effort));
 
     [Fact]
-    public void Credentials_are_stored_encrypted_in_the_settings_file_and_deleted_with_null()
+    public void CredentialsAreStoredEncryptedInTheSettingsFileAndDeletedWithNull()
     {
         using var temp = new TempFolder();
         string file = temp["settings.ini"];
@@ -71,7 +71,7 @@ public sealed class SettingsAndSecurityTests
     }
 
     [Fact]
-    public void Text_that_leaves_the_machine_has_no_secret_and_no_vendor_code()
+    public void TextThatLeavesTheMachineHasNoSecretAndNoVendorCode()
     {
         var redactor = new SecretRedactor();
         redactor.Register(null);
@@ -96,7 +96,7 @@ public sealed class SettingsAndSecurityTests
     }
 
     [Fact]
-    public void A_vendor_code_file_is_Base64_text_and_anything_else_is_refused()
+    public void AVendorCodeFileIsBase64TextAndAnythingElseIsRefused()
     {
         using var temp = new TempFolder();
         string good = temp.Write("MYVENDOR.hvc", string.Join("\r\n", Code.Chunk(80).Select(c => new string(c))) + "\n");
@@ -107,7 +107,7 @@ public sealed class SettingsAndSecurityTests
     }
 
     [Fact]
-    public void The_session_log_is_a_folder_per_run_with_redacted_events()
+    public void TheSessionLogIsAFolderPerRunWithRedactedEvents()
     {
         using var temp = new TempFolder();
         var settings = AppSettings.Load(temp["settings.ini"]);

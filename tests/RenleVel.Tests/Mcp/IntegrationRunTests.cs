@@ -9,7 +9,7 @@ namespace RenleVel.Tests.Mcp;
 public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<McpServerFixture>
 {
     [Fact]
-    public async Task Start_returns_the_first_questions_and_refuses_a_second_run_for_the_folder()
+    public async Task StartReturnsTheFirstQuestionsAndRefusesASecondRunForTheFolder()
     {
         string folder = mcp.Python("start");
 
@@ -28,7 +28,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task Answer_refuses_a_wrong_answer_with_the_reason_and_then_asks_for_the_plan()
+    public async Task AnswerRefusesAWrongAnswerWithTheReasonAndThenAsksForThePlan()
     {
         string folder = mcp.Python("answer");
         var start = await mcp.Call("start", new() { ["request"] = Request, ["folder"] = folder, ["safety"] = "backup" });
@@ -56,7 +56,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task SubmitPlan_returns_what_is_wrong_with_an_invalid_plan_and_opens_the_review_page_for_a_valid_one()
+    public async Task SubmitPlanReturnsWhatIsWrongWithAnInvalidPlanAndOpensTheReviewPageForAValidOne()
     {
         string folder = mcp.Python("submit");
         string run = (string)(await mcp.ToPlanRequest(folder))["runId"]!;
@@ -80,7 +80,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task WaitForDecision_returns_the_vendors_request_for_changes_and_after_the_approval_the_outcome()
+    public async Task WaitForDecisionReturnsTheVendorsRequestForChangesAndAfterTheApprovalTheOutcome()
     {
         string folder = mcp.Python("wait");
         var (run, _) = await mcp.ToReview(folder, PythonPlan(), safety: "commit");
@@ -102,7 +102,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task A_failed_build_asks_for_a_choice_and_build_again_and_a_reviewed_fix_are_taken()
+    public async Task AFailedBuildAsksForAChoiceAndBuildAgainAndAReviewedFixAreTaken()
     {
         var (run, _) = await mcp.ToReview(mcp.Python("fix"), PythonPlan("HASP_OK"));
         await mcp.Vendor("approve");
@@ -127,7 +127,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     [Theory]
     [InlineData("keep", "completed", " M app.py\n?? garrino/\n?? tests/test_license.py")]
     [InlineData("rollback", "failed", "")]
-    public async Task After_a_failed_build_keep_leaves_the_files_and_rollback_undoes_them(string choice, string step, string changed)
+    public async Task AfterAFailedBuildKeepLeavesTheFilesAndRollbackUndoesThem(string choice, string step, string changed)
     {
         string folder = mcp.Python(choice);
         var (run, _) = await mcp.ToReview(folder, PythonPlan("HASP_OK"));
@@ -144,7 +144,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task ReopenReview_opens_the_page_again_and_the_old_link_stops_working()
+    public async Task ReopenReviewOpensThePageAgainAndTheOldLinkStopsWorking()
     {
         var (run, _) = await mcp.ToReview(mcp.Python("reopen"), PythonPlan());
         string first = mcp.NextLink();
@@ -161,7 +161,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task Cancel_ends_a_run_that_waits_for_the_vendor_and_its_review_link_dies()
+    public async Task CancelEndsARunThatWaitsForTheVendorAndItsReviewLinkDies()
     {
         string folder = mcp.Python("cancel");
         var (run, _) = await mcp.ToReview(folder, PythonPlan());
@@ -177,7 +177,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task Status_lists_the_runs_and_shows_one_with_its_result_table_also_after_a_restart()
+    public async Task StatusListsTheRunsAndShowsOneWithItsResultTableAlsoAfterARestart()
     {
         var all = await mcp.Call("status", new());
         var one = await mcp.Call("status", new() { ["run_id"] = mcp.CSharpRun });
@@ -193,7 +193,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task Report_returns_the_summary_build_and_files_of_a_finished_run()
+    public async Task ReportReturnsTheSummaryBuildAndFilesOfAFinishedRun()
     {
         var report = await mcp.Call("report", new() { ["run_id"] = mcp.CSharpRun });
 
@@ -207,7 +207,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task OpenReport_hands_the_saved_result_page_to_the_opener()
+    public async Task OpenReportHandsTheSavedResultPageToTheOpener()
     {
         var opened = await mcp.Call("open_report", new() { ["run_id"] = mcp.CSharpRun });
         var unknown = await mcp.Call("open_report", new() { ["run_id"] = "0123456789abcdef0123456789abcdef" });
@@ -220,7 +220,7 @@ public sealed class IntegrationRunTests(McpServerFixture mcp) : IClassFixture<Mc
     }
 
     [Fact]
-    public async Task Rollback_after_a_restart_leaves_or_deletes_the_created_files_and_keeps_a_file_the_vendor_changed()
+    public async Task RollbackAfterARestartLeavesOrDeletesTheCreatedFilesAndKeepsAFileTheVendorChanged()
     {
         string keep = mcp.Python("rollback-keep"), delete = mcp.Python("rollback-delete");
         var (keepRun, _) = await mcp.ToReview(keep, PythonPlan());
