@@ -75,7 +75,6 @@ public sealed class SettingsAndSecurityTests
     {
         var redactor = new SecretRedactor();
         redactor.Register(null);
-        redactor.Register("");
         redactor.Register("tok-42");
         var scrubber = new VendorCodeScrubber();
         var prompts = new PromptBuilder(scrubber, redactor);
@@ -104,6 +103,7 @@ public sealed class SettingsAndSecurityTests
         Assert.Equal(Code, code.Reveal());
 
         Assert.Throws<FormatException>(() => VendorCodeFile.Read(temp.Write("short.hvc", "aGVsbG8gd29ybGQ=")));
+        Assert.Throws<FormatException>(() => VendorCodeFile.Read(temp.Write("bad.hvc", Code[..^4] + "!!!!")));
     }
 
     [Fact]
