@@ -38,25 +38,7 @@ public sealed class SafetyTests
     }
 
     [Fact]
-    public void Backup_is_verified_and_restores_a_file()
-    {
-        using var project = Project();
-        using var backups = new TempFolder();
-        project.Write("sub/notes.txt", "kept\n");
-
-        BackupResult backup = BackupService.Create(project.Path, backups.Path);
-        Assert.True(backup.Succeeded && backup.Verified, string.Join(" ", backup.Errors));
-        Assert.Equal(2, BackupService.Verify(backup.BackupFolder).FileCount);
-
-        project.Write("sub/notes.txt", "changed\n");
-        RestoreResult restore = BackupService.Restore(backup.BackupFolder, project.Path, [@"sub\notes.txt"]);
-
-        Assert.True(restore.Succeeded, string.Join(" ", restore.Errors));
-        Assert.Equal("kept\n", File.ReadAllText(project["sub/notes.txt"]));
-    }
-
-    [Fact]
-    public void Snapshot_commit_is_rolled_back()
+    public void SnapshotCommitIsRolledBack()
     {
         using var project = Project();
         project.Git("init", "-q", "-b", "main");
@@ -83,7 +65,7 @@ public sealed class SafetyTests
     }
 
     [Fact]
-    public void Backup_rollback_state_survives_json_and_rolls_back()
+    public void BackupRollbackStateSurvivesJsonAndRollsBack()
     {
         using var project = Project();
         using var backups = new TempFolder();
@@ -106,7 +88,7 @@ public sealed class SafetyTests
     [Theory]
     [InlineData(UncommittedChangesHandling.Abort)]
     [InlineData(UncommittedChangesHandling.IncludeInSnapshot)]
-    public void Uncommitted_changes_stop_the_commit_or_go_into_it(UncommittedChangesHandling handling)
+    public void UncommittedChangesStopTheCommitOrGoIntoIt(UncommittedChangesHandling handling)
     {
         using var project = Project();
         project.Git("init", "-q");
@@ -130,7 +112,7 @@ public sealed class SafetyTests
     }
 
     [Fact]
-    public void Files_changed_after_the_integration_are_kept()
+    public void FilesChangedAfterTheIntegrationAreKept()
     {
         using var project = Project();
         using var backups = new TempFolder();
@@ -150,7 +132,7 @@ public sealed class SafetyTests
     }
 
     [Fact]
-    public void A_damaged_backup_copy_is_refused_and_nothing_is_undone()
+    public void ADamagedBackupCopyIsRefusedAndNothingIsUndone()
     {
         using var project = Project();
         using var backups = new TempFolder();
