@@ -106,12 +106,12 @@ public sealed class GarrinoTabVm : ObservableObject
     /// <summary>Writes the path fields to the settings; the owning dialog saves them.</summary>
     public void ApplyTo(AppSettings settings)
     {
-        settings.GarrinoInstallDir = InstallDir!.Trim();
-        settings.MsbuildPath = MsbuildPath!.Trim();
-        settings.MavenPath = MavenPath!.Trim();
-        settings.GradlePath = GradlePath!.Trim();
-        settings.JavaHome = JavaHome!.Trim();
-        settings.PythonPath = PythonPath!.Trim();
+        settings.GarrinoInstallDir = InstallDir?.Trim();
+        settings.MsbuildPath = MsbuildPath?.Trim();
+        settings.MavenPath = MavenPath?.Trim();
+        settings.GradlePath = GradlePath?.Trim();
+        settings.JavaHome = JavaHome?.Trim();
+        settings.PythonPath = PythonPath?.Trim();
     }
 
     private List<ToolRowVm> FindTools()
