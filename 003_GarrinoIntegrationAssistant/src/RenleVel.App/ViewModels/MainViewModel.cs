@@ -730,8 +730,17 @@ public sealed class MainViewModel : ObservableObject
     public bool ConfirmDeleteCreatedFiles(IReadOnlyList<string> createdFiles) =>
         Dialogs.Show(new ConfirmDeleteVm(createdFiles)) is true;
 
-    /// <summary>↔ <see cref="IRollbackStateObserver.OnRollbackStateChanged"/>: what can be undone now.</summary>
-    public void OnRollbackState(RollbackState state) => _rollbackState = state;
+    /// <summary>↔ <see cref="IRollbackStateObserver.OnRollbackStateChanged"/>: what can be undone now. A plan written
+    /// only in part is undone before its apply finished: its page says so.</summary>
+    public void OnRollbackState(RollbackState state)
+    {
+        _rollbackState = state;
+        if (state.RolledBack && _pages[5] is ApplyVm { IsDone: false } apply)
+        {
+            apply.MarkFailed();
+            apply.SetInfo("Not every file could be written, so the integration was undone.");
+        }
+    }
 
     // ------------------------------------------------------------------ pages and the timeline
 
