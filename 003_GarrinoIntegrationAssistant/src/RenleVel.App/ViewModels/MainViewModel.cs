@@ -511,6 +511,7 @@ public sealed class MainViewModel : ObservableObject
     {
         WorkflowState.Received or WorkflowState.Understood => 0,
         WorkflowState.Inspected => 1,
+        WorkflowState.Clarifying => 2,
         WorkflowState.Disclosure => 3,
         WorkflowState.Planning or WorkflowState.AwaitingApproval => 4,
         WorkflowState.SafetyStep or WorkflowState.Applying => 5,
