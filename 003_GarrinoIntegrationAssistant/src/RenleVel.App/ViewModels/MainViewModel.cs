@@ -538,6 +538,9 @@ public sealed class MainViewModel : ObservableObject
     public void ShowQuestions(IReadOnlyList<Question> questions, Action<IReadOnlyList<Answer>> answered)
     {
         var conflict = questions.Any(q => q.Topic is "SourceFolder" or "SourceFolderConflict");
+        // A question asked again had its answer refused: only the answers the engine accepted stay listed.
+        _answerLines.RemoveAll(line => questions.Any(q => line.StartsWith(q.Text + " ", StringComparison.Ordinal)));
+        _chosen.RemoveAll(line => questions.Any(q => q.Text == line.Label));
         QuestionsVm? page = null;
         page = new QuestionsVm(conflict ? 0 : 2, questions, conflict ? 1 : _asked + 1,
             conflict ? [] : _answerLines.ToList(), conflict,
