@@ -619,7 +619,7 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>↔ <see cref="IVendorInteraction.Receipt"/>: what left the machine, as a card that opens the receipt.</summary>
     public void OnReceipt(TransferReceipt receipt)
     {
-        if (_pages[3] is DisclosureVm disclosure)
+        if (_pages[3] is DisclosureVm { HasSentText: false } disclosure)
         {
             disclosure.SentText = "Sent to " + receipt.BackendDisplayName + " (model " + receipt.Model + ") at "
                                   + receipt.TimeUtc.ToLocalTime().ToString("HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture) + ".";
