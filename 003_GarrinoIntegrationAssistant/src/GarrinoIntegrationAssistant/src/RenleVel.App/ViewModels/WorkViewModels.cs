@@ -330,7 +330,7 @@ public sealed class EndVm : WorkViewModel
         Kind = kind;
         Title = title;
         Message = message;
-        InfoText = "Nothing in your project was changed.";
+        InfoText = message.Contains("Files were already changed", StringComparison.Ordinal) ? "" : "Nothing in your project was changed.";
         Actions.Add(new ActionVm("New request", newRequest, ActionKind.Primary));
     }
 
