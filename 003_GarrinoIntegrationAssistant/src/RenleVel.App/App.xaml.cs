@@ -19,7 +19,6 @@ public partial class App : Application
     {
         base.OnStartup(e);
         DispatcherUnhandledException += OnUnhandledException;
-        TaskScheduler.UnobservedTaskException += (_, args) => args.SetObserved();
 
         AppServices services;
         try
