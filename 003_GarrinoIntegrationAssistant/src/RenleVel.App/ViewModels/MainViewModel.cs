@@ -511,6 +511,7 @@ public sealed class MainViewModel : ObservableObject
     {
         WorkflowState.Received or WorkflowState.Understood => 0,
         WorkflowState.Inspected => 1,
+        WorkflowState.Clarifying => 2,
         WorkflowState.Disclosure => 3,
         WorkflowState.Planning or WorkflowState.AwaitingApproval => 4,
         WorkflowState.SafetyStep or WorkflowState.Applying => 5,
@@ -537,6 +538,9 @@ public sealed class MainViewModel : ObservableObject
     public void ShowQuestions(IReadOnlyList<Question> questions, Action<IReadOnlyList<Answer>> answered)
     {
         var conflict = questions.Any(q => q.Topic is "SourceFolder" or "SourceFolderConflict");
+        // A question asked again had its answer refused: only the answers the engine accepted stay listed.
+        _answerLines.RemoveAll(line => questions.Any(q => line.StartsWith(q.Text + " ", StringComparison.Ordinal)));
+        _chosen.RemoveAll(line => questions.Any(q => q.Text == line.Label));
         QuestionsVm? page = null;
         page = new QuestionsVm(conflict ? 0 : 2, questions, conflict ? 1 : _asked + 1,
             conflict ? [] : _answerLines.ToList(), conflict,
@@ -615,7 +619,7 @@ public sealed class MainViewModel : ObservableObject
     /// <summary>↔ <see cref="IVendorInteraction.Receipt"/>: what left the machine, as a card that opens the receipt.</summary>
     public void OnReceipt(TransferReceipt receipt)
     {
-        if (_pages[3] is DisclosureVm disclosure)
+        if (_pages[3] is DisclosureVm { HasSentText: false } disclosure)
         {
             disclosure.SentText = "Sent to " + receipt.BackendDisplayName + " (model " + receipt.Model + ") at "
                                   + receipt.TimeUtc.ToLocalTime().ToString("HH:mm:ss", System.Globalization.CultureInfo.CurrentCulture) + ".";
@@ -730,8 +734,17 @@ public sealed class MainViewModel : ObservableObject
     public bool ConfirmDeleteCreatedFiles(IReadOnlyList<string> createdFiles) =>
         Dialogs.Show(new ConfirmDeleteVm(createdFiles)) is true;
 
-    /// <summary>↔ <see cref="IRollbackStateObserver.OnRollbackStateChanged"/>: what can be undone now.</summary>
-    public void OnRollbackState(RollbackState state) => _rollbackState = state;
+    /// <summary>↔ <see cref="IRollbackStateObserver.OnRollbackStateChanged"/>: what can be undone now. A plan written
+    /// only in part is undone before its apply finished: its page says so.</summary>
+    public void OnRollbackState(RollbackState state)
+    {
+        _rollbackState = state;
+        if (state.RolledBack && _pages[5] is ApplyVm { IsDone: false } apply)
+        {
+            apply.MarkFailed();
+            apply.SetInfo("Not every file could be written, so the integration was undone.");
+        }
+    }
 
     // ------------------------------------------------------------------ pages and the timeline
 
