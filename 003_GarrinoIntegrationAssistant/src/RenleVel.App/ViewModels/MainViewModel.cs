@@ -410,7 +410,7 @@ public sealed class MainViewModel : ObservableObject
         {
             var changed = _rollbackState?.SafetyRecord is { } record && _rollbackState.ApplyResult?.Applied.Count > 0
                 ? " Files were already changed; " + record.Description + " keeps the state from before."
-                : " Nothing in your project was changed.";
+                : "";
             End(EndKind.Failed, "The run failed", ex.Message + changed);
         }
         finally
