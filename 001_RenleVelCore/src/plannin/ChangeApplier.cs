@@ -243,7 +243,11 @@ public static class ChangeApplier
         if (File.Exists(full))
         {
             // Another write since the preview: a copy already in place counts, so a
-            // retried plan does not fail on the file it already wrote.
+            // retried plan does not fail on the file it already wrote; another file does not.
+            if (PathSafety.Sha256HexOfFile(full) != preview.Sha256)
+            {
+                throw new IOException("a different file now exists at the destination");
+            }
             return new AppliedFile(path, EditAction.CopyFile, false, preview.Sha256);
         }
         // The source is read here as raw bytes: whatever the file is, binary or with

@@ -188,6 +188,20 @@ public sealed class GarrinoKitTests
     }
 
     [Fact]
+    public void CsprojEditorWritesPathsWithXmlCharactersAsValidXmlOnce()
+    {
+        var project = "<Project>\n  <Import Project=\"$(MSBuildToolsPath)\\Microsoft.CSharp.targets\" />\n</Project>\n";
+        var request = new CsprojEditor.Request(false, ("hasp_net_windows", @"R&D\hasp_net_windows.dll"), [@"R&D\data.csv"], null, @"R&D\GarrinoVendorCode.cs");
+
+        Assert.True(CsprojEditor.TryEdit(project, request, out var blocks, out var error), error);
+        var edited = Apply(project, blocks);
+
+        Assert.Equal(@"R&D\hasp_net_windows.dll", XDocument.Parse(edited).Descendants("HintPath").Single().Value);
+        Assert.True(CsprojEditor.TryEdit(edited, request, out blocks, out _));
+        Assert.Empty(blocks);
+    }
+
+    [Fact]
     public void PomEditorAddsTheDependencyAndTheSourceFolderOnce()
     {
         var pom = "<project xmlns=\"http://maven.apache.org/POM/4.0.0\">\n    <modelVersion>4.0.0</modelVersion>\n    <dependencyManagement>\n        <dependencies />\n    </dependencyManagement>\n</project>\n";

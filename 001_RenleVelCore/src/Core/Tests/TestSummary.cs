@@ -59,8 +59,9 @@ public sealed record TestSummary
     /// </summary>
     public static TestSummary Add(TestSummary first, TestSummary second)
     {
-        if (first.Outcome == TestOutcome.NotRun) return second;
-        if (second.Outcome == TestOutcome.NotRun) return first;
+        string note = string.Join("; ", new[] { first.Note, second.Note }.Where(n => n.Length > 0));
+        if (first.Outcome == TestOutcome.NotRun) return second with { Note = note };
+        if (second.Outcome == TestOutcome.NotRun) return first with { Note = note };
 
         TestSummary merged = FromCounts(
             first.Passed + second.Passed,
@@ -68,7 +69,6 @@ public sealed record TestSummary
             first.Skipped + second.Skipped,
             first.SkippedTests.Concat(second.SkippedTests).ToList());
 
-        string note = string.Join("; ", new[] { first.Note, second.Note }.Where(n => n.Length > 0));
         bool anyFailed = first.Outcome == TestOutcome.Failed || second.Outcome == TestOutcome.Failed;
         return merged with { Outcome = anyFailed ? TestOutcome.Failed : merged.Outcome, Note = note };
     }

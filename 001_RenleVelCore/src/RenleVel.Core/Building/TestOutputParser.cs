@@ -45,7 +45,9 @@ public static class TestOutputParser
             try { doc = XDocument.Parse(text); }
             catch (XmlException) { continue; }
 
-            foreach (var resultEl in doc.Descendants().Where(e => e.Name.LocalName == "UnitTestResult"))
+            // A data-driven test's rows are inner results of a parent result; only the rows count.
+            foreach (var resultEl in doc.Descendants().Where(e => e.Name.LocalName == "UnitTestResult"
+                         && !e.Descendants().Any(inner => inner.Name.LocalName == "UnitTestResult")))
             {
                 anyResults = true;
                 var outcome = (string?)resultEl.Attribute("outcome") ?? "";

@@ -30,7 +30,7 @@ internal static class SourceScanner
     /// session method called on a variable named after the API.</summary>
     private static readonly Regex GarrinoCall = new(
         @"\b(?<symbol>hasp_[a-z_]+)\s*\(" +
-        @"|\bnew\s+(?<symbol>C?Hasp(?:Feature|File|Time)?)\s*\(" +
+        @"|\bnew\s+(?<symbol>(?:Chasp|Hasp)(?:Feature|File|Time)?)\s*\(" +
         @"|\b(?<symbol>Chasp(?:Feature|File|Time)?)\s+\w+\s*\(" +
         @"|\b\w*[Hh]asp\w*\s*(?:\.|->)\s*(?<symbol>[Ll]ogin(?:Scope|_scope)?|[Ll]ogout|[Ee]ncrypt|[Dd]ecrypt|[Gg]et[Ff]ile|[Gg]et[Rr]tc|" +
         @"[Gg]et[Ss]ession[Ii]nfo|getSize|[Rr]ead|[Ww]rite)\s*\(",
@@ -117,7 +117,7 @@ internal static class SourceScanner
     private static readonly Regex OpenCall = new(
         @"(?<![\w.])(?<symbol>fopen(?:_s)?|_wfopen(?:_s)?|open)\s*\((?<args>[^;\r\n]*)", Options);
 
-    private static readonly Regex OpenMode = new(@"(?:,|mode\s*=)\s*[Lu]?[""'](?<mode>[rwax])[bt+]*[""']", Options);
+    private static readonly Regex OpenMode = new(@"(?:,|mode\s*=)\s*[Lu]?[""'](?<mode>[rwax][bt+]*)[""']", Options);
 
     /// <summary>Adds a <see cref="CodeLocation"/> for every GARRINO API call in <paramref name="lines"/>.</summary>
     public static void FindGarrinoUsage(string rel, string[] lines, List<CodeLocation> into)
@@ -318,7 +318,7 @@ internal static class SourceScanner
         if (open.Success && (python || open.Groups["symbol"].Value != "open"))
         {
             var mode = OpenMode.Match(open.Groups["args"].Value);
-            return (mode.Success && mode.Groups["mode"].Value != "r" ? CodeLocationKinds.SettingsFileWrite : CodeLocationKinds.SettingsFileRead,
+            return (mode.Success && (mode.Groups["mode"].Value[0] != 'r' || mode.Groups["mode"].Value.Contains('+')) ? CodeLocationKinds.SettingsFileWrite : CodeLocationKinds.SettingsFileRead,
                 open.Groups["symbol"].Value);
         }
 

@@ -111,6 +111,7 @@ public static class ChangePreview
                 : UnifiedDiff.Create(original, result, "a/" + ForwardSlashes(path), "b/" + ForwardSlashes(path)),
             ContainsSecret = edit.ContainsSecret,
             SizeBytes = newBytes.Length,
+            Sha256 = PathSafety.Sha256Hex(newBytes),
             OldSha256 = PathSafety.Sha256Hex(bytes),
         };
     }

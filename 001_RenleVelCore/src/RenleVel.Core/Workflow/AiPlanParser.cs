@@ -470,7 +470,7 @@ public static class AiPlanParser
                     }
 
                     first ??= candidate;
-                    scanFrom = close + 1;
+                    scanFrom = open + 1;
                     continue;
                 }
             }

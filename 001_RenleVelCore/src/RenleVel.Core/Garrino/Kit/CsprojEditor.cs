@@ -103,7 +103,7 @@ internal static class CsprojEditor
         {
             addition.Append(indentUnit).Append("<ItemGroup>").Append(lineEnding);
             addition.Append(indentUnit).Append(indentUnit).Append("<Reference Include=\"").Append(include).Append("\">").Append(lineEnding);
-            addition.Append(indentUnit).Append(indentUnit).Append(indentUnit).Append("<HintPath>").Append(hintPath).Append("</HintPath>").Append(lineEnding);
+            addition.Append(indentUnit).Append(indentUnit).Append(indentUnit).Append("<HintPath>").Append(Escape(hintPath)).Append("</HintPath>").Append(lineEnding);
             addition.Append(indentUnit).Append(indentUnit).Append("</Reference>").Append(lineEnding);
             addition.Append(indentUnit).Append("</ItemGroup>").Append(lineEnding);
         }
@@ -117,24 +117,24 @@ internal static class CsprojEditor
             addition.Append(indentUnit).Append("</ItemGroup>").Append(lineEnding);
         }
 
-        var filesToCopy = request.CopyToOutput.Where(f => !text.Contains("Include=\"" + f + "\"", StringComparison.OrdinalIgnoreCase)).ToList();
+        var filesToCopy = request.CopyToOutput.Where(f => !text.Contains("Include=\"" + Escape(f) + "\"", StringComparison.OrdinalIgnoreCase)).ToList();
         if (filesToCopy.Count > 0)
         {
             addition.Append(indentUnit).Append("<ItemGroup>").Append(lineEnding);
             foreach (var file in filesToCopy)
             {
-                addition.Append(indentUnit).Append(indentUnit).Append("<None Include=\"").Append(file).Append("\">").Append(lineEnding);
+                addition.Append(indentUnit).Append(indentUnit).Append("<None Include=\"").Append(Escape(file)).Append("\">").Append(lineEnding);
                 addition.Append(indentUnit).Append(indentUnit).Append(indentUnit).Append("<CopyToOutputDirectory>PreserveNewest</CopyToOutputDirectory>").Append(lineEnding);
-                addition.Append(indentUnit).Append(indentUnit).Append(indentUnit).Append("<Link>").Append(Path.GetFileName(file.Replace('\\', '/'))).Append("</Link>").Append(lineEnding);
+                addition.Append(indentUnit).Append(indentUnit).Append(indentUnit).Append("<Link>").Append(Escape(Path.GetFileName(file.Replace('\\', '/')))).Append("</Link>").Append(lineEnding);
                 addition.Append(indentUnit).Append(indentUnit).Append("</None>").Append(lineEnding);
             }
             addition.Append(indentUnit).Append("</ItemGroup>").Append(lineEnding);
         }
 
-        if (request.CompileFile is { } compileFile && !text.Contains("Include=\"" + compileFile + "\"", StringComparison.OrdinalIgnoreCase))
+        if (request.CompileFile is { } compileFile && !text.Contains("Include=\"" + Escape(compileFile) + "\"", StringComparison.OrdinalIgnoreCase))
         {
             addition.Append(indentUnit).Append("<ItemGroup>").Append(lineEnding);
-            addition.Append(indentUnit).Append(indentUnit).Append("<Compile Include=\"").Append(compileFile).Append("\" />").Append(lineEnding);
+            addition.Append(indentUnit).Append(indentUnit).Append("<Compile Include=\"").Append(Escape(compileFile)).Append("\" />").Append(lineEnding);
             addition.Append(indentUnit).Append("</ItemGroup>").Append(lineEnding);
         }
 
@@ -166,4 +166,6 @@ internal static class CsprojEditor
 
         return patch.TryBuild(out blocks, out error);
     }
+
+    private static string Escape(string value) => System.Security.SecurityElement.Escape(value);
 }

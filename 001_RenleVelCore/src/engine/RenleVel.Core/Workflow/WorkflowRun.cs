@@ -2034,9 +2034,9 @@ internal sealed partial class WorkflowRun
                     return null;
 
                 case PlanDecisionKind.RequestChanges:
-                    askedForChanges++;
                     if (string.IsNullOrWhiteSpace(decision.Text))
                     { Say("Please describe the changes you want, or approve or reject the plan."); break; }
+                    askedForChanges++;
                     PlanBundle updated = await regenerate(decision.Text).ConfigureAwait(false);
                     if (updated is null)
                         return null;
