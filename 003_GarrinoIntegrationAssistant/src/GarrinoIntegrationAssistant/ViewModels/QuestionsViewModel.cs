@@ -134,6 +134,13 @@ public sealed class QuestionVm : ObservableObject
         && Question.Validation?.Kind is AnswerValidationKind.AbsoluteFolder or AnswerValidationKind.FolderOutside or AnswerValidationKind.VendorCodeFile;
     public ICommand BrowseCommand => new RelayCommand(() =>
     {
+        if (Question.Validation?.Kind == AnswerValidationKind.VendorCodeFile)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog
+            { Title = "Choose a vendor code file", Filter = "Vendor code files (*.hvc)|*.hvc|All files (*.*)|*.*" };
+            if (Dialogs.Pick(dialog) == true) TextAnswer = dialog.FileName;
+            return;
+        }
         var folder = new Microsoft.Win32.OpenFolderDialog { Title = "Choose the folder" };
         if (Dialogs.Pick(folder) == true) TextAnswer = folder.FolderName;
     });

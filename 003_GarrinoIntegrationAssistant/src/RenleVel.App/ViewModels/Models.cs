@@ -452,7 +452,7 @@ public sealed class DisclosedItemVm : ObservableObject
     public string Preview => File.PreviewText;
     public bool HasPreview => !string.IsNullOrEmpty(File.PreviewText);
 
-    public bool IsExpanded { get => _expanded; set { if (Set(ref _expanded, value)) Raise(nameof(ToggleText)); } }
+    public bool IsExpanded { get => _expanded; set { if (Set(ref _expanded, value)) { Raise(nameof(ToggleText)); Raise(nameof(ToggleAutomationName)); } } }
     public string ToggleText => _expanded ? "Hide" : "View what is sent";
     public string ToggleAutomationName => (_expanded ? "Hide what is sent of " : "View what is sent of ") + File.RelativePath;
     public ICommand ToggleCommand { get; }

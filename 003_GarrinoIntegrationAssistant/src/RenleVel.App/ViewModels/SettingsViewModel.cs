@@ -212,6 +212,12 @@ public sealed class BackendTabVm : ObservableObject
             var info = await _services.Workflow.DescribeBackendAsync(Id);
             ShowModels(info);
         }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            TestOk = false;
+            TestResult = ex.Message;
+            Raise(nameof(TestSymbol));
+        }
         finally { IsTesting = false; }
     }
 
