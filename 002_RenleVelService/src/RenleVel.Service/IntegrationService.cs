@@ -112,7 +112,7 @@ public sealed class IntegrationService : IDisposable
             // two runs off one folder.
             var id = Guid.NewGuid().ToString("N");
             var now = DateTimeOffset.UtcNow;
-            var owner = System.Diagnostics.Process.GetCurrentProcess();
+            using var owner = System.Diagnostics.Process.GetCurrentProcess();
             record = new RunRecord
             {
                 RunId = id,

@@ -341,15 +341,19 @@ internal sealed partial class ReviewServer : IDisposable {
             decided = found;
         }
         var answer = kind is PlanDecisionKind.RequestChanges ? decided.Session.Scrub(text!) : null;
+        var record = (decided.SessionSecret, kind, planId, answer);
         lock (_gate) {
             if (!_status.TryGetValue(runId, out var access) || !ReferenceEquals(access.Session, decided.Session)) {
                 access = new StatusAccess { Session = decided.Session };
                 _status[runId] = access;
             }
-            access.Decided.Add((decided.SessionSecret, kind, planId, answer));
+            access.Decided.Add(record);
         }
 
         if (ApprovalGate.Decide(runId, planId, decision) != DecisionResult.Accepted) {
+            lock (_gate) {
+                if (_status.TryGetValue(runId, out var access)) access.Decided.Remove(record);
+            }
             Send(response, 409, ReviewPage.Message("Cannot record this", "The plan is not waiting for a decision any more."));
             return;
         }

@@ -659,9 +659,10 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
         var info = new OutcomeInfo(
             State: "failed", Message: text, Summary: null, ReportPath: null, SessionLogPath: null,
             Build: null, ChangedFiles: Array.Empty<ChangedFileInfo>(), SafetyDescription: null,
-            RolledBack: false, CanRollback: LastRollbackState?.CanRollback ?? false, OpenRunId: null);
+            RolledBack: LastRollbackState?.RolledBack ?? false,
+            CanRollback: LastRollbackState is { CanRollback: true, RolledBack: false }, OpenRunId: null);
         info = info with { ResultTable = ResultTableBuilder.Build(RunState.Failed, text, null, null,
-            info.ChangedFiles, null, false, info.CanRollback, _scrub) };
+            info.ChangedFiles, null, info.RolledBack, info.CanRollback, _scrub) };
         Update(r => r with { State = RunState.Failed, Step = "failed", PlanId = null, FinishedUtc = DateTimeOffset.UtcNow,
             Message = text, FilesWritten = filesWritten });
         lock (_gate)
