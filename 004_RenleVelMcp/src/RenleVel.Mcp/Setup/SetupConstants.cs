@@ -55,8 +55,8 @@ internal sealed class SystemSentinelRegistry : ISentinelRegistry
             }
 
             return new SentinelInstall(
-                System.Convert.ToString(key.GetValue("ClientInstallDir")),
-                System.Convert.ToString(key.GetValue("InstallVersion")));
+                key.GetValue("ClientInstallDir")?.ToString(),
+                key.GetValue("InstallVersion")?.ToString());
         }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException)
         {
