@@ -85,14 +85,14 @@ internal static class DemoStates
 
         ((PlanVm)vm.Work!).Decide(PlanDecision.Approve);
         vm.OnEngineProgress(WorkflowState.SafetyStep, "Protecting your source code before anything is changed.");
-        var copyStarted = TimeSpan.FromSeconds(1);
+        var copyElapsed = TimeSpan.FromSeconds(1);
         var preflight = new BackupPreflight(9, 4400, ["bin", "obj", ".vs"],
             [], 227633266688, @"C:\");
         vm.OnProgressDetail(new ProgressDetail(ProgressPhase.BackupPreflight, 0, 9,
             "Looking at what will be copied", TimeSpan.Zero, true) { Preflight = preflight });
-        vm.OnProgressDetail(new ProgressDetail(ProgressPhase.BackupCopying, 9, 9, "Copying", copyStarted, true));
-        vm.OnProgressDetail(new ProgressDetail(ProgressPhase.BackupVerifying, 9, 9, "Verifying", copyStarted, true));
-        vm.OnProgressDetail(new ProgressDetail(ProgressPhase.BackupVerified, 9, 9, "Verified", copyStarted, true));
+        vm.OnProgressDetail(new ProgressDetail(ProgressPhase.BackupCopying, 9, 9, "Copying", copyElapsed, true));
+        vm.OnProgressDetail(new ProgressDetail(ProgressPhase.BackupVerifying, 9, 9, "Verifying", copyElapsed, true));
+        vm.OnProgressDetail(new ProgressDetail(ProgressPhase.BackupVerified, 9, 9, "Verified", copyElapsed, true));
         vm.OnEngineSay("The backup copy is made and checked: " +
                        Path.Combine(Path.GetTempPath(), "Backups", "TextEditorNet8-20261126-153012") +
                        " (9 files).");
@@ -207,7 +207,7 @@ internal static class DemoStates
         new Question("feature", "FeatureId", "Which Feature ID should the license check require?",
         [
             new QuestionOption("default", "Default feature (Feature ID 0): any valid license of your batch", "HaspFeature.Default",
-                hasp, false, null, true, "from hasp_demo.cs", true, null, null),
+                HaspDemoSample, false, null, true, "from hasp_demo.cs", true, null, null),
             new QuestionOption("id", "A specific Feature ID (0 to 65471):", "",
                 null, true, new AnswerValidation(AnswerValidationKind.Integer, 0, 65471, null, null),
                 false, null, true, null, null),
@@ -282,7 +282,7 @@ internal static class DemoStates
             {
                 RelativePath = "Program.cs", Action = EditAction.Modify, Origin = EditOrigin.Ai,
                 Purpose = "Log in at startup; act on a failed login as you chose; log out as you chose",
-                Citations = [hasp, @"Licensing_API_Net_HTML_English\hasp_login.htm"],
+                Citations = [HaspDemoSample, @"Licensing_API_Net_HTML_English\hasp_login.htm"],
                 Diff = UnifiedDiff.Create(OldProgram.Replace("\r\n", "\n"), NewProgram.Replace("\r\n", "\n"), "a/Program.cs", "b/Program.cs"),
                 SizeBytes = NewProgram.Length,
             },
@@ -297,7 +297,7 @@ internal static class DemoStates
             new()
             {
                 RelativePath = "GarrinoVendorCode.cs", Action = EditAction.Create, Origin = EditOrigin.Kit,
-                ContainsSecret = true, Purpose = "Vendor code, generated on this computer from " + @"DEMOMA.hvc",
+                ContainsSecret = true, Purpose = "Vendor code, generated on this computer from DEMOMA.hvc",
                 Citations = [@"Samples\Licensing\csharp\DotNet\haspvendorcode.cs"],
                 Diff = "(generated locally from the vendor code source; content not shown)",
                 SizeBytes = 900,
@@ -310,7 +310,7 @@ internal static class DemoStates
         {
             Summary = "Adds a license check at startup to Program.cs and lets the integration kit reference the Licensing API.",
             Files = files,
-            Citations = [hasp],
+            Citations = [HaspDemoSample],
             SafetyStep = "Before any file is changed I make a backup copy of your source code (checked after it is made).",
             Verification = "The project is built with dotnet build; it has no test project.",
             ProjectChanges = [@"TextEditorNet8.csproj references the Licensing API assembly from the garrino folder.", "The native libraries are copied to the output folder next to the .exe."],
@@ -319,7 +319,7 @@ internal static class DemoStates
         };
     }
 
-    private const string hasp = @"Samples\Licensing\csharp\DotNet\hasp_demo.cs";
+    private const string HaspDemoSample = @"Samples\Licensing\csharp\DotNet\hasp_demo.cs";
 
     private static BuildResult FailedBuild(string folder) => new()
     {
@@ -374,10 +374,9 @@ internal static class DemoStates
         };
         var safety = new SafetyRecord { Kind = SafetyKind.Backup, SourceRoot = folder,
             BackupFolder = Path.Combine(Path.GetTempPath(), "Backups", "TextEditorNet8-20261126-153012"), Description = "Backup copy (9 files, verified)" };
-        var outcome = new WorkflowOutcome(WorkflowState.Completed, report, safety,
+        return new WorkflowOutcome(WorkflowState.Completed, report, safety,
             new ApplyResult { Succeeded = true, Applied = applied }, report.SessionLogPath)
         { Message = "The integration is finished." };
-        return outcome;
     }
 
     private static RollbackPreview SampleRollback(string folder) => new()
