@@ -7,12 +7,12 @@ namespace RenleVel.App.Views;
 public static class Dialogs
 {
     /// <summary>The window of a dialog, not yet shown: the caller sets its owner and opens it.</summary>
-    public static DialogWindow Open(DialogVm vm) => new(vm);
+    public static DialogWindow CreateWindow(DialogVm vm) => new(vm);
 
     /// <summary>Shows the dialog over the active window and returns its result once it is closed.</summary>
     public static object? Show(DialogVm vm)
     {
-        var window = Open(vm);
+        var window = CreateWindow(vm);
         window.Owner = ActiveWindow();
         window.ShowDialog();
         return vm.Result;
