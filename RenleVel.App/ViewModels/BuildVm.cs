@@ -213,28 +213,25 @@ public sealed class BuildVm : WorkViewModel
 		Actions.Clear();
 		Summary = report.Summary;
 		BuildText = (report.Succeeded ? (report.Kind == "partial check" ? "Partial check passed" : "Passed") : (report.Kind == "not available" ? "Not available" : "Failed")) + " · " + FirstSentence(report.Summary);
-		BuildState state;
 		switch (report.Kind)
 		{
 		case "not available":
-			state = BuildState.NotAvailable;
+			State = BuildState.NotAvailable;
 			break;
 		case "partial check":
-			state = (report.Succeeded ? BuildState.Partial : BuildState.Failed);
+			State = report.Succeeded ? BuildState.Partial : BuildState.Failed;
 			break;
 		default:
-			state = (report.Succeeded ? BuildState.Passed : BuildState.Failed);
+			State = report.Succeeded ? BuildState.Passed : BuildState.Failed;
 			break;
 		}
-		State = state;
 		TestsText = 
 			report.Tests != null && report.Tests.Outcome != "not run" 
 				? (report.Tests.Outcome == "failed" ? "Failed · " + report.Tests.Description : "Passed · " + report.Tests.Description) 
 				: ((report.Tests?.Description?.Length > 0) ? "Not run · " + report.Tests?.Description : "None found · the project has no test project");
-		string? lastCommand = report.LastCommand;
-		Output = ((lastCommand != null && lastCommand.Length > 0) ? "> " + report.LastCommand : "");
+		Output = string.IsNullOrEmpty(report.LastCommand) ? "" : "> " + report.LastCommand;
 		Excerpt = "";
-		InfoText = (report.Succeeded ? "Build passed." : "Build did not pass.");
+		InfoText = report.Succeeded ? "Build passed." : "Build did not pass.";
 	}
 
 	private static string FirstSentence(string text)
