@@ -234,7 +234,7 @@ public sealed class QuestionsVm : WorkViewModel
             questions.Select(q => new QuestionVm(q, UpdateEffect)));
         Continue = new RelayCommand(Submit);
         Actions.Add(new ActionVm("Cancel the request", new RelayCommand(cancel), ActionKind.Normal));
-        Actions.Add(new ActionVm(conflict ? "Continue" : "Continue", Continue, ActionKind.Primary));
+        Actions.Add(new ActionVm("Continue", Continue, ActionKind.Primary));
         InfoText = $"Questions {firstNumber} to {firstNumber + questions.Count - 1}.";
         UpdateEffect();
     }
