@@ -209,7 +209,7 @@ internal static class DemoStates
             new QuestionOption("default", "Default feature (Feature ID 0): any valid license of your batch", "HaspFeature.Default",
                 HaspDemoSample, false, null, true, "from hasp_demo.cs", true, null, null),
             new QuestionOption("id", "A specific Feature ID (0 to 65471):", "",
-                null, true, new AnswerValidation(AnswerValidationKind.Integer, 0, 65471, null, null),
+                null, true, new AnswerValidation(AnswerValidationKind.Integer, 0, QuestionPlanner.MaxFeatureId, null, null),
                 false, null, true, null, null),
         ], "default", false, null, null, null),
         new Question("failure", "FailureBehaviour", "What happens when no valid license is found?",
