@@ -82,7 +82,7 @@ internal static class SetupOperations
         if (!SetupCommands.IsAcceptableUrl(catalogUrl))
         {
             stderr.WriteLine("garrino-setup: the catalog address must be an https address (http only for localhost).");
-            return 64;
+            return SetupCommands.ExitUsage;
         }
 
         var log = new SetupLog(env.LogFile, env.Clock);
@@ -91,7 +91,7 @@ internal static class SetupOperations
         {
             stderr.WriteLine("The helper is not installed at " + env.HelperPath + ". Run GARRINO-Integrator-Setup.exe first.");
             log.Error("setup apply: the helper is not installed; nothing was done.");
-            return 1;
+            return SetupCommands.ExitFailed;
         }
 
         // A missing or an unreadable token is worth a plain warning, but it
@@ -120,13 +120,13 @@ internal static class SetupOperations
         {
             stderr.WriteLine(ex.Message);
             log.Error("setup apply: the settings file cannot be used; it was not changed.");
-            return 1;
+            return SetupCommands.ExitFailed;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             stderr.WriteLine("The settings file could not be written (" + ex.GetType().Name + ").");
             log.Error("setup apply: the settings file could not be written (" + ex.GetType().Name + ").");
-            return 1;
+            return SetupCommands.ExitFailed;
         }
 
         string? claude = FindClaude(env);
@@ -135,7 +135,7 @@ internal static class SetupOperations
             stderr.WriteLine("The settings are written, but the claude command was not found, so the plugin was not installed. " +
                              "Install Claude Code, then run setup apply again.");
             log.Error("setup apply: claude was not found; the plugin was not installed (settings stay written).");
-            return 1;
+            return SetupCommands.ExitFailed;
         }
 
         ProcessResult install = RunClaude(env, claude, InstallTimeout, "plugin", "install", "garrino@norvevo-garrino", "--json");
@@ -156,7 +156,7 @@ internal static class SetupOperations
         {
             stdout.WriteLine("Plugin garrino@norvevo-garrino installed.");
             log.Info("setup apply: plugin garrino@norvevo-garrino installed.");
-            return 0;
+            return SetupCommands.ExitOk;
         }
 
         string detail = Brief(install);
@@ -164,14 +164,14 @@ internal static class SetupOperations
         {
             stdout.WriteLine("Plugin garrino@norvevo-garrino is already installed.");
             log.Info("setup apply: the plugin was already installed.");
-            return 0;
+            return SetupCommands.ExitOk;
         }
 
         stderr.WriteLine("The plugin could not be installed: " + detail);
         stderr.WriteLine("The settings stay written. Fix the problem and run setup apply again, " +
                          "or run: claude plugin install garrino@norvevo-garrino");
         log.Error("setup apply: the install failed (" + detail + "); the settings stay written.");
-        return 1;
+        return SetupCommands.ExitFailed;
     }
 
     // ------------------------------------------------------------------
@@ -276,7 +276,7 @@ internal static class SetupOperations
             log.Info($"setup verify: {SetupCommands.Label(row.Status)} {row.Name}: {SetupLog.Scrub(row.Message)}");
         }
 
-        return failures > 0 ? 1 : 0;
+        return failures > 0 ? SetupCommands.ExitFailed : SetupCommands.ExitOk;
     }
 
     // ------------------------------------------------------------------
@@ -337,7 +337,7 @@ internal static class SetupOperations
             }
         }
 
-        int exitCode = 0;
+        int exitCode = SetupCommands.ExitOk;
         try
         {
             var editor = ClaudeSettingsEditor.Load(env.ClaudeSettingsFile);
@@ -353,13 +353,13 @@ internal static class SetupOperations
         {
             stderr.WriteLine(ex.Message);
             log.Error("setup remove: the settings file cannot be used; it was not changed.");
-            exitCode = 1;
+            exitCode = SetupCommands.ExitFailed;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             stderr.WriteLine("The settings file could not be written (" + ex.GetType().Name + ").");
             log.Error("setup remove: the settings file could not be written (" + ex.GetType().Name + ").");
-            exitCode = 1;
+            exitCode = SetupCommands.ExitFailed;
         }
 
         try
@@ -469,7 +469,7 @@ internal static class SetupOperations
         }
 
         stdout.Write(SetupLog.Scrub(report.ToString()));
-        return 0;
+        return SetupCommands.ExitOk;
     }
 
     /// <summary>

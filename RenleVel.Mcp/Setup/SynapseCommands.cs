@@ -34,7 +34,7 @@ internal static class SynapseCommands
         {
             stdout.WriteLine(source.Message);
             log.Info($"synapse detect: nothing to import ({source.Status}).");
-            return 7;
+            return SetupCommands.ExitNotFound;
         }
 
         // Every target is looked at before anything is reported: listing the
@@ -47,7 +47,7 @@ internal static class SynapseCommands
             var plan = LoadPlan(target, source, env, log, "synapse detect", stderr);
             if (plan is null)
             {
-                return 1;
+                return SetupCommands.ExitFailed;
             }
 
             plans.Add(plan);
@@ -70,12 +70,12 @@ internal static class SynapseCommands
 
         if (plans.Any(p => p.Items.Any(i => i.Change == SynapseChange.Conflict)))
         {
-            return 5;
+            return SetupCommands.ExitConflict;
         }
 
         return plans.All(p => p.Items.All(i => i.Change == SynapseChange.Same))
-            ? 6
-            : 0;
+            ? SetupCommands.ExitNothingToDo
+            : SetupCommands.ExitOk;
     }
 
     public static int Import(List<string> options, SetupEnvironment env, TextWriter stdout, TextWriter stderr)
@@ -88,7 +88,7 @@ internal static class SynapseCommands
         if (replace && keep)
         {
             stderr.WriteLine("garrino-setup: use --replace or --keep-existing, not both.");
-            return 64;
+            return SetupCommands.ExitUsage;
         }
 
         var log = new SetupLog(env.LogFile, env.Clock);
@@ -97,7 +97,7 @@ internal static class SynapseCommands
         {
             stderr.WriteLine(source.Message + " Nothing was imported.");
             log.Info($"synapse import: nothing to import ({source.Status}).");
-            return 7;
+            return SetupCommands.ExitNotFound;
         }
 
         // Both targets are looked at before either is written: a settings
@@ -108,7 +108,7 @@ internal static class SynapseCommands
             var plan = LoadPlan(target, source, env, log, "synapse import", stderr);
             if (plan is null)
             {
-                return 1;
+                return SetupCommands.ExitFailed;
             }
 
             plans.Add(plan);
@@ -129,7 +129,7 @@ internal static class SynapseCommands
                 string.Join(", ", conflicted.SelectMany(
                     p => p.Items.Where(i => i.Change == SynapseChange.Conflict)
                         .Select(i => p.Label + ": " + i.Name))) + "); nothing was changed.");
-            return 5;
+            return SetupCommands.ExitConflict;
         }
 
         foreach (var plan in plans)
@@ -147,7 +147,7 @@ internal static class SynapseCommands
                 stderr.WriteLine(
                     $"The {plan.Label} settings could not be written ({e.GetType().Name}). Nothing was imported there.");
                 log.Error($"synapse import: the {plan.Label} settings could not be written ({e.GetType().Name}).");
-                return 1;
+                return SetupCommands.ExitFailed;
             }
 
             WriteImport(plan, outcome, stdout);
@@ -156,7 +156,7 @@ internal static class SynapseCommands
                 (outcome.Backup is null ? "" : " Backup: " + outcome.Backup));
         }
 
-        return 0;
+        return SetupCommands.ExitOk;
     }
 
     // ---- Reading ----
