@@ -96,10 +96,10 @@ internal static class HelperVersionCheck
 
         // The revision is deliberately ignored: the three parts are the
         // released number, and a rebuild of the same release is still current.
-        var compare = minimum is null ? null : ThreeParts(minimum);
-        var current = compare is not null && installed < compare;
+        var threePartMinimum = minimum is null ? null : ThreeParts(minimum);
+        var outOfDate = threePartMinimum is not null && installed < threePartMinimum;
         return new HelperVersionResult(
-            current ? HelperVersionState.OutOfDate : HelperVersionState.Current,
+            outOfDate ? HelperVersionState.OutOfDate : HelperVersionState.Current,
             installed,
             minimum);
     }
