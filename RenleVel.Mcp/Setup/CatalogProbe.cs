@@ -39,11 +39,11 @@ internal static class CatalogProbe
             var status = (int)response.StatusCode;
             if (status == 200)
             {
-                (var catalogName, var catalogVersion) = ReadCatalog(
+                (var catalogName, var pluginVersion) = ReadCatalog(
                     await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false));
                 return new ProbeResult(ProbeKind.Ok, status,
                     $"The server answered with the catalog (HTTP {status}).",
-                    catalogName, catalogVersion);
+                    catalogName, pluginVersion);
             }
 
             if (status is 401 or 403)
@@ -103,7 +103,7 @@ internal static class CatalogProbe
             "The request to the server failed.");
     }
 
-    private static (string? CatalogName, string? CatalogVersion) ReadCatalog(string body)
+    private static (string? CatalogName, string? PluginVersion) ReadCatalog(string body)
     {
         try
         {
@@ -115,7 +115,7 @@ internal static class CatalogProbe
             }
 
             string? catalogName = StringProperty(root, "name");
-            string? catalogVersion = null;
+            string? pluginVersion = null;
 
             if (root.TryGetProperty("plugins", out var plugins)
                 && plugins.ValueKind == JsonValueKind.Array)
@@ -125,13 +125,13 @@ internal static class CatalogProbe
                     if (entry.ValueKind == JsonValueKind.Object
                         && StringProperty(entry, "name") == "garrino")
                     {
-                        catalogVersion = StringProperty(entry, "version");
+                        pluginVersion = StringProperty(entry, "version");
                         break;
                     }
                 }
             }
 
-            return (catalogName, catalogVersion);
+            return (catalogName, pluginVersion);
         }
         catch (JsonException)
         {
