@@ -167,7 +167,7 @@ internal sealed class ClaudeSettingsEditor
     }
 
     /// <summary>The value of an environment variable in the file, and whether it is a string.</summary>
-    public (string? Value, bool Text) GetEnv(string name)
+    public (string? Value, bool IsText) GetEnv(string name)
     {
         var env = ObjectChild(_root, "env", create: false);
         if (env is null || !env.TryGetPropertyValue(name, out var node) || node is null)

@@ -115,10 +115,10 @@ internal static class SynapseImport
         var items = new List<SynapsePlanItem>();
         foreach (var (name, value) in source.Variables)
         {
-            var (current, text) = editor.GetEnv(name);
+            var (current, isText) = editor.GetEnv(name);
             items.Add(current is null
                 ? new SynapsePlanItem(name, SynapseChange.Add, value, null, null)
-                : !text
+                : !isText
                     ? new SynapsePlanItem(name, SynapseChange.Conflict, value, null, "(a value that is not text)")
                     : Compare(name, value, current));
         }
