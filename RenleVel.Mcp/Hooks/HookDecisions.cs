@@ -59,7 +59,7 @@ internal static class HookDecisions
 
     private static HookDecision DecidePreRead(HookInput input)
     {
-        List<string?> strings =
+        List<string?> candidates =
         [
             input.ToolString("file_path", "notebook_path"),
             input.ToolString("path"),
@@ -67,14 +67,14 @@ internal static class HookDecisions
         ];
         if (string.Equals(input.ToolName, "Glob", StringComparison.OrdinalIgnoreCase))
         {
-            strings.Add(input.ToolString("pattern"));
+            candidates.Add(input.ToolString("pattern"));
         }
 
-        strings.Add(HookPaths.Resolve(
+        candidates.Add(HookPaths.Resolve(
             input.ToolString("file_path", "notebook_path", "path"),
             input.Cwd));
 
-        return strings.Any(HookPaths.TargetsVendorCode)
+        return candidates.Any(HookPaths.TargetsVendorCode)
             ? HookDecision.Deny("Reading the vendor code is not allowed. " + VendorCodeRule)
             : HookDecision.Allow;
     }
