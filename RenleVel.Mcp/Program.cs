@@ -66,7 +66,7 @@ if (helperNotice is not null)
 }
 
 var tools = new GarrinoTools(service, limits, log, helperNotice);
-var server = McpHost.CreateOptions(tools);
+var serverOptions = McpHost.CreateOptions(tools);
 
 using var stop = new CancellationTokenSource();
 Console.CancelKeyPress += (_, e) =>
@@ -77,8 +77,8 @@ Console.CancelKeyPress += (_, e) =>
 
 try
 {
-    await using var transport = new StdioServerTransport(server, logs);
-    await using var mcp = McpServer.Create(transport, server, logs);
+    await using var transport = new StdioServerTransport(serverOptions, logs);
+    await using var mcp = McpServer.Create(transport, serverOptions, logs);
     await mcp.RunAsync(stop.Token);
     return 0;
 }
