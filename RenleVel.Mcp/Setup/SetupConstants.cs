@@ -70,7 +70,7 @@ internal sealed class SystemSentinelRegistry : ISentinelRegistry
 /// point all of it at a throw-away location. <see cref="Default"/> points at the real places.
 /// </summary>
 /// <remarks>
-/// The helper keeps its token and its log in <c>%LOCALAPPDATA%\LDK Plugin</c>.
+/// The helper keeps its token and its log in <c>%LOCALAPPDATA%\GARRINO Plugin</c>.
 /// </remarks>
 internal sealed class SetupEnvironment
 {
