@@ -219,9 +219,9 @@ internal sealed partial class ReviewServer : IDisposable {
         if (string.IsNullOrEmpty(given) || string.IsNullOrEmpty(expected)) {
             return false;
         }
-        var a = Encoding.UTF8.GetBytes(given);
-        var b = Encoding.UTF8.GetBytes(expected);
-        return a.Length == b.Length && CryptographicOperations.FixedTimeEquals(a, b);
+        var givenBytes = Encoding.UTF8.GetBytes(given);
+        var expectedBytes = Encoding.UTF8.GetBytes(expected);
+        return givenBytes.Length == expectedBytes.Length && CryptographicOperations.FixedTimeEquals(givenBytes, expectedBytes);
     }
 
     private void HandleLaunch(HttpListenerResponse response, string runId, string code) {

@@ -19,17 +19,17 @@ internal sealed partial class ReviewServer {
         try {
             var path = request.Url?.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries)
                 .Select(Uri.UnescapeDataString).ToArray() ?? [];
-            var plan = path is ["review", _, not StatusSegment];
+            var planPage = path is ["review", _, not StatusSegment];
             if (!IsHostAllowed(request.Headers["Host"], port)) {
                 Send(response, 400, ReviewPage.Message("Refused", "This page is served only at 127.0.0.1."));
             } else if (path is not ["open" or "review", _, _]) {
                 Send(response, 404, ReviewPage.Message("Not found", "There is no page at this address."));
-            } else if (request.HttpMethod != "GET" && !(plan && request.HttpMethod == "POST")) {
-                response.AppendHeader("Allow", plan ? "GET, POST" : "GET");
+            } else if (request.HttpMethod != "GET" && !(planPage && request.HttpMethod == "POST")) {
+                response.AppendHeader("Allow", planPage ? "GET, POST" : "GET");
                 Send(response, 405, ReviewPage.Message("Not allowed", "This page does not take this request."));
             } else if (path[0] == "open") {
                 HandleLaunch(response, path[1], path[2]);
-            } else if (!plan) {
+            } else if (!planPage) {
                 HandleStatus(response, request, path[1], port);
             } else if (request.HttpMethod == "GET") {
                 HandleGet(response, request, path[1], path[2]);
