@@ -356,14 +356,14 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
     private async Task<AiReply> SendToClaudeAsync(AiRequest request, CancellationToken ct)
     {
         _round++;
-        var count = 0;
+        var shown = 0;
         if (_lastMessages is not null && request.Messages.Count > _lastMessages.Count + 1
             && _lastMessages.Select((m, i) => request.Messages[i].Text == m.Text).All(same => same))
-            count = _lastMessages.Count + 1;
+            shown = _lastMessages.Count + 1;
         var systemSent = _lastSystem is not null && string.Equals(_lastSystem, request.SystemPrompt, StringComparison.Ordinal);
         _lastSystem = request.SystemPrompt;
         _lastMessages = request.Messages.ToList();
-        var step = new Pending { Kind = StepKind.PlanNeeded, Data = (request, _round, count, systemSent) };
+        var step = new Pending { Kind = StepKind.PlanNeeded, Data = (request, _round, shown, systemSent) };
         var text = (string)await PublishAsync(step, ct).ConfigureAwait(false);
         return new AiReply(text, "end_turn", new AiUsage(null, null), request.Model, "claude-code-" + _round);
     }
@@ -397,14 +397,14 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
     {
         string planId;
         lock (_gate) planId = ComputePlanId(plan, ++_planSerial);
-        string? loopback = null;
-        var opened = _review is not null && _review.Register(this, planId, out loopback);
-        if (_review is null) loopback = "The review page is not available in this service.";
+        string? problem = null;
+        var opened = _review is not null && _review.Register(this, planId, out problem);
+        if (_review is null) problem = "The review page is not available in this service.";
         lock (_gate)
         {
             _reviewOpened = false;
             _reviewDescription = "The review page could not be opened.";
-            _reviewProblem = opened ? null : loopback;
+            _reviewProblem = opened ? null : problem;
         }
         var step = new Pending { Kind = StepKind.PlanReview, Data = (plan, planId), PlanId = planId };
         try
@@ -811,9 +811,9 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
     {
         var steps = result.Steps.Where(s => s.ExitCode != 0 || s.TimedOut).TakeLast(3)
             .Select(s => new FailedStepInfo(_scrub.S(s.Description), s.ExitCode, s.TimedOut, _scrub.S(LastLines(s.OutputTail, 40)))).ToList();
-        var cure = result.EnvironmentProblem;
+        var problem = result.EnvironmentProblem;
         return new BuildFailedInfo("build-failed", result.Kind.ToString(), result.Stopped, _scrub.S(result.Summary), steps,
-            cure is null ? null : new EnvironmentProblemInfo(_scrub.S(cure.Code), _scrub.S(cure.Title), _scrub.S(cure.Advice)),
+            problem is null ? null : new EnvironmentProblemInfo(_scrub.S(problem.Code), _scrub.S(problem.Title), _scrub.S(problem.Advice)),
             Guidance.BuildFailedChoices);
     }
 
