@@ -94,7 +94,7 @@ public sealed class IntegrationService : IDisposable
                 return Refused("", "The safety step must be \"backup\", \"commit\" or \"choose\".");
         }
 
-        RunSession agent;
+        RunSession session;
         RunRecord record;
         lock (_startGate)
         {
@@ -104,7 +104,7 @@ public sealed class IntegrationService : IDisposable
             {
                 return Refused(overlapping.RunId,
                     $"A run is already open for this folder: {overlapping.RunId} (at step {overlapping.Step}). " +
-                    $"Finish it, cancel it with {"cancel"}, or roll it back first.",
+                    "Finish it, cancel it with cancel, or roll it back first.",
                     openRunId: overlapping.RunId);
             }
 
@@ -134,20 +134,20 @@ public sealed class IntegrationService : IDisposable
             }
 
             var redactor = new SecretRedactor();
-            agent = new RunSession(record, _store, new OutputScrubber(redactor, new VendorCodeScrubber()), _review);
-            _sessions[id] = agent;
-            ApprovalGate.Register(agent);
+            session = new RunSession(record, _store, new OutputScrubber(redactor, new VendorCodeScrubber()), _review);
+            _sessions[id] = session;
+            ApprovalGate.Register(session);
 
-            LaunchWorkflow(agent, redactor, request, normalized, preference.Value);
+            LaunchWorkflow(session, redactor, request, normalized, preference.Value);
         }
 
-        return await NextAsync(agent, 0, ct).ConfigureAwait(false);
+        return await NextAsync(session, 0, ct).ConfigureAwait(false);
     }
 
-    void LaunchWorkflow(RunSession agent, SecretRedactor redactor, string request, string folder,
+    void LaunchWorkflow(RunSession session, SecretRedactor redactor, string request, string folder,
         SafetyPreference safety)
     {
-        var provider = new ClaudeCodeRegistry(agent.CreateProvider());
+        var provider = new ClaudeCodeRegistry(session.CreateProvider());
         var policy = ClaudeCodeBackend.CreatePolicy();
         var selection = new AiBackendSelection(provider, _settings, policy, _clock);
         var garrinoRoot = SafeGarrinoRoot();
@@ -171,13 +171,13 @@ public sealed class IntegrationService : IDisposable
         {
             try
             {
-                var outcome = await workflow.RunAsync(request, preferences, agent, agent.Token)
+                var outcome = await workflow.RunAsync(request, preferences, session, session.Token)
                     .ConfigureAwait(false);
-                agent.Finish(outcome);
+                session.Finish(outcome);
             }
             catch (Exception e) when (e is not OutOfMemoryException)
             {
-                agent.FinishFaulted(e);
+                session.FinishFaulted(e);
             }
         });
     }
@@ -358,15 +358,15 @@ public sealed class IntegrationService : IDisposable
         var scrubber = Scrubber();
         // existence-only checks are fine: this is local disk, not a vendor directory tree
         var reportPath = record.ReportPath != null && File.Exists(record.ReportPath) ? record.ReportPath : null;
-        string? not = null;
-        if (record.IsOpen) not = "The run is not finished yet, so there is no report yet.";
-        else if (reportPath == null) not = "This run made no report (it changed no file).";
+        string? problem = null;
+        if (record.IsOpen) problem = "The run is not finished yet, so there is no report yet.";
+        else if (reportPath == null) problem = "This run made no report (it changed no file).";
 
         var rollback = _store.LoadRollbackState(record.RunId);
         var rolledBack = record.RolledBack || (rollback?.RolledBack ?? false);
         return new ReportResult(record.RunId, record.State, reportPath,
             scrubber.SOrNull(record.Summary ?? record.Message), record.Build,
-            record.ChangedFiles, scrubber.SOrNull(record.SafetyDescription), rolledBack, not)
+            record.ChangedFiles, scrubber.SOrNull(record.SafetyDescription), rolledBack, problem)
         {
             ResultTable = record.IsOpen ? null : ResultTableBuilder.Build(record.State, record.Message,
                 record.Build, record.SafetyDescription, record.ChangedFiles, reportPath, rolledBack,
@@ -391,7 +391,7 @@ public sealed class IntegrationService : IDisposable
             {
                 return RollbackFailed(record.RunId,
                     $"The run is still working or waits at the step {session.Record.Step}. " +
-                    $"Cancel it with {"cancel"} first, then roll back.");
+                    "Cancel it with cancel first, then roll back.");
             }
 
             // The run waits at the unresolved build failure: roll back through the running
