@@ -108,7 +108,7 @@ internal static class Guidance
         "build_again" or "again" => BuildFailureChoice.BuildAgain,
         "rollback" => BuildFailureChoice.Rollback,
         "keep" or "keep_as_is" => BuildFailureChoice.KeepAsIs,
-        _ => (BuildFailureChoice?)null,
+        _ => null,
     };
 
     public static bool? ParseYesNo(string id) => (id?.Trim().ToLowerInvariant()) switch

@@ -38,7 +38,7 @@ internal static class ResultTableBuilder
         AppendRow(rows, "Result", ResultText(state, message, build, changed.Count > 0, rolledBack, scrub));
         AppendRow(rows, "Build", BuildText(build, scrub));
         AppendRow(rows, "Safety", SafetyText(safetyDescription, scrub));
-        AppendRow(rows, "Files changed", changed.Count == 0 ? "0" : changed.Count.ToString());
+        AppendRow(rows, "Files changed", changed.Count.ToString());
         AppendRow(rows, "Report", ReportText(reportPath, scrub));
         AppendRow(rows, "Undo", rolledBack ? "Already rolled back"
             : canRollback ? "Ask Claude to roll back" : "Nothing to undo");

@@ -73,8 +73,8 @@ internal static class ReviewOpeners
         {
             return options.ReviewOpener;
         }
-        var command = EnvironmentValue.Clean(options.ReviewOpenerCommand) is { } tested
-            ? tested
+        var command = EnvironmentValue.Clean(options.ReviewOpenerCommand) is { } configured
+            ? configured
             : EnvironmentValue.Clean(environmentValue);
         var executable = command?.Trim('"').Trim();
         return !string.IsNullOrEmpty(executable)
