@@ -3,9 +3,9 @@ using System.Collections.Generic;
 namespace RenleVel.Service;
 
 /// <summary>
-/// The outcome of a run (contract §10): summary, report path and changed-file rows (§10.2).
+/// The outcome of a run: summary, report path and changed-file rows.
 /// <see cref="OpenRunId"/> names the run to open with the change-history "Open" action — the run
-/// that changed the game, or its final continuation (§10.3 / §13).
+/// that changed the game, or its final continuation.
 /// </summary>
 public sealed record OutcomeInfo(
     string State,

@@ -3,7 +3,7 @@ using RenleVel.Core.Security;
 namespace RenleVel.Service;
 
 /// <summary>
-/// Scrubs text before it reaches a run summary or a report (spec §15.2, §15.3, §16.2): known vendor
+/// Scrubs text before it reaches a run summary or a report: known vendor
 /// literal tokens become opaque placeholders, and currently-registered secret values are masked. The
 /// <see cref="SecretRedactor"/> is mutable (a secret is registered once, discovered at run time), so
 /// access is serialised; the scrubber's literal list is fixed at construction and is used read-only.

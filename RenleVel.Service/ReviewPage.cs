@@ -3,9 +3,9 @@ using System.Text;
 
 namespace RenleVel.Service;
 
-// revi-002: the local browser UI. Plain HTML and CSS only (no JavaScript, images
-// or external assets), light and dark mode via prefers-color-scheme. revi-003:
-// file contents are shown as diff text, never executed. This is the only place
+// The local browser UI. Plain HTML and CSS only (no JavaScript, images
+// or external assets), light and dark mode via prefers-color-scheme.
+// File contents are shown as diff text, never executed. This is the only place
 // HTML is built, and every variable part goes through HtmlEncode.
 internal static class ReviewPage
 {
@@ -68,7 +68,7 @@ internal static class ReviewPage
         {
             var title = "<strong>" + E(f.Path) + "</strong><span class=\"tag\">" + E(f.Change) +
                         "</span><span class=\"tag\">" + (f.Origin == "ai" ? "written by Claude" : "integration kit") + "</span>";
-            // revi-003: diff text only, every line its own HTML-encoded span.
+            // Diff text only, every line its own HTML-encoded span.
             var body = new StringBuilder();
             if (f.Purpose.Length > 0)
                 body.Append("<div class=\"muted\">").Append(E(f.Purpose)).Append("</div>");
@@ -79,7 +79,7 @@ internal static class ReviewPage
                 sb.Append("<div class=\"card\">").Append(title).Append(body).Append("</div>\n");
             else
                 // Kit files stay collapsed: they are generated, not chosen, and the
-                // exact kit contents also appear in the chat transcript (revi-002).
+                // exact kit contents also appear in the chat transcript.
                 sb.Append("<details class=\"card\"><summary>").Append(title).Append("</summary>").Append(body).Append("</details>\n");
         }
 
@@ -129,7 +129,7 @@ internal static class ReviewPage
         return sb.ToString();
     }
 
-    // --- the live status page (revi-002) ------------------------------------
+    // --- the live status page ------------------------------------
 
     private static void Banner(StringBuilder sb, string css, string label, string text) =>
         sb.Append("<div class=\"banner ").Append(css).Append("\"><strong>").Append(E(label)).Append("</strong><span>").Append(E(text)).Append("</span></div>\n");
@@ -138,8 +138,8 @@ internal static class ReviewPage
     /// The dead-end page the approval browser lands on right after Reject or
     /// After Changes requested. The live status page cannot be shown then: the
     /// form POST blocks until its worker finishes, and a finished run is gone
-    /// from the registry. What the user made is recorded in the transcript
-    /// (revi-004), so this page says so and stops there.
+    /// from the registry. What the user made is recorded in the transcript,
+    /// so this page says so and stops there.
     /// </summary>
     public static string StatusRejected()
     {
@@ -168,7 +168,7 @@ internal static class ReviewPage
     }
 
     /// <summary>
-    /// The live status page (revi-002/revi-004). Progress stays here; decisions
+    /// The live status page. Progress stays here; decisions
     /// stay on the review page and in the chat with Claude.
     ///
     /// A running page refreshes itself; once the run is over, or when
@@ -194,7 +194,7 @@ internal static class ReviewPage
         if (outcome is null)
         {
             // Still running: the only remaining user decision is the one Build
-            // Check opened, made in the chat (revi-002).
+            // Check opened, made in the chat.
             if (m.Pending == StepKind.BuildFailed)
             {
                 sb.Append("<div class=\"card warn\"><strong>You choose in the chat what happens next</strong><ul>");
@@ -222,7 +222,7 @@ internal static class ReviewPage
           .Append("</dl></div>\n");
 
         // "Build Check" failed but the files were kept (Choose: Keep As Is):
-        // say that plainly on the page, with what happens next (revi-002).
+        // say that plainly on the page, with what happens next.
         if (BuildFailedAndKept(outcome))
         {
             sb.Append("<div class=\"card warn\"><strong>The build failed</strong>")

@@ -1,6 +1,6 @@
 namespace RenleVel.Service;
 
-/// <summary>Outcome of an explicit rollback (spec §13). <c>Restored</c>/<c>Deleted</c> list file paths.</summary>
+/// <summary>Outcome of an explicit rollback. <c>Restored</c>/<c>Deleted</c> list file paths.</summary>
 public sealed record RollbackOutcome(
     string RunId,
     bool Succeeded,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace RenleVel.Service;
 
 /// <summary>
-/// One run step's result (contract §8): the run id, how the step ended (§9.4) and where the run goes
+/// One run step's result: the run id, how the step ended and where the run goes
 /// next. Exactly the matching nested block is non-null for the step kind:
 /// Planning → <c>Events</c>; <c>Disclosure</c> → <c>Disclosure</c>; Questions → <c>Questions</c>;
 /// plan stages → <c>PlanRequest</c> / <c>PlanReview</c>; BuildLoop → <c>Events</c> / <c>Waiting</c> /
@@ -15,43 +15,43 @@ public sealed record StepResult
     /// <summary>The run's id (the session folder name).</summary>
     public required string RunId { get; init; }
 
-    /// <summary>The step the run completed and how it ended (§9.4).</summary>
+    /// <summary>The step the run completed and how it ended.</summary>
     public required StepKind Step { get; init; }
 
-    /// <summary>Where the Mac app goes next (§8.3).</summary>
+    /// <summary>Where the Mac app goes next.</summary>
     public required string NextAction { get; init; }
 
     /// <summary>The failure message — on a <c>Blocked</c> step result, or a broken <c>Waiting</c> input.</summary>
     public string? Error { get; init; }
 
-    /// <summary>The run's event log so far — a previous step's events first, then this one's (§9.3).</summary>
+    /// <summary>The run's event log so far — a previous step's events first, then this one's.</summary>
     public IReadOnlyList<StepEvent> Events { get; init; } = System.Array.Empty<StepEvent>();
 
-    /// <summary>What the run found — only on <c>Disclosure</c> (§8.1).</summary>
+    /// <summary>What the run found — only on <c>Disclosure</c>.</summary>
     public DisclosureInfo? Disclosure { get; init; }
 
-    /// <summary>The questions — only on <c>Questions</c> (§8.2).</summary>
+    /// <summary>The questions — only on <c>Questions</c>.</summary>
     public IReadOnlyList<QuestionInfo>? Questions { get; init; }
 
-    /// <summary>The planning request for the engine agent — only on the style-plan and task-plan steps (§8.5).</summary>
+    /// <summary>The planning request for the engine agent — only on the style-plan and task-plan steps.</summary>
     public PlanRequestInfo? PlanRequest { get; init; }
 
-    /// <summary>Plan review — only on <c>PlanReview</c> (§8.6).</summary>
+    /// <summary>Plan review — only on <c>PlanReview</c>.</summary>
     public PlanReviewInfo? PlanReview { get; init; }
 
-    /// <summary>The stop waiting on the user — only when a build-loop step ends Waiting (§8.7).</summary>
+    /// <summary>The stop waiting on the user — only when a build-loop step ends Waiting.</summary>
     public WaitingInfo? Waiting { get; init; }
 
-    /// <summary>Why the build failed — only on <c>ConfirmDelete</c> over a failed gate (§4.1).</summary>
+    /// <summary>Why the build failed — only on <c>ConfirmDelete</c> over a failed gate.</summary>
     public BuildFailedInfo? BuildFailed { get; init; }
 
-    /// <summary>The delete awaiting confirmation — only on <c>ConfirmDelete</c> (§8.8).</summary>
+    /// <summary>The delete awaiting confirmation — only on <c>ConfirmDelete</c>.</summary>
     public ConfirmDeleteInfo? ConfirmDelete { get; init; }
 
-    /// <summary>The run's outcome — on Done / Stopped / ReportOnly / Blocked (§8.9).</summary>
+    /// <summary>The run's outcome — on Done / Stopped / ReportOnly / Blocked.</summary>
     public OutcomeInfo? Outcome { get; init; }
 
-    /// <summary>True on every final step kind (§8.4).</summary>
+    /// <summary>True on every final step kind.</summary>
     public bool IsFinal => Step is
         StepKind.Completed or StepKind.Declined or StepKind.Unsupported or StepKind.Cancelled or StepKind.Failed or StepKind.ConfirmDelete;
 }
