@@ -333,7 +333,7 @@ public sealed class IntegrationService : IDisposable
         var scrubber = Scrubber();
         return new RunStatus(r.RunId, r.Folder, r.State, r.Step, r.WorkflowState,
             r.CreatedUtc, r.UpdatedUtc, r.PlanId, r.FilesWritten, rolledBack, canRollback, r.ReportPath,
-            scrubber.SOrNull(r.Message))
+            scrubber.ScrubOrNull(r.Message))
         {
             ResultTable = r.IsOpen || !withTable
                 ? null
@@ -365,8 +365,8 @@ public sealed class IntegrationService : IDisposable
         var rollback = _store.LoadRollbackState(record.RunId);
         var rolledBack = record.RolledBack || (rollback?.RolledBack ?? false);
         return new ReportResult(record.RunId, record.State, reportPath,
-            scrubber.SOrNull(record.Summary ?? record.Message), record.Build,
-            record.ChangedFiles, scrubber.SOrNull(record.SafetyDescription), rolledBack, problem)
+            scrubber.ScrubOrNull(record.Summary ?? record.Message), record.Build,
+            record.ChangedFiles, scrubber.ScrubOrNull(record.SafetyDescription), rolledBack, problem)
         {
             ResultTable = record.IsOpen ? null : ResultTableBuilder.Build(record.State, record.Message,
                 record.Build, record.SafetyDescription, record.ChangedFiles, reportPath, rolledBack,
@@ -439,9 +439,9 @@ public sealed class IntegrationService : IDisposable
               (result.LeftInPlace.Count > 0 && !deleteCreated
                   ? $", {result.LeftInPlace.Count} created file(s) left in place as asked." : ".")
             : "The integration could only be undone in part: " + string.Join(" ", result.Errors);
-        return new RollbackOutcome(record.RunId, result.Succeeded, scrubber.S(message),
-            scrubber.S(result.Restored), scrubber.S(result.Deleted), scrubber.S(result.DeletedDirectories),
-            scrubber.S(result.LeftInPlace), scrubber.S(result.Errors));
+        return new RollbackOutcome(record.RunId, result.Succeeded, scrubber.Scrub(message),
+            scrubber.Scrub(result.Restored), scrubber.Scrub(result.Deleted), scrubber.Scrub(result.DeletedDirectories),
+            scrubber.Scrub(result.LeftInPlace), scrubber.Scrub(result.Errors));
     }
 
     static RollbackOutcome RollbackFailed(string runId, string message) =>

@@ -25,7 +25,7 @@ internal sealed class OutputScrubber
         lock (_gate) _redactor.Register(secret);
     }
 
-    public string S(string text)
+    public string Scrub(string text)
     {
         if (string.IsNullOrEmpty(text)) return "";
         lock (_gate)
@@ -35,8 +35,8 @@ internal sealed class OutputScrubber
         }
     }
 
-    public string? SOrNull(string? text) => text is null ? null : S(text);
+    public string? ScrubOrNull(string? text) => text is null ? null : Scrub(text);
 
-    public IReadOnlyList<string> S(IEnumerable<string>? texts) =>
-        texts is null ? Array.Empty<string>() : texts.Select(S).ToList();
+    public IReadOnlyList<string> Scrub(IEnumerable<string>? texts) =>
+        texts is null ? Array.Empty<string>() : texts.Select(Scrub).ToList();
 }

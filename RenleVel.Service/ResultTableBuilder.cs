@@ -49,7 +49,7 @@ internal static class ResultTableBuilder
             rows.AppendLine("| :- | :- |");
             foreach (var file in changed.Take(MaxFileRows))
             {
-                AppendRow(rows, scrub.S(file.Path), ChangeText(file.Action));
+                AppendRow(rows, scrub.Scrub(file.Path), ChangeText(file.Action));
             }
             if (changed.Count > MaxFileRows)
             {
@@ -74,9 +74,9 @@ internal static class ResultTableBuilder
     {
         if (string.IsNullOrWhiteSpace(reportPath))
         { return "None (no file was changed)"; }
-        var code = $"`{scrub.S(reportPath)}`";
+        var code = $"`{scrub.Scrub(reportPath)}`";
         var page = ResultPagePathOf(reportPath);
-        return page is not null && File.Exists(page) ? $"{Link("Final report", scrub.S(page))} (the result page your browser showed). More detail: {code}" : code;
+        return page is not null && File.Exists(page) ? $"{Link("Final report", scrub.Scrub(page))} (the result page your browser showed). More detail: {code}" : code;
     }
 
     /// <summary>A Markdown [text](destination) link to the path's file URI, with the destination wrapped in angle
@@ -110,7 +110,7 @@ internal static class ResultTableBuilder
             _ => state.ToString(),
         };
         return state != RunState.Completed && !string.IsNullOrWhiteSpace(message)
-            ? result + ". " + Shorten(scrub.S(message)) : result;
+            ? result + ". " + Shorten(scrub.Scrub(message)) : result;
     }
 
     private static string BuildText(BuildInfo? build, OutputScrubber scrub)
@@ -122,22 +122,22 @@ internal static class ResultTableBuilder
         var text = build.Succeeded ? "Succeeded" : "Failed";
         if (!string.IsNullOrWhiteSpace(build.Kind))
         {
-            text += $" ({scrub.S(build.Kind)})";
+            text += $" ({scrub.Scrub(build.Kind)})";
         }
         if (!string.IsNullOrWhiteSpace(build.Summary))
         {
-            text += ". " + Shorten(scrub.S(build.Summary));
+            text += ". " + Shorten(scrub.Scrub(build.Summary));
         }
         if (!string.IsNullOrWhiteSpace(build.TestsDescription))
         {
-            text += " Tests: " + Shorten(scrub.S(build.TestsDescription));
+            text += " Tests: " + Shorten(scrub.Scrub(build.TestsDescription));
         }
         return text;
     }
 
     private static string SafetyText(string description, OutputScrubber scrub)
     {
-        var text = scrub.S(description).Trim().TrimEnd('.');
+        var text = scrub.Scrub(description).Trim().TrimEnd('.');
         if (text.Length == 0)
         {
             return "No safety step was made (nothing was changed)";

@@ -442,7 +442,7 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
 
     internal void RegisterSecret(string secret) => _scrub.RegisterSecret(secret);
 
-    internal string Scrub(string text) => _scrub.S(text);
+    internal string Scrub(string text) => _scrub.Scrub(text);
 
     /// <summary>
     /// The details the status page renders; the current step is in there too while the run
@@ -451,7 +451,7 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
     internal StatusPageModel StatusModel()
     {
         lock (_gate)
-            return new(RunId, _scrub.S(_record.Folder),
+            return new(RunId, _scrub.Scrub(_record.Folder),
                 _outcomeInfo is null ? _pending?.Kind : null,
                 _outcomeInfo is null ? _pending?.PlanId : null,
                 _record.SafetyDone, _record.FilesWritten, _outcomeInfo);
@@ -466,16 +466,16 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
                 || !string.Equals(p.PlanId, planId, StringComparison.Ordinal))
                 return null;
             var (view, id) = ((PlanView, string))p.Data!;
-            var files = view.Files.Select(f => new ReviewFile(_scrub.S(f.RelativePath.Replace('\\', '/')),
+            var files = view.Files.Select(f => new ReviewFile(_scrub.Scrub(f.RelativePath.Replace('\\', '/')),
                 f.ReplacesExisting ? "replaced" : f.Action == EditAction.Modify ? "modified" : "created",
                 f.Origin == EditOrigin.Ai ? "ai" : "kit",
-                _scrub.S(f.Purpose),
-                f.ContainsSecret ? "(generated locally from the vendor code source; content not shown)" : _scrub.S(f.Diff),
+                _scrub.Scrub(f.Purpose),
+                f.ContainsSecret ? "(generated locally from the vendor code source; content not shown)" : _scrub.Scrub(f.Diff),
                 f.ContainsSecret)).ToList();
-            return new ReviewPageModel(RunId, id, token, _scrub.S(_record.Folder), _scrub.S(_record.Request),
+            return new ReviewPageModel(RunId, id, token, _scrub.Scrub(_record.Folder), _scrub.Scrub(_record.Request),
                 view.Revision, view.Kind == PlanKind.BuildFix ? "build_fix" : "integration",
-                _scrub.S(view.Summary), _scrub.S(view.Warnings), _scrub.S(view.ProjectChanges),
-                _scrub.S(view.SafetyStep), _scrub.S(view.Verification), files);
+                _scrub.Scrub(view.Summary), _scrub.Scrub(view.Warnings), _scrub.Scrub(view.ProjectChanges),
+                _scrub.Scrub(view.SafetyStep), _scrub.Scrub(view.Verification), files);
         }
     }
 
@@ -591,15 +591,15 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
         var rep = outcome.Report;
         var info = new OutcomeInfo(
             State: state.ToString().ToLowerInvariant(),
-            Message: _scrub.S(outcome.Message),
-            Summary: _scrub.SOrNull(rep?.Summary),
+            Message: _scrub.Scrub(outcome.Message),
+            Summary: _scrub.ScrubOrNull(rep?.Summary),
             ReportPath: hasReport ? report : null,
             SessionLogPath: string.IsNullOrEmpty(outcome.SessionLogPath) ? null : outcome.SessionLogPath,
-            Build: rep is null ? null : new BuildInfo(_scrub.S(rep.Build.Kind), rep.Build.Succeeded,
-                _scrub.S(rep.Build.Summary), _scrub.SOrNull(rep.Build.Tests?.Description)),
+            Build: rep is null ? null : new BuildInfo(_scrub.Scrub(rep.Build.Kind), rep.Build.Succeeded,
+                _scrub.Scrub(rep.Build.Summary), _scrub.ScrubOrNull(rep.Build.Tests?.Description)),
             ChangedFiles: rep is null ? Array.Empty<ChangedFileInfo>()
-                : rep.ChangedFiles.Select(f => new ChangedFileInfo(_scrub.S(f.Path.Replace('\\', '/')), f.Action, f.Origin)).ToList(),
-            SafetyDescription: _scrub.SOrNull(rep?.SafetyDescription),
+                : rep.ChangedFiles.Select(f => new ChangedFileInfo(_scrub.Scrub(f.Path.Replace('\\', '/')), f.Action, f.Origin)).ToList(),
+            SafetyDescription: _scrub.ScrubOrNull(rep?.SafetyDescription),
             RolledBack: finalState.RolledBack,
             CanRollback: finalState.CanRollback && !finalState.RolledBack,
             OpenRunId: null);
@@ -641,7 +641,7 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
         if (path is null) return;
         try
         {
-            var model = new StatusPageModel(RunId, _scrub.S(_record.Folder), null, null,
+            var model = new StatusPageModel(RunId, _scrub.Scrub(_record.Folder), null, null,
                 SafetyDone: true, FilesWritten: info.ChangedFiles.Count > 0,
                 Outcome: info);
             File.WriteAllText(path, ReviewPage.Status(model, approved: false, saved: true), new UTF8Encoding(false));
@@ -654,7 +654,7 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
 
     public void FinishFaulted(Exception exception)
     {
-        var text = _scrub.S("The run stopped unexpectedly: " + exception.Message);
+        var text = _scrub.Scrub("The run stopped unexpectedly: " + exception.Message);
         var filesWritten = LastRollbackState?.ApplyResult is { Applied: { Count: > 0 } };
         var info = new OutcomeInfo(
             State: "failed", Message: text, Summary: null, ReportPath: null, SessionLogPath: null,
@@ -693,7 +693,7 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
             if (_pending is { Kind: StepKind.PlanReview } p)
             {
                 var (view, planId) = ((PlanView, string))p.Data!;
-                return Base(StepKind.WaitingForVendor) with { Waiting = new WaitingInfo(planId, _scrub.S(view.Summary),
+                return Base(StepKind.WaitingForVendor) with { Waiting = new WaitingInfo(planId, _scrub.Scrub(view.Summary),
                     Math.Round(waited.TotalSeconds, 1), "The plan still waits for the vendor's decision. Nothing was changed in the project.") };
             }
             return Base(StepKind.Working);
@@ -705,7 +705,7 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
         RunId = RunId,
         Step = kind,
         NextAction = Guidance.Next(kind),
-        Error = _scrub.SOrNull(error),
+        Error = _scrub.ScrubOrNull(error),
         Events = TakeEventsLocked(),
         Disclosure = TakeDisclosureLocked()
     };
@@ -716,7 +716,7 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
         while (_eventsDelivered < _events.Count)
         {
             var (kind, text) = _events[_eventsDelivered];
-            list.Add(new StepEvent(kind, _scrub.S(text)));
+            list.Add(new StepEvent(kind, _scrub.Scrub(text)));
             _eventsDelivered++;
         }
         return list;
@@ -727,9 +727,9 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
         if (_disclosure is not { } d) return null;
         _disclosure = null;
         return new DisclosureInfo(
-            _scrub.S(d.BackendDisplayName), _scrub.S(d.Model), _scrub.S(d.DataPolicy),
-            d.Files.Select(f => new DisclosureItem(_scrub.S(f.RelativePath), f.Kind.ToString(), _scrub.S(f.Reason), f.Bytes, f.Lines)).ToList(),
-            _scrub.S(d.GarrinoMaterial), _scrub.S(d.StaysLocal), _scrub.S(d.Never), _scrub.S(d.EffectSentence));
+            _scrub.Scrub(d.BackendDisplayName), _scrub.Scrub(d.Model), _scrub.Scrub(d.DataPolicy),
+            d.Files.Select(f => new DisclosureItem(_scrub.Scrub(f.RelativePath), f.Kind.ToString(), _scrub.Scrub(f.Reason), f.Bytes, f.Lines)).ToList(),
+            _scrub.Scrub(d.GarrinoMaterial), _scrub.Scrub(d.StaysLocal), _scrub.Scrub(d.Never), _scrub.Scrub(d.EffectSentence));
     }
 
     private StepResult BuildLocked(Pending? pending, string? error = null, bool includePayload = true)
@@ -750,8 +750,8 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
                 var (request, round, shown, systemSent) = ((AiRequest, int, int, bool))pending.Data!;
                 return result with
                 {
-                    PlanRequest = new PlanRequestInfo(round, systemSent ? null : _scrub.S(request.SystemPrompt), systemSent, shown,
-                        request.Messages.Skip(shown).Select(m => new ChatMessage(m.Role == AiRole.User ? "user" : "assistant", _scrub.S(m.Text))).ToList(),
+                    PlanRequest = new PlanRequestInfo(round, systemSent ? null : _scrub.Scrub(request.SystemPrompt), systemSent, shown,
+                        request.Messages.Skip(shown).Select(m => new ChatMessage(m.Role == AiRole.User ? "user" : "assistant", _scrub.Scrub(m.Text))).ToList(),
                         "One JSON object, as the system prompt describes. No text around it.")
                 };
 
@@ -764,7 +764,7 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
                 return result with { BuildFailed = ToInfo((BuildResult)pending.Data!) };
 
             case StepKind.ConfirmDelete:
-                return result with { ConfirmDelete = new ConfirmDeleteInfo("confirm-delete", _scrub.S((IReadOnlyList<string>)pending.Data!), Guidance.ConfirmDeleteChoices) };
+                return result with { ConfirmDelete = new ConfirmDeleteInfo("confirm-delete", _scrub.Scrub((IReadOnlyList<string>)pending.Data!), Guidance.ConfirmDeleteChoices) };
 
             default:
                 return result;
@@ -773,15 +773,15 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
 
     private QuestionInfo ToInfo(Question q)
     {
-        var shortLabels = QuestionForm.ShortLabels(q.Options.Select(o => (o.Id, _scrub.S(o.Label))).ToList());
-        var options = q.Options.Select((o, i) => new OptionInfo(o.Id, _scrub.S(o.Label), _scrub.S(o.Description), o.Suggested,
-            _scrub.SOrNull(o.SuggestedReason), o.Enabled, _scrub.SOrNull(o.DisabledReason), _scrub.SOrNull(o.Badge),
+        var shortLabels = QuestionForm.ShortLabels(q.Options.Select(o => (o.Id, _scrub.Scrub(o.Label))).ToList());
+        var options = q.Options.Select((o, i) => new OptionInfo(o.Id, _scrub.Scrub(o.Label), _scrub.Scrub(o.Description), o.Suggested,
+            _scrub.ScrubOrNull(o.SuggestedReason), o.Enabled, _scrub.ScrubOrNull(o.DisabledReason), _scrub.ScrubOrNull(o.Badge),
             o.RequiresFreeText, o.RequiresFreeText ? Guidance.TextHint(o.Validation) : null) { ShortLabel = shortLabels[i] }).ToList();
         var defaultReason = q.DefaultOptionId is null ? null : q.Options.FirstOrDefault(o => o.Id == q.DefaultOptionId)?.SuggestedReason;
-        return new QuestionInfo(q.Id, q.Topic, _scrub.S(q.Text), options, q.DefaultOptionId,
-            _scrub.SOrNull(defaultReason), q.AllowFreeText, _scrub.SOrNull(q.FreeTextLabel), q.Options.Count == 0 ? Guidance.TextHint(q.Validation) : null, _scrub.SOrNull(q.Problem))
+        return new QuestionInfo(q.Id, q.Topic, _scrub.Scrub(q.Text), options, q.DefaultOptionId,
+            _scrub.ScrubOrNull(defaultReason), q.AllowFreeText, _scrub.ScrubOrNull(q.FreeTextLabel), q.Options.Count == 0 ? Guidance.TextHint(q.Validation) : null, _scrub.ScrubOrNull(q.Problem))
         {
-            Header = _scrub.S(QuestionForm.HeaderOf(q.Topic)),
+            Header = _scrub.Scrub(QuestionForm.HeaderOf(q.Topic)),
             Form = QuestionForm.FormOf(q)
         };
     }
@@ -790,30 +790,30 @@ internal sealed partial class RunSession : IVendorInteraction, IRollbackStateObs
     {
         var files = view.Files.Select(f =>
         {
-            var diff = f.ContainsSecret ? "(generated locally from the vendor code source; content not shown)" : _scrub.S(f.Diff);
+            var diff = f.ContainsSecret ? "(generated locally from the vendor code source; content not shown)" : _scrub.Scrub(f.Diff);
             var truncated = false;
             if (f.Origin == EditOrigin.Kit && diff.Length > MaxKitDiffChars)
             {
                 diff = diff[..MaxKitDiffChars] + "\n... (the rest of this diff of an integration kit file is left out; the vendor sees all of it in the review)";
                 truncated = true;
             }
-            return new PlanFileInfo(_scrub.S(f.RelativePath.Replace('\\', '/')), Guidance.ActionText(f.Action),
-                f.Origin == EditOrigin.Ai ? "ai" : "kit", _scrub.S(f.Purpose), f.SizeBytes, f.ContainsSecret, f.ReplacesExisting, f.IsBinary, diff, truncated);
+            return new PlanFileInfo(_scrub.Scrub(f.RelativePath.Replace('\\', '/')), Guidance.ActionText(f.Action),
+                f.Origin == EditOrigin.Ai ? "ai" : "kit", _scrub.Scrub(f.Purpose), f.SizeBytes, f.ContainsSecret, f.ReplacesExisting, f.IsBinary, diff, truncated);
         }).ToList();
         return new PlanReviewInfo(planId, view.Kind == PlanKind.BuildFix ? "build_fix" : "integration", view.Revision, view.RepairAttempt,
-            _scrub.S(view.Summary), files, _scrub.S(view.ProjectChanges), _scrub.S(view.Citations),
-            _scrub.S(view.Verification), _scrub.S(view.SafetyStep), _scrub.S(view.Warnings),
-            _scrub.S(view.ChangedSinceLast), _scrub.S(view.EffectSentence))
-        { ReviewOpened = _reviewOpened, ReviewDescription = _scrub.S(_reviewDescription), ReviewProblem = _scrub.SOrNull(_reviewProblem) };
+            _scrub.Scrub(view.Summary), files, _scrub.Scrub(view.ProjectChanges), _scrub.Scrub(view.Citations),
+            _scrub.Scrub(view.Verification), _scrub.Scrub(view.SafetyStep), _scrub.Scrub(view.Warnings),
+            _scrub.Scrub(view.ChangedSinceLast), _scrub.Scrub(view.EffectSentence))
+        { ReviewOpened = _reviewOpened, ReviewDescription = _scrub.Scrub(_reviewDescription), ReviewProblem = _scrub.ScrubOrNull(_reviewProblem) };
     }
 
     private BuildFailedInfo ToInfo(BuildResult result)
     {
         var steps = result.Steps.Where(s => s.ExitCode != 0 || s.TimedOut).TakeLast(3)
-            .Select(s => new FailedStepInfo(_scrub.S(s.Description), s.ExitCode, s.TimedOut, _scrub.S(LastLines(s.OutputTail, 40)))).ToList();
+            .Select(s => new FailedStepInfo(_scrub.Scrub(s.Description), s.ExitCode, s.TimedOut, _scrub.Scrub(LastLines(s.OutputTail, 40)))).ToList();
         var problem = result.EnvironmentProblem;
-        return new BuildFailedInfo("build-failed", result.Kind.ToString(), result.Stopped, _scrub.S(result.Summary), steps,
-            problem is null ? null : new EnvironmentProblemInfo(_scrub.S(problem.Code), _scrub.S(problem.Title), _scrub.S(problem.Advice)),
+        return new BuildFailedInfo("build-failed", result.Kind.ToString(), result.Stopped, _scrub.Scrub(result.Summary), steps,
+            problem is null ? null : new EnvironmentProblemInfo(_scrub.Scrub(problem.Code), _scrub.Scrub(problem.Title), _scrub.Scrub(problem.Advice)),
             Guidance.BuildFailedChoices);
     }
 
