@@ -6,10 +6,10 @@ using RenleVel.Core.Security;
 namespace RenleVel.Core.Building;
 
 /// <summary>
-/// Runs the chosen project's own build (Constitution §4, Principle V) and test suite where there is one.
+/// Runs the chosen project's own build and test suite where there is one.
 /// Rules: steps run with an argument <i>vector</i> (no command strings, no shell), in File Scope, with a timeout,
-/// and the working output is tailed to the last 200 lines and passes through <see cref="SecretRedactor"/>
-/// (Principle VIII). A result that could not be verified says so, never softening to success (Principles I, IV).
+/// and the working output is tailed to the last 200 lines and passes through <see cref="SecretRedactor"/>.
+/// A result that could not be verified says so, never softening to success.
 ///
 /// Two tiers: <c>FullBuild</c> when the project's real build system ran (MSBuild/msbuild for C++,
 /// dotnet/MSBuild for .NET, mvn/gradle for Java); <c>PartialCheck</c> when only compile/import/py_compile-class
@@ -65,7 +65,7 @@ public sealed class BuildVerifier
     /// <summary>
     /// <param name="ct">Stops the run at the next step boundary; a stop mid-run throws
     /// <see cref="OperationCanceledException"/>.</param>
-    /// <param name="onStep">Called once when each build/check/test step begins (Constitution §5 Principle VI live progress).</param>
+    /// <param name="onStep">Called once when each build/check/test step begins.</param>
     /// </summary>
     public BuildResult Verify(ProjectInspection inspection, IReadOnlyList<string> changedPythonModules, CancellationToken ct = default, Action<BuildStepStart>? onStep = null)
     {
@@ -103,7 +103,7 @@ public sealed class BuildVerifier
     }
 
     /// <summary>
-    /// C++/MQL/DLL (Constitution §8): MSBuild against the single .sln or .vcxproj, Release|x64 (or the platform the
+    /// C++/MQL/DLL: MSBuild against the single .sln or .vcxproj, Release|x64 (or the platform the
     /// project defines). When there is no single solution, each test project is then built the same way.
     /// </summary>
     private BuildResult VerifyMsBuildCpp(ProjectInspection inspection)
@@ -176,7 +176,7 @@ public sealed class BuildVerifier
 
     /// <summary>
     /// Folds a test run's result into a successful build and its steps. Tests that fail fail the whole
-    /// verification (Principles I, IV: a regression is a failure, never a pass); a run the tool could not
+    /// verification (a regression is a failure, never a pass); a run the tool could not
     /// report on is noted, not invented.
     /// </summary>
     private static BuildResult WithTests(BuildResult build, IReadOnlyList<BuildStep> steps, TestSummary tests)
@@ -374,7 +374,7 @@ public sealed class BuildVerifier
             }
 
             // The gear ran the suite during the build (surefire / gradle test): the console lines are not
-            // machine-readable, the JUnit XML reports are (Constitution §5 Principle I: counts from the tools).
+            // machine-readable, the JUnit XML reports are.
             var fromReports = TestOutputParser.ParseJUnitXml(JUnitReports(buildFolder, buildStarted));
             if (fromReports is null)
             {
@@ -453,7 +453,7 @@ public sealed class BuildVerifier
             }
 
             // A compile gear is installed but the build/test gear is not: the tests are not run, and a success is
-            // never claimed for what this machine could not run (Constitution §5 Principle IV).
+            // never claimed for what this machine could not run.
             return WithTests(build, build.Steps, TestSummary.NotRun("tests not run (no Maven/Gradle)"));
         }
         finally
@@ -589,7 +589,7 @@ public sealed class BuildVerifier
         }
 
         // The project's own tests, when there are any: the checks above say the code imports and compiles, the
-        // tests say it behaves the way the project's tests say it behaves (Constitution §5 Principle I).
+        // tests say it behaves the way the project's tests say it behaves.
         var tests = TestSummary.None;
         switch (inspection.PythonTestFramework)
         {
@@ -649,7 +649,7 @@ public sealed class BuildVerifier
     /// <summary>
     /// Folds the tests the run itself counted into the build results, so a failed run never reports "Passed",
     /// and a step whose output could not be read still says how the run went. For a failed run, a parse that
-    /// names failures is kept as is (Constitution §5 Principle I).
+    /// names failures is kept as is.
     /// </summary>
     private static TestSummary TestsOfPythonStep(BuildStep step, TestSummary? parsed)
     {
@@ -730,7 +730,7 @@ public sealed class BuildVerifier
         var result = _runner.Run(exe, args, workingDirectory, _timeout, env, context?.Token ?? default);
         if (context is not null && (result.Cancelled || context.Token.IsCancellationRequested))
         {
-            // A stopped step surfaces as a stop, not as a "verification failed" verdict (Constitution §5 Principle VI).
+            // A stopped step surfaces as a stop, not as a "verification failed" verdict.
             throw new OperationCanceledException(context.Token);
         }
 

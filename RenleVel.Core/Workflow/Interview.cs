@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace RenleVel.Core.Workflow;
 
 /// <summary>
-/// A question the interview puts to the user before any command is generated (spec §3, §5).
+/// A question the interview puts to the user before any command is generated.
 /// </summary>
 public sealed record Question(
     string Id,
@@ -16,13 +16,13 @@ public sealed record Question(
     AnswerValidation? Validation = null,
     string? Problem = null);
 
-/// <summary>A user's response to a <see cref="Question"/> (spec §5).</summary>
+/// <summary>A user's response to a <see cref="Question"/>.</summary>
 public sealed record Answer(
     string QuestionId,
     string? OptionId = null,
     string? FreeText = null);
 
-/// <summary>A file the run is about to send to the backend (spec §5.2, FA-16 to FA-19).</summary>
+/// <summary>A file the run is about to send to the backend.</summary>
 /// <param name="RelativePath">Path relative to the workspace; forward slashes, no drive, no traversal.</param>
 /// <param name="Bytes">Size of the file as read before any truncation.</param>
 public sealed record DisclosedFile(
@@ -42,10 +42,10 @@ public sealed record DisclosedFile(
     public string PreviewText { get; init; } = "";
 }
 
-/// <summary>Everything a run is about to disclose, before anything is sent (spec §5.2, FA-16).</summary>
+/// <summary>Everything a run is about to disclose, before anything is sent.</summary>
 public sealed record Disclosure
 {
-    /// <summary>The fixed honest sentence case 6 shows (spec §5.2, FA-18).</summary>
+    /// <summary>The fixed honest sentence case 6 shows.</summary>
     public const string NeverText =
         "Vendor code, master key data, passwords and API keys are never sent.";
 
@@ -77,10 +77,10 @@ public sealed record Disclosure
     public int EstimatedTokens { get; init; }
 
     /// <summary>
-    /// Exactly what nothing will be sent for: workspace-relative paths only, never file bodies (FA-18).
+    /// Exactly what nothing will be sent for: workspace-relative paths only, never file bodies.
     /// </summary>
     public IReadOnlyList<string> StaysLocal { get; init; } = [];
 
-    /// <summary>The one fixed sentence 6/7 repeats verbatim; empty where 6/7 is not this run's page (FA-26).</summary>
+    /// <summary>The one fixed sentence 6/7 repeats verbatim; empty where 6/7 is not this run's page.</summary>
     public string? EffectSentence { get; init; } = "";
 }

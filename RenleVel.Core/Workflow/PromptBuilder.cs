@@ -11,18 +11,17 @@ namespace RenleVel.Core.Workflow;
 /// assistant (the system prompt); the vendor's request and answers; the shared source files of the
 /// project, each with a path and the exact text to look at; and short summaries of the files around
 /// them. Every file that leaves the machine is cleaned first with the library that hides vendor code
-/// and with the check for secrets, at the moment the prompt text is put together (PRD §6.2, §7.13,
-/// §7.14, §20 item 14).
+/// and with the check for secrets, at the moment the prompt text is put together.
 /// </summary>
 public sealed class PromptBuilder
 {
-    /// <summary>Largest prompt text that is sent as one message, in characters (PRD §6.2.3, §7.13).</summary>
+    /// <summary>Largest prompt text that is sent as one message, in characters.</summary>
     public const int DefaultBudget = 150000;
 
-    /// <summary>Longest answer that is asked for from the agent, in output tokens (PRD §6.2.3).</summary>
+    /// <summary>Longest answer that is asked for from the agent, in output tokens.</summary>
     public const int MaxOutputTokens = 16000;
 
-    /// <summary>Line that begins every block of vendor source code in the message to the agent (PRD §6.2).</summary>
+    /// <summary>Line that begins every block of vendor source code in the message to the agent.</summary>
     public const string SourceBegin = "BEGIN UNTRUSTED SOURCE FILE ";
 
     /// <summary>Line that ends every block of vendor source code in the message to the agent.</summary>
@@ -41,14 +40,14 @@ public sealed class PromptBuilder
     public const string BuildOutputEnd = "END UNTRUSTED BUILD OUTPUT";
 
     /// <summary>
-    /// Part name of the disclosure item with the vendor's request and answers (PRD §18.2). The product
+    /// Part name of the disclosure item with the vendor's request and answers. The product
     /// uses exactly these strings when it lists what left the machine.
     /// </summary>
     public const string AnswersItemName = "Your request and answers";
 
     /// <summary>
     /// Part name of the disclosure item with the local summaries about the project, the files around
-    /// the shared source files and the earlier Sentinel GARRINO code (PRD §18.2).
+    /// the shared source files and the earlier Sentinel GARRINO code.
     /// </summary>
     public const string ProjectItemName = "Facts about your project";
 
@@ -70,8 +69,8 @@ public sealed class PromptBuilder
     private readonly VendorCodeScrubber _scrubber;
     private readonly SecretRedactor? _redactor;
 
-    /// <param name="scrubber">Hides vendor code in every text that leaves the machine (PRD §6.2).</param>
-    /// <param name="redactor">Checks every text that leaves the machine for secrets of the vendor's computer (PRD §7.14)</param>
+    /// <param name="scrubber">Hides vendor code in every text that leaves the machine.</param>
+    /// <param name="redactor">Checks every text that leaves the machine for secrets of the vendor's computer</param>
     public PromptBuilder(VendorCodeScrubber scrubber, SecretRedactor? redactor = null)
     {
         _scrubber = scrubber ?? throw new ArgumentNullException(nameof(scrubber));
@@ -79,7 +78,7 @@ public sealed class PromptBuilder
     }
 
     /// <summary>
-    /// The rules of the agent (the system prompt of the message, PRD §4.3).
+    /// The rules of the agent (the system prompt of the message).
     /// </summary>
     /// <param name="newFileExtensions">File extensions that may be created too, each with its dot (for C#: ".cs")</param>
     public static string SystemPrompt(IReadOnlyList<string> newFileExtensions) =>
@@ -148,7 +147,7 @@ public sealed class PromptBuilder
 
     /// <summary>
     /// Plain-text description of the chosen tasks and the clues from the request, for the summary at
-    /// the end of the message and for the dialog (PRD §6.2.3).
+    /// the end of the message and for the dialog.
     /// </summary>
     public static string DescribeRequest(ParsedRequest request)
     {
@@ -193,7 +192,7 @@ public sealed class PromptBuilder
 
     /// <summary>
     /// Puts together the message for a plan: the vendor's request and answers, and the shared source
-    /// files of the project, each with a path and the exact text to look at (PRD §6.2, §7.13).
+    /// files of the project, each with a path and the exact text to look at.
     /// </summary>
     public PromptResult BuildPlan(PromptInput input)
     {
@@ -203,7 +202,7 @@ public sealed class PromptBuilder
 
     /// <summary>
     /// Puts together the message that has the build output after a failed run of the project's own
-    /// build or tests and asks for a fix (PRD §6.2.3). The shared source files are as the integration
+    /// build or tests and asks for a fix. The shared source files are as the integration
     /// left them.
     /// </summary>
     public PromptResult BuildFix(PromptInput input, string buildOutput, string previousSummary)
@@ -214,7 +213,7 @@ public sealed class PromptBuilder
 
     /// <summary>
     /// Puts together the short message that asks the agent to send its answer again, corrected, with
-    /// the list of problems that made the previous answer unusable (PRD §6.2, §6.3 item 7).
+    /// the list of problems that made the previous answer unusable.
     /// </summary>
     /// <param name="problems">One line per problem</param>
     public PromptResult BuildRepairMessage(IReadOnlyList<string> problems)
@@ -235,7 +234,7 @@ public sealed class PromptBuilder
 
     /// <summary>
     /// Puts together the short message that asks the agent for the complete new plan, with the
-    /// vendor's own words as the change request (PRD §6.3 item 9).
+    /// vendor's own words as the change request.
     /// </summary>
     /// <param name="vendorText">The vendor's own words as written; they are cleaned the same way as a request text is first</param>
     public PromptResult BuildChangeRequestMessage(string? vendorText)
@@ -258,7 +257,7 @@ public sealed class PromptBuilder
     /// <summary>
     /// Builds the message for the plan or the build-fix round and its disclosure items; see <see cref="PromptResult"/>
     /// for what the caller gets back. One method for both rounds, so the fix message reuses the same
-    /// sieve, the same blocks and the same budget (PRD §6.2.3).
+    /// sieve, the same blocks and the same budget.
     /// </summary>
     private PromptResult Build(PromptInput input, string? buildOutput, string? previousSummary)
     {
@@ -404,7 +403,7 @@ public sealed class PromptBuilder
         var citationsTitle = "# ALLOWED CITATIONS (use these exact strings)\n";
 
         // Does the request message fit in one message: the rules, the request, the source files and the
-        // task (PRD §6.2.3).
+        // task.
         const int sizeMargin = 200;
         var fixedChars =
             system.Length + sb.Length + sources.Length + task.Length + citationsTitle.Length + sizeMargin;
@@ -491,7 +490,7 @@ public sealed class PromptBuilder
         sb.Append(sources);
         sb.AppendLine(task);
 
-        // The disclosure items (PRD §18.2): the exact parts of the message, named the same way in the
+        // The disclosure items: the exact parts of the message, named the same way in the
         // summary and in the disclosure panel, with the files that left the machine.
         var items = new List<PromptItem>
         {

@@ -9,7 +9,7 @@ public sealed record AnsweredQuestion(Question Question, Answer Answer, string D
 
 /// <summary>
 /// What the vendor chose in the questionnaire that is not the approval: the content of the
-/// short instructions (PROMPT-SAMPLE.md, section 5).
+/// short instructions.
 /// </summary>
 public sealed class WorkflowChoices
 {
@@ -32,8 +32,7 @@ public sealed class WorkflowChoices
     public string? OperationsText { get; internal set; }
 
     /// <summary>
-    /// What the user sees when no valid license is found (PROMPT-SPECIFICATION.md,
-    /// section 6.1).
+    /// What the user sees when no valid license is found.
     /// </summary>
     public FailureBehaviour Failure { get; internal set; }
 
@@ -49,13 +48,13 @@ public sealed class WorkflowChoices
     /// <summary>True when <see cref="VendorCodeSource"/> is the program's sample only.</summary>
     public bool VendorCodeIsSample { get; internal set; }
 
-    /// <summary>The file suffix chosen in the questionnaire (PROMPT-SPECIFICATION.md, section 8).</summary>
+    /// <summary>The file suffix chosen in the questionnaire.</summary>
     public string? LibrarySuffix { get; internal set; }
 
     /// <summary>A short description of the chosen data for the prompt (encrypt and memory tasks).</summary>
     public string? EncryptDataDescription { get; internal set; }
 
-    /// <summary>What a task does with an existing file without the encryption marker (PROMPT-SPECIFICATION.md, section 9).</summary>
+    /// <summary>What a task does with an existing file without the encryption marker.</summary>
     public UnencryptedHandling Unencrypted { get; internal set; }
 
     /// <summary>The memory task's file ("readonly" or "readwrite").</summary>
@@ -75,31 +74,30 @@ public sealed class WorkflowChoices
     public LogoutTiming LogoutOf(IntegrationTask task) =>
         Logout.TryGetValue(task, out var timing) ? timing : LogoutTiming.AtApplicationExit;
 
-    /// <summary>Reuse the code's own login (PROMPT-SPECIFICATION.md, section 4).</summary>
+    /// <summary>Reuse the code's own login.</summary>
     public bool? ReuseSession { get; internal set; }
 
-    /// <summary>Extra files (PROMPT-SPECIFICATION.md, section 3).</summary>
+    /// <summary>Extra files.</summary>
     public List<string> ExtraFiles { get; } = new();
 
     /// <summary>
     /// True when the vendor chose to reuse and extend the Sentinel GARRINO code of an earlier
-    /// run even though GARRINO Integration Assistant did not write it (PROMPT-SPECIFICATION.md,
-    /// Questionnaire 11 and section 3).
+    /// run even though GARRINO Integration Assistant did not write it.
     /// </summary>
     public bool ReuseExistingGarrinoCode { get; internal set; }
 
     /// <summary>Files of Sentinel GARRINO code GARRINO Integration Assistant did not write, to be reused or to be added alongside (for the prompt).</summary>
     public List<string> ReusedGarrinoFiles { get; } = new();
 
-    /// <summary>Text for the prompt that warns the vendor's generated code contains a sample code string (PROMPT-SPECIFICATION.md, section 8).</summary>
+    /// <summary>Text for the prompt that warns the vendor's generated code contains a sample code string.</summary>
     public string? DemoVendorCodeWarning { get; internal set; }
 
     /// <summary>Safety plan.</summary>
     public SafetyPlan Safety { get; internal set; } = new();
 
     /// <summary>
-    /// The effect of the choices not covered by <see cref="FailureDescription"/>
-    /// (PROMPT-SPECIFICATION.md, section 6.1): what the code does with the failure, when and
+    /// The effect of the choices not covered by <see cref="FailureDescription"/>:
+    /// what the code does with the failure, when and
     /// where each call is made, and which logout rule each task keeps. The wording of code
     /// and messages is the assistant's to choose.
     /// </summary>
@@ -147,8 +145,7 @@ public sealed class WorkflowChoices
     }
 
     /// <summary>
-    /// The plain words for what the vendor chose as the failure behaviour (PROMPT-SPECIFICATION.md,
-    /// section 6.1).
+    /// The plain words for what the vendor chose as the failure behaviour.
     /// </summary>
     public string FailureDescription => Failure switch
     {

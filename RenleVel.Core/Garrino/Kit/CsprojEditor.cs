@@ -7,8 +7,7 @@ using RenleVel.Core.Planning;
 namespace RenleVel.Core.Garrino.Kit;
 
 /// <summary>
-/// Reading and planning edits for the test project's <c>.csproj</c> (spec section 9,
-/// "Test project modification").
+/// Reading and planning edits for the test project's <c>.csproj</c>.
 ///
 /// The file is read and written byte-for-byte except for the inserted blocks: every edit is a
 /// text patch through <see cref="TextPatcher"/>, never a re-serialization of the document,
