@@ -274,8 +274,8 @@ public static class GarrinoIntegrationKit
 
     private static (string Folder, string WindowsFileName) NativeLibrary(Context c)
         => c.Platform == KitPlatform.Win32
-            ? (c.Ldkdir("API", "Licensing", "C", "win32"), "libhasp_windows_" + c.Suffix + ".lib")
-            : (c.Ldkdir("API", "Licensing", "C", "x64"), "libhasp_windows_x64_" + c.Suffix + ".lib");
+            ? (c.GarrinoPath("API", "Licensing", "C", "win32"), "libhasp_windows_" + c.Suffix + ".lib")
+            : (c.GarrinoPath("API", "Licensing", "C", "x64"), "libhasp_windows_x64_" + c.Suffix + ".lib");
 
     private static string PlatformName(KitPlatform platform)
         => platform == KitPlatform.Win32 ? "Win32" : "x64";
@@ -333,7 +333,7 @@ public static class GarrinoIntegrationKit
     {
         var (libraryFolder, libraryFile) = NativeLibrary(c);
         var platform = PlatformName(c.Platform);
-        var cppFolder = c.Ldkdir("API", "Licensing", "Cpp");
+        var cppFolder = c.GarrinoPath("API", "Licensing", "Cpp");
         c.Nl = ProjectNewLine(c);
 
         // Every wrapper source except the haspmain.cpp example.
@@ -936,12 +936,12 @@ public static class GarrinoIntegrationKit
                 {
                     foreach (var file in manifestRun.Files)
                     {
-                        var remembered2 = file.Path.Replace('\\', '/');
-                        if (file.Origin == "kit" && Path.GetFileName(remembered2).Equals(fileName, StringComparison.OrdinalIgnoreCase)
-                            && !Path.IsPathRooted(remembered2) && !remembered2.Split('/').Contains("..")
-                            && File.Exists(FullPath(remembered2)))
+                        var recordedPath = file.Path.Replace('\\', '/');
+                        if (file.Origin == "kit" && Path.GetFileName(recordedPath).Equals(fileName, StringComparison.OrdinalIgnoreCase)
+                            && !Path.IsPathRooted(recordedPath) && !recordedPath.Split('/').Contains("..")
+                            && File.Exists(FullPath(recordedPath)))
                         {
-                            remembered = remembered2;
+                            remembered = recordedPath;
                         }
                     }
                 }
@@ -956,7 +956,7 @@ public static class GarrinoIntegrationKit
         public string FullPath(string relative) => Path.Combine(Inspection.SourceFolder, relative.Replace('/', Path.DirectorySeparatorChar));
         /// <exception cref="IOException"/>
         public string ReadProjectFile(string relative) => File.ReadAllText(FullPath(relative));
-        public string Ldkdir(params string[] parts) => Path.Combine(new[] { Root }.Concat(parts).ToArray());
+        public string GarrinoPath(params string[] parts) => Path.Combine(new[] { Root }.Concat(parts).ToArray());
         public bool HasEdit(string relative) => Edits.Any(e => string.Equals(ChangeSet.NormalizeRelativePath(e.RelativePath), ChangeSet.NormalizeRelativePath(relative), StringComparison.OrdinalIgnoreCase));
         public bool IsReplaced(string relative) => Edits.Any(e => e.ReplacesExisting && string.Equals(ChangeSet.NormalizeRelativePath(e.RelativePath), ChangeSet.NormalizeRelativePath(relative), StringComparison.OrdinalIgnoreCase));
         public string Verb(string relative, string whenNew = "Copy") => !HasEdit(relative) ? "" : IsReplaced(relative) ? "Replace" : whenNew;
