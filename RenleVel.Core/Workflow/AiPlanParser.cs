@@ -283,17 +283,17 @@ public static class AiPlanParser
             }
             else
             {
-                var number2 = 0;
+                var blockNumber = 0;
                 foreach (var block in blocksElement.EnumerateArray())
                 {
-                    number2++;
+                    blockNumber++;
                     if (block.ValueKind != JsonValueKind.Object
                         || !block.TryGetProperty("search", out var searchElement)
                         || searchElement.ValueKind != JsonValueKind.String
                         || !block.TryGetProperty("replace", out var replaceElement)
                         || replaceElement.ValueKind != JsonValueKind.String)
                     {
-                        problems.Add($"block {number2} needs a \"search\" text and a \"replace\" text.");
+                        problems.Add($"block {blockNumber} needs a \"search\" text and a \"replace\" text.");
                         continue;
                     }
 
@@ -301,11 +301,11 @@ public static class AiPlanParser
                     var replace = replaceElement.GetString() ?? "";
                     if (search.Length == 0)
                     {
-                        problems.Add($"block {number2} has an empty \"search\" text.");
+                        problems.Add($"block {blockNumber} has an empty \"search\" text.");
                     }
                     else if (Base64Run.IsMatch(replace))
                     {
-                        problems.Add($"block {number2} contains a long run of Base64 characters (200 or more), which could be a vendor code. Never write a vendor code; use the symbol from the integration notes.");
+                        problems.Add($"block {blockNumber} contains a long run of Base64 characters (200 or more), which could be a vendor code. Never write a vendor code; use the symbol from the integration notes.");
                     }
                     else
                     {
