@@ -49,7 +49,7 @@ internal static class VcxprojEditor
         // for a single-platform project, when it is global or already carries include/link
         // settings.
         var groups = ParseGroups(text);
-        var only_matching = request.PlatformsInProject.Count <= 1;
+        var onlyMatching = request.PlatformsInProject.Count <= 1;
         var applied = new List<Group>();
         foreach (var group in groups)
         {
@@ -57,14 +57,14 @@ internal static class VcxprojEditor
             {
                 continue;
             }
-            var carries_settings = group.Body.Contains("<AdditionalIncludeDirectories", StringComparison.Ordinal)
+            var carriesSettings = group.Body.Contains("<AdditionalIncludeDirectories", StringComparison.Ordinal)
                 || group.Body.Contains("<AdditionalDependencies", StringComparison.Ordinal)
                 || group.Body.Contains("<AdditionalLibraryDirectories", StringComparison.Ordinal);
-            var global_group = group.Condition is null;
-            var is_platform_group = group.Condition is not null
+            var isGlobalGroup = group.Condition is null;
+            var isPlatformGroup = group.Condition is not null
                 && group.Condition.Contains("$(Platform)", StringComparison.OrdinalIgnoreCase);
 
-            if (is_platform_group || (only_matching && (global_group || carries_settings)))
+            if (isPlatformGroup || (onlyMatching && (isGlobalGroup || carriesSettings)))
             {
                 applied.Add(group);
             }
@@ -73,12 +73,12 @@ internal static class VcxprojEditor
         // New content goes before the Microsoft.Cpp.targets import, or before the closing
         // Project tag when there is no such import.
         var targets = TargetsImport.Match(text);
-        int insert_at;
+        int insertAt;
         if (targets.Success)
         {
             // Through LineStart, not by subtracting the indent: a mixed-indent project would
             // put the import's own leading whitespace between the body and the tag.
-            insert_at = patcher.LineStart(targets.Index);
+            insertAt = patcher.LineStart(targets.Index);
         }
         else
         {
@@ -88,12 +88,12 @@ internal static class VcxprojEditor
                 error = "The project file has no Microsoft.Cpp.targets import and no closing Project tag.";
                 return false;
             }
-            insert_at = patcher.LineStart(close);
+            insertAt = patcher.LineStart(close);
         }
 
         // The wrapper's own sources have to be built and linked too; those the project already
         // includes are left alone.
-        var wrapper_sources = request.WrapperSources
+        var wrapperSources = request.WrapperSources
             .Where(source => !text.Contains("Include=\"" + source.Replace('/', '\\') + "\"", StringComparison.OrdinalIgnoreCase))
             .ToList();
 
@@ -112,10 +112,10 @@ internal static class VcxprojEditor
 
         // The ClCompile items go in an <ItemGroup>, never inside an <ItemDefinitionGroup>:
         // MSBuild treats unknown children of a definition group as item definitions.
-        if (wrapper_sources.Count > 0)
+        if (wrapperSources.Count > 0)
         {
             additions.Append(unit).Append("<ItemGroup>").Append(nl);
-            foreach (var source in wrapper_sources)
+            foreach (var source in wrapperSources)
             {
                 additions.Append(unit).Append(unit).Append("<ClCompile Include=\"")
                     .Append(source.Replace('/', '\\')).Append("\">").Append(nl);
@@ -136,7 +136,7 @@ internal static class VcxprojEditor
 
         if (additions.Length > 0)
         {
-            patcher.Insert(insert_at, additions.ToString());
+            patcher.Insert(insertAt, additions.ToString());
         }
 
         if (!patcher.HasChanges)
@@ -173,19 +173,19 @@ internal static class VcxprojEditor
             var condition = ConditionAttribute.Match(attrs) is { Success: true } a ? a.Groups["v"].Value : null;
             if (match.Groups["self"].Success)
             {
-                var height = match.Index + match.Length;
-                groups.Add(new Group(match.Index, height, height, height, true, condition, attrs, ""));
+                var end = match.Index + match.Length;
+                groups.Add(new Group(match.Index, end, end, end, true, condition, attrs, ""));
                 continue;
             }
-            var open_end = match.Index + match.Length;
-            var close_start = text.IndexOf("</ItemDefinitionGroup>", open_end, StringComparison.Ordinal);
-            if (close_start < 0)
+            var openEnd = match.Index + match.Length;
+            var closeStart = text.IndexOf("</ItemDefinitionGroup>", openEnd, StringComparison.Ordinal);
+            if (closeStart < 0)
             {
                 continue; // malformed; the group is skipped
             }
             groups.Add(new Group(
-                match.Index, open_end, close_start, close_start + "</ItemDefinitionGroup>".Length,
-                false, condition, attrs, text[open_end..close_start]));
+                match.Index, openEnd, closeStart, closeStart + "</ItemDefinitionGroup>".Length,
+                false, condition, attrs, text[openEnd..closeStart]));
         }
         return groups;
     }
@@ -265,17 +265,17 @@ internal static class VcxprojEditor
         }
         else
         {
-            var child_indent = indent + unit + unit;
+            var childIndent = indent + unit + unit;
             if (compile.SelfClosing)
             {
                 patcher.Replace(compile.Start, compile.OpenEnd,
-                    "<ClCompile>" + nl + child_indent
+                    "<ClCompile>" + nl + childIndent
                     + Property("AdditionalIncludeDirectories", $"{IncludeDirectory};%(AdditionalIncludeDirectories)") + nl
                     + indent + unit + "</ClCompile>");
             }
             else
             {
-                UpdateOrInsert(patcher, compile, "AdditionalIncludeDirectories", IncludeDirectory, null, child_indent, nl);
+                UpdateOrInsert(patcher, compile, "AdditionalIncludeDirectories", IncludeDirectory, null, childIndent, nl);
             }
         }
 
@@ -286,19 +286,19 @@ internal static class VcxprojEditor
         }
         else
         {
-            var child_indent = indent + unit + unit;
+            var childIndent = indent + unit + unit;
             if (link.SelfClosing)
             {
                 patcher.Replace(link.Start, link.OpenEnd,
-                    "<Link>" + nl + child_indent
+                    "<Link>" + nl + childIndent
                     + Property("AdditionalDependencies", $"{request.LibraryFile};%(AdditionalDependencies)") + nl
-                    + child_indent + Property("AdditionalLibraryDirectories", $"{LibraryDirectory};%(AdditionalLibraryDirectories)") + nl
+                    + childIndent + Property("AdditionalLibraryDirectories", $"{LibraryDirectory};%(AdditionalLibraryDirectories)") + nl
                     + indent + unit + "</Link>");
             }
             else
             {
-                UpdateOrInsert(patcher, link, "AdditionalDependencies", request.LibraryFile, request.LibraryFile, child_indent, nl);
-                UpdateOrInsert(patcher, link, "AdditionalLibraryDirectories", LibraryDirectory, null, child_indent, nl);
+                UpdateOrInsert(patcher, link, "AdditionalDependencies", request.LibraryFile, request.LibraryFile, childIndent, nl);
+                UpdateOrInsert(patcher, link, "AdditionalLibraryDirectories", LibraryDirectory, null, childIndent, nl);
             }
         }
 
