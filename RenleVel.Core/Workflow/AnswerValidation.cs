@@ -30,7 +30,7 @@ public sealed record AnswerValidation(
             case AnswerValidationKind.Integer:
                 return !long.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out long n) || n < Min || n > Max
                     ? Message ?? $"Please type a whole number from {Min} to {Max}."
-                    : (string?)null;
+                    : null;
             case AnswerValidationKind.AbsoluteFolder or AnswerValidationKind.FolderOutside:
                 // Requires a fully qualified (drive and path) folder, not a bare "\Windows" or "C:relative".
                 string absolute;

@@ -311,7 +311,7 @@ internal sealed partial class WorkflowRun
         foreach (string relative in ((IEnumerable<string>)
             [.._inspection.RelevantFiles(_parsed.Tasks), ..Choices.ExtraFiles,
              ..integrationFiles.Where(f => !ProjectInspector.IsInGarrinoFolder(f) && !AiPlanParser.IsProjectFile(f)),
-             ..(IEnumerable<string>)_inspection.Tests.Files]).Distinct(StringComparer.OrdinalIgnoreCase))
+             .._inspection.Tests.Files]).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             string full = Path.GetFullPath(Path.Combine(SourceFolder, relative.Replace('/', Path.DirectorySeparatorChar)));
             try
@@ -997,7 +997,7 @@ internal sealed partial class WorkflowRun
         if (!inspection.Exists || !inspection.Language.HasValue)
             inspection = _inspection;
 
-        var modules = (_applied?.Applied ?? (IEnumerable<AppliedFile>)Array.Empty<AppliedFile>())
+        var modules = (_applied?.Applied ?? Array.Empty<AppliedFile>())
             .Where(f => f.RelativePath.EndsWith(".py", StringComparison.OrdinalIgnoreCase))
             .Where(f => f.Action == EditAction.Modify || _fileInfo.TryGetValue(ChangeSet.NormalizeRelativePath(f.RelativePath), out var info) && info.Origin == EditOrigin.Ai)
             .Select(f => ChangeSet.NormalizeRelativePath(f.RelativePath).Replace('\\', '/'))
