@@ -22,7 +22,7 @@ public sealed class PromptInput
     public IReadOnlyList<GarrinoReference> References { get; init; } = [];
     public IReadOnlyList<PromptFile> Files { get; init; } = [];
     public IReadOnlyList<string> NewFileExtensions { get; init; } = [];
-    public int Budget { get; init; } = 150_000;
+    public int Budget { get; init; } = PromptBuilder.DefaultBudget;
 }
 
 public sealed record PromptItem(DisclosedFileKind Kind, string Name, string Text);

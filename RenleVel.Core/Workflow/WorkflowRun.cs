@@ -387,7 +387,7 @@ internal sealed partial class WorkflowRun
         {
             _ct.ThrowIfCancellationRequested();
             var backend = _active!;
-            var request = new AiRequest(backend.Model, system, messages.ToList(), 16000, EffortOf(backend.Id));
+            var request = new AiRequest(backend.Model, system, messages.ToList(), PromptBuilder.MaxOutputTokens, EffortOf(backend.Id));
             Log("ai_request", new
             {
                 backend = backend.Id,
