@@ -26,7 +26,7 @@ public sealed class QuestionPlanner
     /// <summary>Question id of the "SafetyStep conflict" question.</summary>
     public const string SafetyConflictQuestionId = "safety-conflict";
 
-    /// <summary>The id of the choice that lets the user type the path of a vendor code file (Requirement 67F).</summary>
+    /// <summary>The id of the choice that lets the user type the path of a vendor code file.</summary>
     public const string BrowseVendorCodeId = "browse";
 
     /// <summary>The badge shown on the demo vendor code choices.</summary>
@@ -50,7 +50,7 @@ public sealed class QuestionPlanner
     /// <summary>True when the user answered the conflict question with "a backup copy instead".</summary>
     private bool _commitReplacedByBackup;
 
-    /// <summary>True when the request and the Safety selector both asked for a different step (Requirement 67F).</summary>
+    /// <summary>True when the request and the Safety selector both asked for a different step.</summary>
     private readonly bool _safetyConflict;
     private readonly SafetyStep _conflictRequestStep;
     private readonly SafetyPreference _conflictBarStep;
@@ -84,7 +84,7 @@ public sealed class QuestionPlanner
         isSample || (!string.IsNullOrWhiteSpace(vendorCodeSource) &&
                      Path.GetFileNameWithoutExtension(vendorCodeSource).Equals("DEMOMA", StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>The warning about encrypting data with the demo vendor code (Requirement 67F, in simple words).</summary>
+    /// <summary>The warning about encrypting data with the demo vendor code (in simple words).</summary>
     public const string DemoVendorCodeEncryptionWarning =
         "Data that you encrypt now with the demo vendor code (DEMOMA or the Sentinel GARRINO sample vendor code) " +
         "can't be decrypted after the project switches to your production vendor code. Switch to the production " +
@@ -181,7 +181,7 @@ public sealed class QuestionPlanner
         }
     }
 
-    /// <summary>Set when the user chose to stop instead of changing the project (Requirement 67F).</summary>
+    /// <summary>Set when the user chose to stop instead of changing the project.</summary>
     public string? StopReason { get; private set; }
 
     /// <summary>Set when something prevents offering any choice at all.</summary>
@@ -204,7 +204,7 @@ public sealed class QuestionPlanner
     /// The questions that can be offered now, in order: the unanswered part of the order list (safety,
     /// vendor code, suffix, feature ID, placement, failure, logout, encryption, unencrypted recognition,
     /// memory, session, ambiguities) with the conditional questions only when the earlier answers need
-    /// them (Requirement 67). The wizard asks the first one, records the answer, and asks again.
+    /// them. The wizard asks the first one, records the answer, and asks again.
     /// </summary>
     public IReadOnlyList<Question> NextQuestions()
     {
@@ -214,7 +214,7 @@ public sealed class QuestionPlanner
             if (question is not null && !_answered.ContainsKey(question.Id))
             {
                 // A question that was answered before, but not usably, comes back with the problem
-                // described in it (Requirements 67F, 67G).
+                // described in it.
                 list.Add(_problems.TryGetValue(question.Id, out var problem)
                     ? question with { Problem = problem }
                     : question);
@@ -236,14 +236,14 @@ public sealed class QuestionPlanner
         }
 
         // The Safety selector and the request disagree: nothing else is planned before the user decides
-        // which one counts (Requirement 67F).
+        // which one counts.
         if (_safetyConflict && !_answered.ContainsKey(SafetyConflictQuestionId))
         {
             add(SafetyConflictQuestion());
             return list;
         }
 
-        // The V1 safety questions come before anything that changes the project (Requirements 18, 64, 67F).
+        // The V1 safety questions come before anything that changes the project.
         if (_wantsBackup is null || _wantsCommit is null)
         {
             AddSafetyQuestions(add);
@@ -571,7 +571,7 @@ public sealed class QuestionPlanner
     private Question EncryptQuestion()
     {
         // The candidates the inspection found, grouped by file, with the files that both save and load the
-        // settings first (Requirement 67F).
+        // settings first.
         var groups = _inspection.SettingsLocations
             .GroupBy(l => l.RelativePath, StringComparer.OrdinalIgnoreCase)
             .OrderByDescending(g => g.Any(l => l.Kind == "settings-save") && g.Any(l => l.Kind == "settings-load"))
@@ -605,7 +605,7 @@ public sealed class QuestionPlanner
             FreeTextLabel: "Describe the data");
     }
 
-    /// <summary>What should happen to unencrypted files from earlier versions (Requirement 67F).</summary>
+    /// <summary>What should happen to unencrypted files from earlier versions.</summary>
     private static Question UnencryptedQuestion() => new(
         "unencrypted-data", "UnencryptedData",
         "Your users may already have unencrypted files from earlier versions. What should happen when the application finds one?",
@@ -671,7 +671,7 @@ public sealed class QuestionPlanner
         var id = "ambiguity-" + (index + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
         var options = new List<QuestionOption>();
 
-        // One option per file that starts the program; the first is the default (Requirement 23D).
+        // One option per file that starts the program; the first is the default.
         if (text.StartsWith("Several entry points", StringComparison.Ordinal))
         {
             // Only the real entry points, one per file.
@@ -730,7 +730,7 @@ public sealed class QuestionPlanner
     private static string StepName(SafetyStep step) => step == SafetyStep.Commit ? "git commit" : "backup copy";
 
     /// <summary>
-    /// The options the two safety questions share. The git commit options are shown always, per Requirement 64,
+    /// The options the two safety questions share. The git commit options are shown always,
     /// but disabled with the reason when the folder isn't a usable repository.
     /// </summary>
     private List<QuestionOption> SafetyOptions(SafetyStep? suggested, string suggestedReason)
@@ -770,7 +770,7 @@ public sealed class QuestionPlanner
     /// <summary>
     /// The "which safety step?" and, after that, the commit-only follow-ups (backup copy instead, a branch,
     /// the uncommitted changes, the message). They are planned and asked one at a time, because the
-    /// follow-ups depend on the folder it runs in and on the answer above (Requirement 64).
+    /// follow-ups depend on the folder it runs in and on the answer above.
     /// </summary>
     private void AddSafetyQuestions(Action<Question?> add)
     {
@@ -871,7 +871,7 @@ public sealed class QuestionPlanner
     }
 
     /// <returns>
-    /// Why the answer couldn't be used, or <c>null</c> when it was (Requirement 67G).
+    /// Why the answer couldn't be used, or <c>null</c> when it was.
     /// </returns>
     public string? Record(Question question, Answer answer)
     {
@@ -919,7 +919,7 @@ public sealed class QuestionPlanner
         {
             // The effects of the answer couldn't be applied (the backup folder can't be used).
             // The question is asked again with the problem described above it; the answer that was shown
-            // back is replaced by the next one (Requirements 67F, 67G).
+            // back is replaced by the next one.
             _answered.Remove(question.Id);
             _answerOrder.Remove(question.Id);
             _problems[question.Id] = unusable;
@@ -1205,7 +1205,7 @@ public sealed class QuestionPlanner
         if (option.Id is "alongside" or "reuse")
         {
             // The files with the existing Sentinel GARRINO calls (outside an "garrino" folder) are added to the files
-            // the AI sees; "Reuse and extend" also remembers them as reused Sentinel GARRINO code (Requirement 67D).
+            // the AI sees; "Reuse and extend" also remembers them as reused Sentinel GARRINO code.
             foreach (var file in (_inspection.UnmanagedGarrinoUsage.Count > 0 ? _inspection.UnmanagedGarrinoUsage : _inspection.ExistingGarrinoUsage)
                 .Select(l => l.RelativePath)
                 .Where(p => !p.Split('/').Any(s => s.Equals("garrino", StringComparison.OrdinalIgnoreCase)))
