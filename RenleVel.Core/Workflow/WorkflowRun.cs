@@ -1183,7 +1183,7 @@ internal sealed partial class WorkflowRun
             : "... (the beginning is left out)\n" + output[^BuildOutputCharsForAi..];
     }
 
-    private int BatchSize => Math.Clamp((_prefs?.QuestionBatchSize ?? 3), 1, 10);
+    private int BatchSize => Math.Clamp((_prefs?.QuestionBatchSize ?? RunPreferences.DefaultQuestionBatchSize), 1, 10);
 
 
     internal static string AppVersion { get; } = typeof(WorkflowRun).Assembly.GetName().Version?.ToString(3) ?? "unknown";
