@@ -311,7 +311,7 @@ internal sealed partial class WorkflowRun
         foreach (string relative in ((IEnumerable<string>)
             [.._inspection.RelevantFiles(_parsed.Tasks), ..Choices.ExtraFiles,
              ..integrationFiles.Where(f => !ProjectInspector.IsInGarrinoFolder(f) && !AiPlanParser.IsProjectFile(f)),
-             ..(IEnumerable<string>)_inspection.Tests.Files]).Distinct(StringComparer.OrdinalIgnoreCase))
+             .._inspection.Tests.Files]).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             string full = Path.GetFullPath(Path.Combine(SourceFolder, relative.Replace('/', Path.DirectorySeparatorChar)));
             try
@@ -387,7 +387,7 @@ internal sealed partial class WorkflowRun
         {
             _ct.ThrowIfCancellationRequested();
             var backend = _active!;
-            var request = new AiRequest(backend.Model, system, messages.ToList(), 16000, EffortOf(backend.Id));
+            var request = new AiRequest(backend.Model, system, messages.ToList(), PromptBuilder.MaxOutputTokens, EffortOf(backend.Id));
             Log("ai_request", new
             {
                 backend = backend.Id,
@@ -997,7 +997,7 @@ internal sealed partial class WorkflowRun
         if (!inspection.Exists || !inspection.Language.HasValue)
             inspection = _inspection;
 
-        var modules = (_applied?.Applied ?? (IEnumerable<AppliedFile>)Array.Empty<AppliedFile>())
+        var modules = (_applied?.Applied ?? Array.Empty<AppliedFile>())
             .Where(f => f.RelativePath.EndsWith(".py", StringComparison.OrdinalIgnoreCase))
             .Where(f => f.Action == EditAction.Modify || _fileInfo.TryGetValue(ChangeSet.NormalizeRelativePath(f.RelativePath), out var info) && info.Origin == EditOrigin.Ai)
             .Select(f => ChangeSet.NormalizeRelativePath(f.RelativePath).Replace('\\', '/'))
@@ -1183,7 +1183,7 @@ internal sealed partial class WorkflowRun
             : "... (the beginning is left out)\n" + output[^BuildOutputCharsForAi..];
     }
 
-    private int BatchSize => Math.Clamp((_prefs?.QuestionBatchSize ?? 3), 1, 10);
+    private int BatchSize => Math.Clamp((_prefs?.QuestionBatchSize ?? RunPreferences.DefaultQuestionBatchSize), 1, 10);
 
 
     internal static string AppVersion { get; } = typeof(WorkflowRun).Assembly.GetName().Version?.ToString(3) ?? "unknown";
