@@ -50,7 +50,7 @@ internal sealed partial class WorkflowRun
 
     private readonly HashSet<string> _confirmedBackends = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-    private readonly WorkflowServices _s;
+    private readonly WorkflowServices _services;
     private readonly IVendorInteraction _ui;
     private readonly string _requestText;
     private readonly RunPreferences _prefs;
@@ -84,9 +84,9 @@ internal sealed partial class WorkflowRun
 
     /// <summary>Display name of a backend id. Unknown ids are copied as they are.</summary>
     private string DisplayNameOf(string backendId) =>
-        _s.Registry.Backends.FirstOrDefault(b => string.Equals(b.Id, backendId, StringComparison.OrdinalIgnoreCase))?.DisplayName ?? backendId;
+        _services.Registry.Backends.FirstOrDefault(b => string.Equals(b.Id, backendId, StringComparison.OrdinalIgnoreCase))?.DisplayName ?? backendId;
 
-    private DateOnly Today => DateOnly.FromDateTime(_s.Clock.GetLocalNow().DateTime);
+    private DateOnly Today => DateOnly.FromDateTime(_services.Clock.GetLocalNow().DateTime);
 
     /// <summary>Desktop Reasoning override wins for the run; otherwise the persisted value; otherwise backend default.</summary>
     private string EffortOf(string backendId)
@@ -95,15 +95,15 @@ internal sealed partial class WorkflowRun
             return AppSettings.NormalizeEffort(_prefs.Effort);
         return backendId.ToLowerInvariant() switch
         {
-            "synapse" => _s.Settings.SynapseEffort,
-            "opencode-go" => _s.Settings.OpenCodeGoEffort,
-            _ => AppSettings.NormalizeEffort(_s.Settings.Get(backendId.Replace('-', '_').ToLowerInvariant(), "effort", ""))
+            "synapse" => _services.Settings.SynapseEffort,
+            "opencode-go" => _services.Settings.OpenCodeGoEffort,
+            _ => AppSettings.NormalizeEffort(_services.Settings.Get(backendId.Replace('-', '_').ToLowerInvariant(), "effort", ""))
         };
     }
 
     /// <summary>Data policy of a backend, from its registered descriptor (the single source).</summary>
     private string DataPolicyOf(string backendId) =>
-        _s.Registry.Backends.FirstOrDefault(b => string.Equals(b.Id, backendId, StringComparison.OrdinalIgnoreCase))?.DataPolicy
+        _services.Registry.Backends.FirstOrDefault(b => string.Equals(b.Id, backendId, StringComparison.OrdinalIgnoreCase))?.DataPolicy
         ?? BackendCatalog.DataPolicyOf(backendId);
 
     // -------------------------------------------------------------- the transfer
@@ -113,11 +113,11 @@ internal sealed partial class WorkflowRun
     {
         Progress(WorkflowState.Disclosure, "Please confirm what is sent to the AI.");
 
-        string backendId = _s.Selection.ActiveBackendId();
+        string backendId = _services.Selection.ActiveBackendId();
         if (!string.IsNullOrWhiteSpace(_prefs?.BackendId))
         {
             string asked = _prefs.BackendId.Trim();
-            var requested = _s.Registry.Backends.FirstOrDefault(b =>
+            var requested = _services.Registry.Backends.FirstOrDefault(b =>
                 string.Equals(b.Id, asked, StringComparison.OrdinalIgnoreCase));
             if (requested is null)
             {
@@ -132,14 +132,14 @@ internal sealed partial class WorkflowRun
 
         string model = (!string.IsNullOrWhiteSpace(_prefs?.Model)
             ? _prefs.Model
-            : _s.Selection.SelectedModel(backendId)).Trim();
+            : _services.Selection.SelectedModel(backendId)).Trim();
         if (model.Length == 0)
         {
             Say($"No model is selected for {display}. Choose a model in Settings; nothing was sent.");
             throw End(WorkflowState.Failed);
         }
 
-        (bool allowed, string why) = _s.Policy.Evaluate(backendId, model, Today);
+        (bool allowed, string why) = _services.Policy.Evaluate(backendId, model, Today);
         if (!allowed)
         {
             Say($"The model {model} of {display} can't be used: {why} Nothing was sent.");
@@ -149,7 +149,7 @@ internal sealed partial class WorkflowRun
         IAiProvider provider;
         try
         {
-            provider = _s.Registry.Create(backendId);
+            provider = _services.Registry.Create(backendId);
         }
         catch (AiProviderException ex)
         {
@@ -195,7 +195,7 @@ internal sealed partial class WorkflowRun
 
     /// <summary>The address of a backend, from the catalogue and the settings.</summary>
     private string AddressOf(string backendId)
-        => BackendCatalog.AddressOf(backendId, _s.Settings);
+        => BackendCatalog.AddressOf(backendId, _services.Settings);
 
     private Disclosure MakeDisclosure(string backendId, string display, string model)
     {
@@ -453,7 +453,7 @@ internal sealed partial class WorkflowRun
     private void GiveReceipt(ActiveBackend backend, CallInfo info, AiReply reply)
     {
         var receipt = new TransferReceipt(backend.Id, backend.DisplayName, backend.Model, AddressOf(backend.Id),
-            _s.Clock.GetUtcNow(), info.Kind, info.Items.ToList(), EffectText, reply.RequestId);
+            _services.Clock.GetUtcNow(), info.Kind, info.Items.ToList(), EffectText, reply.RequestId);
         Log("receipt", new
         {
             backend = receipt.BackendId,
@@ -492,9 +492,9 @@ internal sealed partial class WorkflowRun
     private IReadOnlyList<BackendAlternative> Alternatives(string activeId)
     {
         var result = new List<BackendAlternative>();
-        foreach (var backend in _s.Selection.Alternatives(activeId))
+        foreach (var backend in _services.Selection.Alternatives(activeId))
         {
-            string model = _s.Selection.SelectedModel(backend.Id).Trim();
+            string model = _services.Selection.SelectedModel(backend.Id).Trim();
             bool usable;
             string reason = null;
             if (model.Length == 0)
@@ -504,7 +504,7 @@ internal sealed partial class WorkflowRun
             }
             else
             {
-                var (allowed, why) = _s.Policy.Evaluate(backend.Id, model, Today);
+                var (allowed, why) = _services.Policy.Evaluate(backend.Id, model, Today);
                 usable = allowed;
                 if (!allowed)
                     reason = why;
@@ -515,7 +515,7 @@ internal sealed partial class WorkflowRun
                 string secret = null;
                 try
                 {
-                    secret = _s.Credentials.GetSecret(backend.Id);
+                    secret = _services.Credentials.GetSecret(backend.Id);
                 }
                 catch (Exception ex) when (ex is not OutOfMemoryException)
                 {
@@ -527,7 +527,7 @@ internal sealed partial class WorkflowRun
                     usable = false;
                     reason = $"No credential is saved for {backend.DisplayName} in Settings.";
                 }
-                else if (backend.Id == "synapse" && string.IsNullOrWhiteSpace(_s.Settings.SynapseBaseUrl))
+                else if (backend.Id == "synapse" && string.IsNullOrWhiteSpace(_services.Settings.SynapseBaseUrl))
                 {
                     usable = false;
                     reason = "The Synapse base URL is not set in Settings.";
@@ -589,7 +589,7 @@ internal sealed partial class WorkflowRun
     {
         try
         {
-            var info = await _s.Selection.DescribeWithServiceModelsAsync(_active!.Id, _ct, true).ConfigureAwait(false);
+            var info = await _services.Selection.DescribeWithServiceModelsAsync(_active!.Id, _ct, true).ConfigureAwait(false);
             return info.AllowedModels.Select(m => m.Id)
                 .Where(id => !string.Equals(id, _active.Model, StringComparison.OrdinalIgnoreCase))
                 .ToList();
@@ -614,7 +614,7 @@ internal sealed partial class WorkflowRun
             Say($"That is the model that just failed ({id}). Choose another one, or retry.");
             return false;
         }
-        var (allowed, why) = _s.Policy.Evaluate(_active.Id, id, Today);
+        var (allowed, why) = _services.Policy.Evaluate(_active.Id, id, Today);
         if (!allowed)
         {
             Say($"{id} can't be used: {why}");
@@ -634,7 +634,7 @@ internal sealed partial class WorkflowRun
     /// <summary>Switches to another backend; a backend the user has not confirmed yet gets its own disclosure first.</summary>
     private async Task<bool> TrySwitchAsync(string backendId)
     {
-        var target = _s.Registry.Backends.FirstOrDefault(b =>
+        var target = _services.Registry.Backends.FirstOrDefault(b =>
             string.Equals(b.Id, backendId?.Trim(), StringComparison.OrdinalIgnoreCase));
         if (target is null || string.Equals(target.Id, _active!.Id, StringComparison.OrdinalIgnoreCase))
         {
@@ -653,7 +653,7 @@ internal sealed partial class WorkflowRun
         IAiProvider provider;
         try
         {
-            provider = _s.Registry.Create(target.Id);
+            provider = _services.Registry.Create(target.Id);
         }
         catch (AiProviderException error)
         {
@@ -716,7 +716,7 @@ internal sealed partial class WorkflowRun
                         BackupStage.Copying => ProgressPhase.BackupCopying,
                         BackupStage.Verifying => ProgressPhase.BackupVerifying,
                         _ => ProgressPhase.BackupVerified,
-                    })) { Preflight = p.Preflight }), _ct, _s.FreeSpaceOf), CancellationToken.None).ConfigureAwait(false);
+                    })) { Preflight = p.Preflight }), _ct, _services.FreeSpaceOf), CancellationToken.None).ConfigureAwait(false);
 
             Log("safety_step", new
             {
@@ -751,13 +751,13 @@ internal sealed partial class WorkflowRun
 
         if (safety.Commit)
         {
-            GitStatus status = _s.Git.GetStatus(SourceFolder);
+            GitStatus status = _services.Git.GetStatus(SourceFolder);
             var handling = safety.IncludeUncommittedChanges
                 ? UncommittedChangesHandling.IncludeInSnapshot
                 : UncommittedChangesHandling.Abort;
 
             SafetyStepResult commit = await Task.Run(() =>
-                new GitSafetyStep(_s.Git).Run(status, safety.CommitMessage, handling, SourceFolder), _ct).ConfigureAwait(false);
+                new GitSafetyStep(_services.Git).Run(status, safety.CommitMessage, handling, SourceFolder), _ct).ConfigureAwait(false);
 
             Log("safety_step", new
             {
@@ -917,7 +917,7 @@ internal sealed partial class WorkflowRun
         if (deleteCreatedFiles is null && created.Count > 0)
             deleteCreated = await _ui.ConfirmDeleteCreatedFilesAsync(created, _ct).ConfigureAwait(false);
 
-        RollbackResult result = await Task.Run(() => _s.Rollback.Rollback(record, applied, deleteCreated), _ct).ConfigureAwait(false);
+        RollbackResult result = await Task.Run(() => _services.Rollback.Rollback(record, applied, deleteCreated), _ct).ConfigureAwait(false);
 
         Log("rollback", new { Kind = record.Kind.ToString(), deleteCreatedFiles = deleteCreated, result.Succeeded, result.Restored, result.Deleted, result.DeletedDirectories, result.LeftInPlace, result.Errors });
 
@@ -993,7 +993,7 @@ internal sealed partial class WorkflowRun
         // The integration may have added a project or another module: the snapshot from the start of the run then no longer
         // covers the build the kit now needs. Inspect again so the build system, the frameworks and the project list match
         // the files actually on disk; the manifest of this run has already been written.
-        ProjectInspection inspection = _s.Inspector.Inspect(SourceFolder, _parsed, _garrino);
+        ProjectInspection inspection = _services.Inspector.Inspect(SourceFolder, _parsed, _garrino);
         if (!inspection.Exists || !inspection.Language.HasValue)
             inspection = _inspection;
 
@@ -1014,7 +1014,7 @@ internal sealed partial class WorkflowRun
         {
             using var wait = StartTicker(t => new ProgressDetail(phase, stepNumber, 0, stepText, t,
                 ProgressDetail.CanStop(phase)));
-            raw = await Task.Run(() => _s.BuildVerifier.Verify(inspection, modules, _ct, step =>
+            raw = await Task.Run(() => _services.BuildVerifier.Verify(inspection, modules, _ct, step =>
             {
                 phase = step.IsTest ? ProgressPhase.Testing : ProgressPhase.Building;
                 stepText = step.Description;
@@ -1202,7 +1202,7 @@ internal sealed partial class WorkflowRun
     public WorkflowRun(WorkflowServices services, IVendorInteraction ui, CancellationToken ct,
         string requestText, RunPreferences preferences = null)
     {
-        _s = services;
+        _services = services;
         _ui = ui;
         _ct = ct;
         _requestText = requestText;
@@ -1259,14 +1259,14 @@ internal sealed partial class WorkflowRun
     /// <summary>Creates the session log, the redactor with every saved credential, and the prompt builder.</summary>
     private void StartSession()
     {
-        var redactor = _s.Redactor ?? new SecretRedactor();
-        foreach (var backend in _s.Registry.Backends)
+        var redactor = _services.Redactor ?? new SecretRedactor();
+        foreach (var backend in _services.Registry.Backends)
         {
-            try { redactor.Register(_s.Credentials.GetSecret(backend.Id)); }
+            try { redactor.Register(_services.Credentials.GetSecret(backend.Id)); }
             catch (Exception ex) when (ex is not OutOfMemoryException) { }
         }
 
-        var log = _s.SessionLogFactory(redactor);
+        var log = _services.SessionLogFactory(redactor);
         _session = new SessionContext(log, redactor, new VendorCodeScrubber());
         _prompts = new PromptBuilder(_session.Scrubber, redactor);
     }
@@ -1420,14 +1420,14 @@ internal sealed partial class WorkflowRun
     /// <summary>Checks everything about the project the AI is not used for. Nothing is changed here.</summary>
     private void InspectProject()
     {
-        _garrino = _s.GarrinoLocator();
+        _garrino = _services.GarrinoLocator();
         if (!_garrino.IsFound)
         {
             Say(_garrino.NotFoundMessage ?? "Sentinel GARRINO was not found on this computer.");
             throw End(WorkflowState.Failed);
         }
 
-        ProjectInspection inspection = _inspection = _s.Inspector.Inspect(_parsed.SourceFolder, _parsed, _garrino);
+        ProjectInspection inspection = _inspection = _services.Inspector.Inspect(_parsed.SourceFolder, _parsed, _garrino);
         Log("inspection", new
         {
             folder = inspection.SourceFolder,
@@ -1568,7 +1568,7 @@ internal sealed partial class WorkflowRun
     {
         Progress(WorkflowState.Clarifying, "A few questions before I plan the change.");
 
-        _planner = new QuestionPlanner(_parsed, _inspection, _garrino, _s.Settings, _prefs);
+        _planner = new QuestionPlanner(_parsed, _inspection, _garrino, _services.Settings, _prefs);
         var attempts = new Dictionary<string, int>(StringComparer.Ordinal);
 
         for (;;)
@@ -1751,7 +1751,7 @@ internal sealed partial class WorkflowRun
         return new ManifestRun
         {
             RunId = _runId,
-            TimeUtc = _s.Clock.GetUtcNow().UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
+            TimeUtc = _services.Clock.GetUtcNow().UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
             AppVersion = AppVersion,
             GarrinoVersion = _garrino.Version ?? "",
             VendorCodeSource = Path.GetFileName(batchPath),
@@ -2137,7 +2137,7 @@ internal sealed partial class WorkflowRun
     {
         get
         {
-            TimeSpan value = _s.ProgressInterval ?? DefaultProgressInterval;
+            TimeSpan value = _services.ProgressInterval ?? DefaultProgressInterval;
             return value > TimeSpan.Zero ? value : DefaultProgressInterval;
         }
     }
