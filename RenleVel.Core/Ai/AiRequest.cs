@@ -17,13 +17,13 @@ public sealed record AiReply(
 	string RequestId);
 
 /// <summary>
-/// モデル選択 combo の 1 項目。<see cref="Selectable"/>=false は未実装 API などで
-/// 項目自体を押せなくし、<see cref="BlockedReason"/> でその旨を示す。
+/// One item of the model choice combo box. <see cref="Selectable"/>=false (an API not supported yet, say)
+/// makes the item itself unselectable, and <see cref="BlockedReason"/> says why.
 /// </summary>
 public sealed record AiModelInfo(
 	string Id,
 	string DisplayName,
 	bool Selectable,
 	string BlockedReason = "",
-	// どの HTTP 仕様で話すか
+	// Which HTTP API format the model speaks
 	string ApiFormat = "");

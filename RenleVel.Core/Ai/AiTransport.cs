@@ -30,10 +30,10 @@ public sealed class AiProviderException : Exception
 
 	public string? RequestId { get; }
 
-	/// <summary>サーバが返した待機時間。呼出側で上限を掛けて使う。</summary>
+	/// <summary>The wait the server asked for. The caller caps it before using it.</summary>
 	public TimeSpan? RetryAfter { get; }
 
-	/// <summary>利用上限系か。</summary>
+	/// <summary>Whether it is a usage-limit error.</summary>
 	public bool IsLimit => Kind is AiErrorKind.QuotaExceeded or AiErrorKind.RateLimit;
 
 	public bool IsRetryable => Kind is AiErrorKind.Network or AiErrorKind.Timeout
@@ -41,32 +41,32 @@ public sealed class AiProviderException : Exception
 }
 
 /// <summary>
-/// Transport の差し替え口。実運用は HttpClient、テストは handler 差し替え +
-/// <see cref="Delay"/> 0 固定の fake Delay で決定的に回す。
+/// Where the transport can be replaced. In real use it is HttpClient; tests replace the handler and
+/// pass a fake <see cref="Delay"/> that always waits 0, so they run deterministically.
 /// </summary>
 public sealed class AiTransportOptions
 {
-	/// <summary>呼出全体の期限。リトライ上限を掛けてもこれを超えない。</summary>
+	/// <summary>The time limit of the whole call. Retries never take it past this.</summary>
 	public TimeSpan OverallTimeout { get; init; } = TimeSpan.FromSeconds(900);
 
-	/// <summary>1 試行の期限。</summary>
+	/// <summary>The time limit of one attempt.</summary>
 	public TimeSpan AttemptTimeout { get; init; } = TimeSpan.FromSeconds(300);
 
-	/// <summary>瞬断系リトライの最大回数（最初の試行を除く）。</summary>
+	/// <summary>The most retries after a transient failure (not counting the first attempt).</summary>
 	public int MaxRetries { get; init; } = 3;
 
-	/// <summary>応答本文の上限。</summary>
+	/// <summary>The largest response body.</summary>
 	public long MaxResponseBytes { get; init; } = 8L * 1024 * 1024;
 
-	/// <summary>注入時は handler の寿命を呼出側が持つ。未指定は既定 handler。</summary>
+	/// <summary>When given, the caller owns the handler's lifetime. Unset: the default handler.</summary>
 	public Func<HttpMessageHandler>? HandlerFactory { get; init; }
 
 	public TimeProvider Clock { get; init; } = TimeProvider.System;
 
-	// ローカル日付
+	// The local date
 	internal DateOnly Today => DateOnly.FromDateTime(Clock.GetLocalNow().DateTime);
 
-	/// <summary>待機。注入可能で、テストは TimeSpan.Zero 固定の fake を渡す。</summary>
+	/// <summary>The wait. It can be replaced; tests pass a fake that always waits TimeSpan.Zero.</summary>
 	public Func<TimeSpan, CancellationToken, Task> Delay { get; init; } =
 		(d, ct) => Task.Delay(d, ct);
 }

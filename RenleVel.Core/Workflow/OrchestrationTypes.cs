@@ -6,48 +6,48 @@ using RenleVel.Core.Security;
 namespace RenleVel.Core.Workflow;
 
 /// <summary>
-/// 사용자의 승인을 받기 위해 확인 화면에 보여 줄 계획(PlanView).
+/// The plan shown on the review screen for the user's approval (PlanView).
 /// </summary>
 public sealed record PlanView
 {
-    /// <summary>요구에 대한 평가(종류).</summary>
+    /// <summary>The assessment of the request (its kind).</summary>
     public PlanKind Kind { get; init; }
 
-    /// <summary>수행할 작업 요약.</summary>
+    /// <summary>A summary of the work to be done.</summary>
     public string Summary { get; init; } = "";
 
-    /// <summary>파일 Backup·추가 미리보기.</summary>
+    /// <summary>The preview of each file's backup or addition.</summary>
     public IReadOnlyList<FilePreview> Files { get; init; } = Array.Empty<FilePreview>();
 
-    /// <summary>Project 구성 Change 요약(예: "Overlay 경로 추가").</summary>
+    /// <summary>A summary of the changes to the project's configuration.</summary>
     public IReadOnlyList<string> ProjectChanges { get; init; } = Array.Empty<string>();
 
-    /// <summary>참고 문서(서적 페이지·공식 문서).</summary>
+    /// <summary>The reference documents (official documentation pages).</summary>
     public IReadOnlyList<string> Citations { get; init; } = Array.Empty<string>();
 
-    /// <summary>후속 확인 사항(예: "Local I/F Emulation 신호 확인").</summary>
+    /// <summary>What to check afterwards.</summary>
     public string Verification { get; init; } = "";
 
-    /// <summary>실패했을 때의 안전 단계.</summary>
+    /// <summary>The safety step for when something fails.</summary>
     public string SafetyStep { get; init; } = "";
 
-    /// <summary>경고(경계 위반 가능성 등).</summary>
+    /// <summary>Warnings (a possible boundary violation, for example).</summary>
     public IReadOnlyList<string> Warnings { get; init; } = Array.Empty<string>();
 
-    /// <summary>계획의 개정 번호(최초 작성 1).</summary>
+    /// <summary>The plan's revision number (1 for the first draft).</summary>
     public int Revision { get; init; } = 1;
 
-    /// <summary>초안 검증 후 수정을 반복한 번호. 0은 재수정 없이 바로 확정되었다는 뜻.</summary>
+    /// <summary>How many repairs followed the draft's validation. 0 means it was accepted as it was.</summary>
     public int RepairAttempt { get; init; }
 
-    /// <summary>수정 요청으로 재생성된 경우, 이전 개정에서 바뀐 부분의 한 줄씩 사람용 설명.</summary>
+    /// <summary>When a change request made the plan again: what changed since the last revision, one line each, for people.</summary>
     public IReadOnlyList<string> ChangedSinceLast { get; init; } = Array.Empty<string>();
 
-    /// <summary>이 작업으로 실제로 이루어지는 효과를 한 줄로 묶은 문장.</summary>
+    /// <summary>One sentence that sums up what this work actually does.</summary>
     public string EffectSentence { get; init; } = "";
 }
 
-/// <summary>계획에 대해 사용자가 고르는 결정(승인/거부/수정 요청).</summary>
+/// <summary>The user's decision on the plan (approve, reject, or request changes).</summary>
 public sealed record PlanDecision(PlanDecisionKind Kind, string? Text = null)
 {
     public static PlanDecision Approve { get; } = new(PlanDecisionKind.Approve);
@@ -56,7 +56,7 @@ public sealed record PlanDecision(PlanDecisionKind Kind, string? Text = null)
     public static PlanDecision RequestChanges(string text) => new(PlanDecisionKind.RequestChanges, text);
 }
 
-/// <summary>오류가 난 Backend 대신 고를 수 있는 다른 Backend 하나.</summary>
+/// <summary>Another backend that can be chosen instead of the one that failed.</summary>
 public sealed record BackendAlternative(
     string Id,
     string DisplayName,
@@ -64,7 +64,7 @@ public sealed record BackendAlternative(
     bool Usable,
     string Reason);
 
-/// <summary>사용자에게 보일 Backend 오류 정보.</summary>
+/// <summary>What the user is shown of a backend error.</summary>
 public sealed record BackendErrorInfo(
     string BackendId,
     string DisplayName,
@@ -73,17 +73,17 @@ public sealed record BackendErrorInfo(
     bool IsLimit,
     IReadOnlyList<BackendAlternative> Alternatives)
 {
-    /// <summary>오류가 난 현재 Backend의 Model(없으면 빈 문자열).</summary>
+    /// <summary>The model of the current backend that failed (empty if none).</summary>
     public string Model { get; init; } = "";
 
-    /// <summary>이 오류 화면에서 현재와 다른 Model을 고를 수 있으면 true.</summary>
+    /// <summary>True when another model than the current one can be chosen on this error screen.</summary>
     public bool CanChangeModel { get; init; }
 
-    /// <summary>현재가 아닌 다른 Model(CanChangeModel일 때만).</summary>
+    /// <summary>The models other than the current one (only with CanChangeModel).</summary>
     public IReadOnlyList<string> OtherModels { get; init; } = Array.Empty<string>();
 }
 
-/// <summary>Backend 실패 시 계획서 결정과는 별도로, Backend 전환/Model 변경/다시 시도/취소만 고를 수 있는 선택.</summary>
+/// <summary>The choice after a backend failure, apart from the decision on the plan: switch backend, change model, retry, or cancel.</summary>
 public sealed record BackendErrorChoice(BackendErrorChoiceKind Kind, string? BackendId = null, string? Model = null)
 {
     public static BackendErrorChoice Retry { get; } = new(BackendErrorChoiceKind.Retry);
