@@ -28,7 +28,7 @@ internal static class CsprojEditor
 {
     public sealed record Request(
         bool IsSdkStyle,                                  // legacy projects import MSBuildToolsPath targets file; SDK style has no such import line
-        (string Include, string Path)? AssemblyReference, // (Reference Include, HintPath), e.g. ("Cetera.Client.Module", @"..\..\..\..\bin\Debug\net10.0-windows\Cetera.Client.Module.dll")
+        (string Include, string Path)? AssemblyReference, // (Reference Include, HintPath), e.g. ("hasp_net_windows", @"garrino\hasp_net_windows.dll")
         IReadOnlyList<string> CopyToOutput,               // data files (CSV) missing from the csproj, project-relative, copied to the output directory
         (string Include, string Version)? PackageReference,
         string? CompileFile);                             // vendored manual-fallback source, project-relative

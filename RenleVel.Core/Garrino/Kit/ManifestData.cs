@@ -34,7 +34,7 @@ public sealed record ManifestRun
     public string RunId { get; init; } = "";            // "20260614-154008-APICall"
     public string TimeUtc { get; init; } = "";
     public string AppVersion { get; init; } = "";
-    public string GarrinoVersion { get; init; } = "";       // the Cetera.Client.Module.dll identity; one run = one source drop = one DLL
+    public string GarrinoVersion { get; init; } = "";       // the version of the Sentinel GARRINO install the run used
     public string VendorCodeSource { get; init; } = ""; // Embedded | Folder
     public string VendorCodeBatch { get; init; } = "";
     public string LibrarySuffix { get; init; } = "";    // e.g. "0614154044Q3"
