@@ -18,7 +18,7 @@ public sealed record StepResult
     /// <summary>The step the run completed and how it ended.</summary>
     public required StepKind Step { get; init; }
 
-    /// <summary>Where the Mac app goes next.</summary>
+    /// <summary>What the client (Claude Code) does next.</summary>
     public required string NextAction { get; init; }
 
     /// <summary>The failure message — on a <c>Blocked</c> step result, or a broken <c>Waiting</c> input.</summary>
