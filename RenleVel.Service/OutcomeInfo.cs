@@ -4,8 +4,7 @@ namespace RenleVel.Service;
 
 /// <summary>
 /// The outcome of a run: summary, report path and changed-file rows.
-/// <see cref="OpenRunId"/> names the run to open with the change-history "Open" action — the run
-/// that changed the game, or its final continuation.
+/// <see cref="OpenRunId"/> names the run still open on the folder when a start was refused for it.
 /// </summary>
 public sealed record OutcomeInfo(
     string State,
@@ -21,7 +20,7 @@ public sealed record OutcomeInfo(
     string OpenRunId)
 {
     /// <summary>The settled result of the run for the change history
-    /// (<see cref="RunResultTable.OfState"/>); null on a report-only stop, which settles on
+    /// (<see cref="ResultTableBuilder.Build"/>); null on a report-only stop, which settles on
     /// entry instead. Serialized as the contract's <c>ResultTable</c>.</summary>
     public string ResultTable { get; init; }
 }
