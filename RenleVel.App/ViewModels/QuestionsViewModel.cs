@@ -94,15 +94,7 @@ public sealed class OptionVm : ObservableObject
 
     private void Browse()
     {
-        if (Option.Validation?.Kind == AnswerValidationKind.VendorCodeFile)
-        {
-            var dialog = new Microsoft.Win32.OpenFileDialog
-            { Title = "Choose a vendor code file", Filter = "Vendor code files (*.hvc)|*.hvc|All files (*.*)|*.*" };
-            if (Dialogs.Pick(dialog) == true) { FreeText = dialog.FileName; IsSelected = true; }
-            return;
-        }
-        var folder = new Microsoft.Win32.OpenFolderDialog { Title = "Choose the folder" };
-        if (Dialogs.Pick(folder) == true) { FreeText = folder.FolderName; IsSelected = true; }
+        if (Dialogs.PickPath(Option.Validation?.Kind == AnswerValidationKind.VendorCodeFile) is { } path) { FreeText = path; IsSelected = true; }
     }
 }
 
@@ -134,15 +126,7 @@ public sealed class QuestionVm : ObservableObject
         && Question.Validation?.Kind is AnswerValidationKind.AbsoluteFolder or AnswerValidationKind.FolderOutside or AnswerValidationKind.VendorCodeFile;
     public ICommand BrowseCommand => new RelayCommand(() =>
     {
-        if (Question.Validation?.Kind == AnswerValidationKind.VendorCodeFile)
-        {
-            var dialog = new Microsoft.Win32.OpenFileDialog
-            { Title = "Choose a vendor code file", Filter = "Vendor code files (*.hvc)|*.hvc|All files (*.*)|*.*" };
-            if (Dialogs.Pick(dialog) == true) TextAnswer = dialog.FileName;
-            return;
-        }
-        var folder = new Microsoft.Win32.OpenFolderDialog { Title = "Choose the folder" };
-        if (Dialogs.Pick(folder) == true) TextAnswer = folder.FolderName;
+        if (Dialogs.PickPath(Question.Validation?.Kind == AnswerValidationKind.VendorCodeFile) is { } path) TextAnswer = path;
     });
     public string FreeTextLabel => Question.FreeTextLabel ?? "Your answer";
 

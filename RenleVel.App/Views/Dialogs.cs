@@ -22,6 +22,19 @@ public static class Dialogs
     public static bool? Pick(Microsoft.Win32.CommonDialog dialog) =>
         ActiveWindow() is { } owner ? dialog.ShowDialog(owner) : dialog.ShowDialog();
 
+    /// <summary>The path a question's Browse picks: a vendor code file (.hvc), else a folder; null when cancelled.</summary>
+    public static string? PickPath(bool vendorCodeFile)
+    {
+        if (vendorCodeFile)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog
+            { Title = "Choose a vendor code file", Filter = "Vendor code files (*.hvc)|*.hvc|All files (*.*)|*.*" };
+            return Pick(dialog) == true ? dialog.FileName : null;
+        }
+        var folder = new Microsoft.Win32.OpenFolderDialog { Title = "Choose the folder" };
+        return Pick(folder) == true ? folder.FolderName : null;
+    }
+
     private static Window? ActiveWindow()
     {
         var windows = Application.Current?.Windows.OfType<Window>().Where(w => w.IsVisible).ToList() ?? [];
